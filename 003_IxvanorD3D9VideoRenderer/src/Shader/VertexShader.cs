@@ -1,0 +1,43 @@
+using Ixvanor.Utilities;
+using SharpDX.Direct3D9;
+
+namespace Ixvanor.D3D9VideoRenderer.Shader
+{
+    /// <summary>
+    /// Direct3D 9 vertex shader. The native shader is created from the base bytecode on first
+    /// access to Shader.
+    /// </summary>
+    public class VertexShader : Shader
+    {
+        private SharpDX.Direct3D9.VertexShader m_Shader;
+
+        public SharpDX.Direct3D9.VertexShader Shader
+        {
+            get { return m_Shader ?? (m_Shader = new SharpDX.Direct3D9.VertexShader(Device, Bytecode)); }
+        }
+
+        public VertexShader(Device device, ShaderBytecode bytecode) : base(device, bytecode)
+        {
+        }
+
+        public VertexShader(Device device, string shaderFile, bool loadFromResource = false) : base(device, shaderFile, loadFromResource)
+        {
+        }
+
+        /// <summary>
+        /// Lets the wrapper be passed where a native shader is expected. Null maps to null, and any
+        /// other value creates the native shader if it does not exist yet.
+        /// </summary>
+        public static implicit operator SharpDX.Direct3D9.VertexShader(VertexShader shader)
+        {
+            return shader != null ? shader.Shader : null;
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            // Releases the native shader before the base releases its own resources.
+            SafeDispose.Dispose(ref m_Shader);
+            base.Dispose(disposing);
+        }
+    }
+}

@@ -1,0 +1,28 @@
+using SharpDX;
+using SharpDX.Direct3D9;
+
+namespace Ixvanor.D3D9VideoRenderer
+{
+    public class ShaderSettings : IShaderSettings
+    {
+        /// <summary>
+        /// Source planes. The Scaled* textures hold each plane's output from the prescaling pass.
+        /// </summary>
+        public Texture TexY { get; set; }
+        public Texture TexU { get; set; }
+        public Texture TexV { get; set; }
+        public Texture ScaledTexY { get; set; }
+        public Texture ScaledTexU { get; set; }
+        public Texture ScaledTexV { get; set; }
+        public Texture[] TexWeights { get; set; }
+        public Vector2 Offset { get; set; }
+        public bool UnormTexture { get; set; }
+        /// <summary>
+        /// Holds a double even where it describes a count.
+        /// </summary>
+        public double HalfCount { get; set; }
+        public bool Downscaling { get; set; }
+        public bool SinglePass { get; set; }
+        public bool FirstPassNorm { get; set; }
+    }
+}
