@@ -95,8 +95,15 @@ namespace Ixvanor.VideoPlayer.UserControls
             data.Add("AdvancedInformation.VM Size", Helper.ByteCountToString(process.VirtualMemorySize64));
             data.Add("AdvancedInformation.Peak VM Size", Helper.ByteCountToString(process.PeakVirtualMemorySize64));
             data.Add("AdvancedInformation.Working Set Size", Helper.ByteCountToString(process.WorkingSet64));
-            data.Add("AdvancedInformation.Max Working Set Size", Helper.ByteCountToString(process.MaxWorkingSet.ToInt64()));
-            data.Add("AdvancedInformation.Min Working Set Size", Helper.ByteCountToString(process.MinWorkingSet.ToInt64()));
+            // Mono on Linux has no working-set limits to report and throws for them.
+            try
+            {
+                data.Add("AdvancedInformation.Max Working Set Size", Helper.ByteCountToString(process.MaxWorkingSet.ToInt64()));
+                data.Add("AdvancedInformation.Min Working Set Size", Helper.ByteCountToString(process.MinWorkingSet.ToInt64()));
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+            }
             data.Add("AdvancedInformation.Modules", process.Modules.ToString(", "));
         }
 
@@ -116,8 +123,10 @@ namespace Ixvanor.VideoPlayer.UserControls
 
     public static class Helper
     {
-        [DllImport("shell32.dll", EntryPoint = "IsUserAnAdmin")]
-        public static extern bool IsUserAnAdministrator();
+        public static bool IsUserAnAdministrator()
+        {
+            return Ixvanor.Utilities.WinApi.IsUserAnAdmin();
+        }
 
         /// <summary>
         /// Scales by powers of 1024 and keeps one decimal, e.g. 1536 gives place 1 and "1.5 KB".

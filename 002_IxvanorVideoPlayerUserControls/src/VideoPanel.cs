@@ -15,7 +15,8 @@ namespace Ixvanor.VideoPlayer.UserControls
         [Browsable(true)]
         public override string Text
         {
-            get { return m_Text; }
+            // Never null: Mono's X11 windows take the text as their caption and reject null.
+            get { return m_Text ?? string.Empty; }
             set
             {
                 if (m_Text == value)

@@ -413,6 +413,10 @@ namespace Ixvanor.VideoPlayer.UserControls
         /// </summary>
         private void DrawControl()
         {
+            // Under Mono, creating the handle for the bitmap resizes the control before the bitmap
+            // exists; the resize that follows draws it.
+            if (m_Bitmap == null)
+                return;
             using (Graphics graphics = Graphics.FromHdc(m_Bitmap.Handle))
             {
                 graphics.FillRectangle(m_DarkTheme ? Brushes.Black : BackBrush, ClientRectangle);

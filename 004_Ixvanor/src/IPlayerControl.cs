@@ -10,7 +10,6 @@ using Ixvanor.AudioScript;
 using Ixvanor.Config;
 using Ixvanor.DirectShow;
 using Ixvanor.RenderScript;
-using SharpDX;
 
 #endregion
 

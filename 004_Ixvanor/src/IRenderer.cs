@@ -8,6 +8,7 @@ namespace Ixvanor
     using SharpDX;
     using SharpDX.Direct3D9;
     using SharpDX.DXGI;
+    using Point = System.Drawing.Point;
 
     /// <summary>
     /// Renderer contract for scripts: input planes, scalers, render targets, resource creation,

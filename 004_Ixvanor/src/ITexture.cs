@@ -59,4 +59,22 @@ namespace Ixvanor
         ITexture11 Texture11 { get; }
         IDisposable ClSurface { get; }
     }
+
+    // A texture that can be rendered to
+    public interface ITargetTexture : ITexture2D
+    {
+    }
+
+    // A texture that can be read from
+    public interface ISourceTexture : ITexture2D
+    {
+    }
+
+    public interface ITargetTexture3D : ITexture3D
+    {
+    }
+
+    public interface ISourceTexture3D : ITexture3D
+    {
+    }
 }

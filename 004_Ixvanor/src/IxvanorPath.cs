@@ -13,7 +13,7 @@ namespace Ixvanor
     ///     Provides a GetActualPath method, which resolves a path to its full long form
     ///     as reported by the file system, with an upper case first character.
     /// </summary>
-    public static class IxvanorPath
+    public static class PathEx
     {
         private const int MAX_PATH = 260;
 
@@ -62,6 +62,15 @@ namespace Ixvanor
 
             // Problem
             return path;
+        }
+
+        /// <summary>
+        /// Points the native library search path at the program's folder, where the player's native
+        /// DLLs are installed.
+        /// </summary>
+        public static void SetDllDirectory()
+        {
+            Utilities.WinApi.SetDllDirectory(GetDirectoryName(typeof(PathEx).Assembly.Location));
         }
 
         public static string GetDirectoryName(string path)

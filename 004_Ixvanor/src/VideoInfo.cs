@@ -1,7 +1,7 @@
 namespace Ixvanor
 {
     using System.Drawing;
-    using Dxva;
+    using static Ixvanor.Dxva;
     using DirectShowLib;
 
     /// <summary>

@@ -4,13 +4,8 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using Ixvanor;
-using Ixvanor.Analyzers;
-using Ixvanor.Configuration;
-using Ixvanor.Extensions.Framework;
-using Ixvanor.PlayerExtensions.Debug;
 using Ixvanor.VideoPlayer.UserControls;
 using MediaPlayerDotNet.Properties;
-using Microsoft.ExceptionMessageBox;
 using VideoInfoForm = Ixvanor.GUI.VideoInfo.VideoInfoForm;
 
 namespace MediaPlayerDotNet

@@ -20,14 +20,6 @@ namespace Ixvanor.Utilities.Timer.HighResolution
         [ThreadStatic]
         private static SafeWaitHandle waitableHandle;
 
-        [DllImport("ntdll.dll")]
-        private static extern void NtQueryTimerResolution(out uint resolution, out uint minResolution,
-                                                          out uint curResolution);
-
-        [DllImport("ntdll.dll")]
-        private static extern void NtSetTimerResolution(uint resolution, bool setResolution,
-                                                        out uint curResolution);
-
         public static long TickCount
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
@@ -177,7 +169,7 @@ namespace Ixvanor.Utilities.Timer.HighResolution
             uint curRes;
             // The value is in 100 ns units, so 5000 is 0.5 ms. It is requested again before every
             // timer is set.
-            NtSetTimerResolution(5000u, true, out curRes);
+            WinApi.NtSetTimerResolution(5000u, true, out curRes);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -186,7 +178,7 @@ namespace Ixvanor.Utilities.Timer.HighResolution
             uint curRes, minRes, maxRes;
             // The first out value is stored as maxRes and the second as minRes; only the second
             // one is compared.
-            NtQueryTimerResolution(out maxRes, out minRes, out curRes);
+            WinApi.NtQueryTimerResolution(out maxRes, out minRes, out curRes);
             return minRes <= time;
         }
     }
