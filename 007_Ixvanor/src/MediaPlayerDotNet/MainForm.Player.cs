@@ -5,6 +5,10 @@ namespace MediaPlayerDotNet
 {
     public partial class MainForm
     {
+        public void OpenMedia(string filename, bool play = true, bool showOsd = true, bool allowResize = true, bool addToRecentFiles = true)
+        {
+        }
+
         private void OpenFileWrapper(object sender, EventArgs e)
         {
         }

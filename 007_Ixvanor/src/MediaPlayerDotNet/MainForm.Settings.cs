@@ -7,6 +7,10 @@ namespace MediaPlayerDotNet
     {
         private Configuration m_Config = new Configuration();
 
+        private void AddToRecentFiles(string filename)
+        {
+        }
+
         private void QuickSave(object sender, EventArgs e)
         {
         }
