@@ -4,7 +4,6 @@ using Ixvanor.D3D9VideoRenderer.OpenCl;
 using Ixvanor.Utilities;
 using SharpDX;
 using SharpDX.Direct3D9;
-using SharpDX.Direct3D10;
 using SharpDX.Direct3D11;
 using Device9 = SharpDX.Direct3D9.Device;
 

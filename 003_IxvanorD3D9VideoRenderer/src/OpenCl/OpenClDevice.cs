@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using Ixvanor.OpenCl;
 using Ixvanor.Threading;
-using Ixvanor.Utilities.WinApi;
+using static Ixvanor.Utilities.WinApi;
 using SharpDX.Direct3D9;
 
 namespace Ixvanor.D3D9VideoRenderer.OpenCl
@@ -21,7 +21,7 @@ namespace Ixvanor.D3D9VideoRenderer.OpenCl
         /// Kernels may only read these buffers. The host array is copied when the buffer is
         /// created, so the caller may reuse or change the array once CreateBuffer returns.
         /// </summary>
-        private const MemFlags CREATE_BUFFER_MEM_FLAGS = MemFlags.CL_MEM_READ_ONLY | MemFlags.CL_MEM_COPY_HOST_PTR;
+        private const MemFlags CREATE_BUFFER_MEM_FLAGS = MemFlags.READ_ONLY | MemFlags.COPY_HOST_PTR;
 
         [DllImport("D3D9NativeServices.dll")]
         private static extern bool IsOpenClAvailable();

@@ -81,7 +81,7 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx11
             WindowedBackBufferSize = BACKBUFFER_COUNT_WINDOWED;
             ExclusiveBackBufferSize = BACKBUFFER_COUNT_FSE;
 
-            CurrentOutputBitDepth = BitDepth.Bit8;
+            CurrentOutputBitDepth = BitDepth.EightBits;
 
             // Must run before the device is created, because the device is built on the adapter
             // found here.
@@ -90,23 +90,23 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx11
             FeatureLevel featureLevel;
             switch (frameComposerType)
             {
-                case FrameComposerType.Direct3D11:
-                    // Direct3D11 asks for feature level 10.0 and Direct3D11_1 asks for 11.0.
+                case FrameComposerType.Direct3D10:
+                    // Direct3D10 asks for feature level 10.0 and Direct3D11 asks for 11.0.
                     // m_Dx11 lets FrameComposerType map back to the requested type.
                     featureLevel = FeatureLevel.Level_10_0;
                     break;
-                case FrameComposerType.Direct3D11_1:
+                case FrameComposerType.Direct3D11:
                     featureLevel = FeatureLevel.Level_11_0;
                     break;
                 default:
                     throw new ArgumentOutOfRangeException("frameComposerType");
             }
 
-            m_Dx11 = frameComposerType == FrameComposerType.Direct3D11_1;
+            m_Dx11 = frameComposerType == FrameComposerType.Direct3D11;
 
             // The device uses the same adapter as the renderer's monitor. Opening the shared D3D9
             // textures relies on this.
-            Device = new Device11(m_Adapter, DeviceCreationFlags.PreventInternalThreadingOptimizations, featureLevel);
+            Device = new Device11(m_Adapter, DeviceCreationFlags.PreventThreadingOptimizations, featureLevel);
 
             // On AMD the linear-colour effects are not used, and IsBackBufferLinearColored stays
             // false.
@@ -114,7 +114,7 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx11
                 m_IsAmdGpu = true;
 
             // Starts windowed at 8 bits. ResizeSwapChain switches the mode or depth later.
-            CreateSwapChain(windowed: true, size: windowedClientSize, bitDepth: BitDepth.Bit8);
+            CreateSwapChain(windowed: true, size: windowedClientSize, bitDepth: BitDepth.EightBits);
 
             m_NilEffect = new Effect11(Device, NIL_EFFECT_FILENAME);
             m_NilLinColorEffect = new Effect11(Device, NIL_LINCOLOR_EFFECT_FILENAME);
@@ -145,7 +145,7 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx11
 
         public FrameComposerType FrameComposerType
         {
-            get { return m_Dx11 ? FrameComposerType.Direct3D11_1 : FrameComposerType.Direct3D11; }
+            get { return m_Dx11 ? FrameComposerType.Direct3D11 : FrameComposerType.Direct3D10; }
         }
 
         public BitDepth CurrentOutputBitDepth { get; private set; }
@@ -156,7 +156,7 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx11
         /// </summary>
         public bool IsBackBufferLinearColored
         {
-            get { return (CurrentOutputBitDepth == BitDepth.Bit16) && !m_IsAmdGpu; }
+            get { return (CurrentOutputBitDepth == BitDepth.SixteenBits) && !m_IsAmdGpu; }
         }
 
         public int WindowedBackBufferSize { get; set; }
@@ -212,7 +212,7 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx11
                     DiscardSwapChain();
                     CreateSwapChain(windowed, clientSize, bitDepth);
                     // Windowed mode always reports Bit8. Full screen reports the requested depth.
-                    CurrentOutputBitDepth = windowed ? BitDepth.Bit8 : bitDepth;
+                    CurrentOutputBitDepth = windowed ? BitDepth.EightBits : bitDepth;
                 }
                 else
                 {
@@ -290,7 +290,7 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx11
         {
             var index = rendererRenderTarget.Index;
             // Same test as IsBackBufferLinearColored, but applied to the depth passed in.
-            var effect = (backBufferBitDepth == BitDepth.Bit16) && !m_IsAmdGpu
+            var effect = (backBufferBitDepth == BitDepth.SixteenBits) && !m_IsAmdGpu
                 ? m_NilLinColorEffect
                 : m_NilEffect;
             effect.SetTextureConstant("texture2d", m_RenderTargets[index].Texture2D);            
@@ -303,7 +303,7 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx11
             var index1 = renderTarget1.Index;
             var index2 = renderTarget2.Index;
             // The shader mixes the two frames using BlendFactor.
-            var effect = (backBufferBitDepth == BitDepth.Bit16) && !m_IsAmdGpu
+            var effect = (backBufferBitDepth == BitDepth.SixteenBits) && !m_IsAmdGpu
                 ? m_NilLinColorBlendEffect
                 : m_NilBlendEffect;
             effect.SetTextureConstant("texture2d1", m_RenderTargets[index1].Texture2D);
@@ -488,7 +488,7 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx11
             var rasterDesc = new RasterizerStateDescription
             {
                 CullMode = CullMode.None,
-                FillMode = FillMode.Solid,
+                FillMode = SharpDX.Direct3D11.FillMode.Solid,
                 IsFrontCounterClockwise = true,
                 DepthBias = 0,
                 DepthBiasClamp = 0.0f,
@@ -508,11 +508,11 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx11
         {
             switch (bitDepth)
             {
-                case BitDepth.Bit8:
+                case BitDepth.EightBits:
                     return Format.B8G8R8A8_UNorm;
-                case BitDepth.Bit10:
+                case BitDepth.TenBits:
                     return Format.R10G10B10A2_UNorm;
-                case BitDepth.Bit16:
+                case BitDepth.SixteenBits:
                     // This format is floating point, which is the case the linear-colour path is
                     // for.
                     return Format.R16G16B16A16_Float;
@@ -529,8 +529,8 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx11
             // Full screen uses the monitor's desktop size and ignores the size argument.
             if (!windowed)
             {
-                width = m_Monitor.Description.DesktopBounds.Width;
-                height = m_Monitor.Description.DesktopBounds.Height;
+                width = m_Monitor.Description.DesktopBounds.Right - m_Monitor.Description.DesktopBounds.Left;
+                height = m_Monitor.Description.DesktopBounds.Bottom - m_Monitor.Description.DesktopBounds.Top;
                 deviceWindowHandle = m_FseHandle;
             }
             else

@@ -79,7 +79,7 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx11
         {
             // Only viewport 0 is read. A zero width or height gives infinite coordinates rather
             // than an exception.
-            var bounds = Device.ImmediateContext.Rasterizer.GetViewports()[0].Bounds;
+            var bounds = Device.ImmediateContext.Rasterizer.GetViewports<ViewportF>()[0].Bounds;
             float w = bounds.Width;
             float h = bounds.Height;
 

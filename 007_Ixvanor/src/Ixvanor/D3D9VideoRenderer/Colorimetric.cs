@@ -53,7 +53,7 @@ namespace Ixvanor.D3D9VideoRenderer
             Vector4 yuvToRgbWeights;
             switch (colorimetric)
             {
-                case YuvColorimetric.BT601:
+                case YuvColorimetric.ItuBt601:
                     // The BT.601 standard specifies Kb = 0.114; Kr = 0.299; Kg = 0.587
 
                     limits = toRgbLimited ? limitChromaScaleOffset : limits;
@@ -62,7 +62,7 @@ namespace Ixvanor.D3D9VideoRenderer
                     yuvToRgbWeights = GetYuvToRgbWeights(0.299, 0.114, toRgbLimited ? invLumaScaleLimited : invLumaScale);
                     break;
 
-                case YuvColorimetric.BT709:
+                case YuvColorimetric.ItuBt709:
                     // The BT.709 standard specifies Kb = 0.0722; Kr = 0.2126; Kg = 0.7152
                     
                     limits = toRgbLimited ? limitChromaScaleOffset : limits;
@@ -71,7 +71,7 @@ namespace Ixvanor.D3D9VideoRenderer
                     yuvToRgbWeights = GetYuvToRgbWeights(0.2126, 0.0722, toRgbLimited ? invLumaScaleLimited : invLumaScale);
                     break;
 
-                case YuvColorimetric.BT2020:
+                case YuvColorimetric.ItuBt2020:
                     // The BT.2020 standard specifies Kb = 0.0593; Kr = 0.2627; Kg = 0.6780
 
                     limits = toRgbLimited ? limitChromaScaleOffset : limits;
@@ -80,7 +80,7 @@ namespace Ixvanor.D3D9VideoRenderer
                     yuvToRgbWeights = GetYuvToRgbWeights(0.2627, 0.0593, toRgbLimited ? invLumaScaleLimited : invLumaScale);
                     break;
 
-                case YuvColorimetric.BT601_FullRange:
+                case YuvColorimetric.FullRangePc601:
                     // The BT.601 standard specifies Kb = 0.114; Kr = 0.299; Kg = 0.587
 
                     limits = toRgbLimited ? limits : invLimitChromaScaleOffset;
@@ -89,7 +89,7 @@ namespace Ixvanor.D3D9VideoRenderer
                     yuvToRgbWeights = GetYuvToRgbWeights(0.299, 0.114, toRgbLimited ? invLumaScale : invLumaScaleLimited);
                     break;
 
-                case YuvColorimetric.BT709_FullRange:
+                case YuvColorimetric.FullRangePc709:
                     // The BT.709 standard specifies Kb = 0.0722; Kr = 0.2126; Kg = 0.7152
 
                     limits = toRgbLimited ? limits : invLimitChromaScaleOffset;
@@ -98,7 +98,7 @@ namespace Ixvanor.D3D9VideoRenderer
                     yuvToRgbWeights = GetYuvToRgbWeights(0.2126, 0.0722, toRgbLimited ? invLumaScale : invLumaScaleLimited);
                     break;
 
-                case YuvColorimetric.BT2020_FullRange:
+                case YuvColorimetric.FullRangePc2020:
                     // The BT.2020 standard specifies Kb = 0.0593; Kr = 0.2627; Kg = 0.6780
 
                     limits = toRgbLimited ? limits : invLimitChromaScaleOffset;
@@ -174,7 +174,7 @@ namespace Ixvanor.D3D9VideoRenderer
 
             switch (colorimetric)
             {
-                case YuvColorimetric.BT601:
+                case YuvColorimetric.ItuBt601:
                     // Limited RGB input is shifted down by black before scaling; full-range RGB
                     // needs no shift.
                     yoffset = fromRgbLimited ? invChromaOffset : 0.0f;
@@ -189,7 +189,7 @@ namespace Ixvanor.D3D9VideoRenderer
                         );
                     break;
 
-                case YuvColorimetric.BT709:
+                case YuvColorimetric.ItuBt709:
                     yoffset = fromRgbLimited ? invChromaOffset : 0.0f;
 
                     // The BT.709 standard specifies Kb = 0.0722; Kr = 0.2126; Kg = 0.7152
@@ -202,7 +202,7 @@ namespace Ixvanor.D3D9VideoRenderer
                         );
                     break;
 
-                case YuvColorimetric.BT2020:
+                case YuvColorimetric.ItuBt2020:
                     yoffset = fromRgbLimited ? invChromaOffset : 0.0f;
 
                     // The BT.2020 standard specifies Kb = 0.0593; Kr = 0.2627; Kg = 0.6780
@@ -215,7 +215,7 @@ namespace Ixvanor.D3D9VideoRenderer
                         );
                     break;
 
-                case YuvColorimetric.BT601_FullRange:
+                case YuvColorimetric.FullRangePc601:
                     yoffset = fromRgbLimited ? 0.0f : chromaOffset;
 
                     // The BT.601 standard specifies Kb = 0.114; Kr = 0.299; Kg = 0.587
@@ -228,7 +228,7 @@ namespace Ixvanor.D3D9VideoRenderer
                         );
                     break;
 
-                case YuvColorimetric.BT709_FullRange:
+                case YuvColorimetric.FullRangePc709:
                     yoffset = fromRgbLimited ? 0.0f : chromaOffset;
 
                     // The BT.709 standard specifies Kb = 0.0722; Kr = 0.2126; Kg = 0.7152
@@ -241,7 +241,7 @@ namespace Ixvanor.D3D9VideoRenderer
                         );
                     break;
 
-                case YuvColorimetric.BT2020_FullRange:
+                case YuvColorimetric.FullRangePc2020:
                     yoffset = fromRgbLimited ? 0.0f : chromaOffset;
 
                     // The BT.2020 standard specifies Kb = 0.0593; Kr = 0.2627; Kg = 0.6780
@@ -270,14 +270,14 @@ namespace Ixvanor.D3D9VideoRenderer
         {
             switch (inputFormat)
             {
-                case FrameBufferInputFormat.IYUV:
-                case FrameBufferInputFormat.YV12:
-                case FrameBufferInputFormat.NV12:
-                case FrameBufferInputFormat.YUY2:
-                case FrameBufferInputFormat.UYVY:
-                case FrameBufferInputFormat.YVYU:
-                case FrameBufferInputFormat.YV24:
-                case FrameBufferInputFormat.AYUV:
+                case FrameBufferInputFormat.Rgb24:
+                case FrameBufferInputFormat.Yv12:
+                case FrameBufferInputFormat.Nv12:
+                case FrameBufferInputFormat.Yuy2:
+                case FrameBufferInputFormat.Uyvy:
+                case FrameBufferInputFormat.Rgb32:
+                case FrameBufferInputFormat.Yv24:
+                case FrameBufferInputFormat.Ayuv:
                     return 0xFF;
 
                 case FrameBufferInputFormat.Y410:
@@ -288,7 +288,7 @@ namespace Ixvanor.D3D9VideoRenderer
                 case FrameBufferInputFormat.Y416:
                 case FrameBufferInputFormat.P016:
                 case FrameBufferInputFormat.P216:
-                case FrameBufferInputFormat.YA16:
+                case FrameBufferInputFormat.Rgb48:
                     return 0xFFFF;
 
                 // Formats not listed here have no known bit depth, so they throw instead of

@@ -25,6 +25,14 @@ namespace Ixvanor.D3D9VideoRenderer
             SharpDX.Direct3D9.Format format = SharpDX.Direct3D9.Format.A16B16G16R16)
             : this(videoRenderer, -1, width, height, format) {}
 
+        public RenderTarget(VideoRenderer videoRenderer, System.Drawing.Size size,
+            SharpDX.Direct3D9.Format format = SharpDX.Direct3D9.Format.A16B16G16R16)
+            : this(videoRenderer, -1, size.Width, size.Height, format) {}
+
+        public RenderTarget(VideoRenderer videoRenderer, int index, System.Drawing.Size size,
+            SharpDX.Direct3D9.Format format = SharpDX.Direct3D9.Format.A16B16G16R16)
+            : this(videoRenderer, index, size.Width, size.Height, format) {}
+
         /// <summary>
         /// Index is -1 when the shorter constructor is used.
         /// </summary>

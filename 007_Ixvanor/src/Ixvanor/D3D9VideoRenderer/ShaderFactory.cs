@@ -24,6 +24,13 @@ namespace Ixvanor.D3D9VideoRenderer
         /// </summary>
         private readonly PixelShader[] scalerPayloads;
 
+        public ShaderFactory()
+        {
+            finalPassShaders = new PixelShader[7, 14, 14];
+            preScalers = new String[8];
+            scalerPayloads = new PixelShader[8];
+        }
+
         /// <summary>
         /// Public entry of the dispose pattern. Suppressing finalization keeps the finalizer from
         /// running cleanup a second time.
@@ -41,6 +48,13 @@ namespace Ixvanor.D3D9VideoRenderer
         ~ShaderFactory()
         {
             Dispose(false);
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+            foreach (var shader in finalPassShaders)
+                Ixvanor.Utilities.SafeDispose.Dispose(shader);
+            Ixvanor.Utilities.SafeDispose.Dispose(scalerPayloads);
         }
 
         /// <summary>
@@ -73,7 +87,7 @@ namespace Ixvanor.D3D9VideoRenderer
         {
             switch (scaler.ScalerType)
             {
-                case ImageScaler.PointResize:
+                case ImageScaler.NearestNeighbour:
                     return false;
                 case ImageScaler.Bilinear:
                     return false;
@@ -102,7 +116,7 @@ namespace Ixvanor.D3D9VideoRenderer
         {
             switch (scaler.ScalerType)
             {
-                case ImageScaler.PointResize:
+                case ImageScaler.NearestNeighbour:
                 case ImageScaler.Bilinear:
                     return null;
             }
@@ -165,14 +179,14 @@ namespace Ixvanor.D3D9VideoRenderer
             {
                 switch (dt)
                 {
-                    case DitherType.Unpack:
+                    case DitherType.None:
                         // limitChroma selects the SplitUV variant of each dither mode.
                         func = limitChroma ? FuncType.UnpackSplitUV : FuncType.Unpack;
                         break;
-                    case DitherType.Eight:
+                    case DitherType.Ordered:
                         func = limitChroma ? FuncType.EightSplitUV : FuncType.Eight;
                         break;
-                    case DitherType.Sixteen:
+                    case DitherType.Random:
                         func = limitChroma ? FuncType.SixteenSplitUV : FuncType.Sixteen;
                         break;
                     default:
@@ -195,7 +209,7 @@ namespace Ixvanor.D3D9VideoRenderer
         {
             switch (scaler.ScalerType)
             {
-                case ImageScaler.PointResize:
+                case ImageScaler.NearestNeighbour:
                 case ImageScaler.Bilinear:
                     return 0;
             }
@@ -251,15 +265,15 @@ namespace Ixvanor.D3D9VideoRenderer
             var antiring = scaler.AntiRingingEnabled;
             switch (scaler.TapCount)
             {
-                case ScalerTaps.Two:
-                    return antiring ? 3 : 2;
-                case ScalerTaps.Three:
-                    return antiring ? 5 : 4;
                 case ScalerTaps.Four:
-                    return antiring ? 7 : 6;
+                    return antiring ? 3 : 2;
                 case ScalerTaps.Six:
-                    return antiring ? 9 : 8;
+                    return antiring ? 5 : 4;
                 case ScalerTaps.Eight:
+                    return antiring ? 7 : 6;
+                case ScalerTaps.Twelve:
+                    return antiring ? 9 : 8;
+                case ScalerTaps.Sixteen:
                     return antiring ? 11 : 10;
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -274,11 +288,11 @@ namespace Ixvanor.D3D9VideoRenderer
             var antiring = scaler.AntiRingingEnabled;
             switch (scaler.TapCount)
             {
-                case ScalerTaps.Two:
-                    return antiring ? 3 : 2;
-                case ScalerTaps.Three:
-                    return antiring ? 5 : 4;
                 case ScalerTaps.Four:
+                    return antiring ? 3 : 2;
+                case ScalerTaps.Six:
+                    return antiring ? 5 : 4;
+                case ScalerTaps.Eight:
                     return antiring ? 7 : 6;
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -290,15 +304,15 @@ namespace Ixvanor.D3D9VideoRenderer
             var antiring = scaler.AntiRingingEnabled;
             switch (scaler.TapCount)
             {
-                case ScalerTaps.Two:
-                    return antiring ? 3 : 2;
-                case ScalerTaps.Three:
-                    return antiring ? 5 : 4;
                 case ScalerTaps.Four:
-                    return antiring ? 7 : 6;
+                    return antiring ? 3 : 2;
                 case ScalerTaps.Six:
-                    return antiring ? 9 : 8;
+                    return antiring ? 5 : 4;
                 case ScalerTaps.Eight:
+                    return antiring ? 7 : 6;
+                case ScalerTaps.Twelve:
+                    return antiring ? 9 : 8;
+                case ScalerTaps.Sixteen:
                     return antiring ? 11 : 10;
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -310,15 +324,15 @@ namespace Ixvanor.D3D9VideoRenderer
             var antiring = scaler.AntiRingingEnabled;
             switch (scaler.TapCount)
             {
-                case ScalerTaps.Two:
-                    return antiring ? 3 : 2;
-                case ScalerTaps.Three:
-                    return antiring ? 5 : 4;
                 case ScalerTaps.Four:
-                    return antiring ? 7 : 6;
+                    return antiring ? 3 : 2;
                 case ScalerTaps.Six:
-                    return antiring ? 9 : 8;
+                    return antiring ? 5 : 4;
                 case ScalerTaps.Eight:
+                    return antiring ? 7 : 6;
+                case ScalerTaps.Twelve:
+                    return antiring ? 9 : 8;
+                case ScalerTaps.Sixteen:
                     return antiring ? 11 : 10;
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -333,15 +347,15 @@ namespace Ixvanor.D3D9VideoRenderer
         {
             switch (scaler.TapCount)
             {
-                case ScalerTaps.Two:
-                    return scalerPayloads[1];
-                case ScalerTaps.Three:
-                    return scalerPayloads[2];
                 case ScalerTaps.Four:
-                    return scalerPayloads[3];
+                    return scalerPayloads[1];
                 case ScalerTaps.Six:
-                    return scalerPayloads[4];
+                    return scalerPayloads[2];
                 case ScalerTaps.Eight:
+                    return scalerPayloads[3];
+                case ScalerTaps.Twelve:
+                    return scalerPayloads[4];
+                case ScalerTaps.Sixteen:
                     return scalerPayloads[5];
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -352,11 +366,11 @@ namespace Ixvanor.D3D9VideoRenderer
         {
             switch (scaler.TapCount)
             {
-                case ScalerTaps.Two:
-                    return scalerPayloads[1];
-                case ScalerTaps.Three:
-                    return scalerPayloads[2];
                 case ScalerTaps.Four:
+                    return scalerPayloads[1];
+                case ScalerTaps.Six:
+                    return scalerPayloads[2];
+                case ScalerTaps.Eight:
                     return scalerPayloads[3];
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -367,15 +381,15 @@ namespace Ixvanor.D3D9VideoRenderer
         {
             switch (scaler.TapCount)
             {
-                case ScalerTaps.Two:
-                    return scalerPayloads[1];
-                case ScalerTaps.Three:
-                    return scalerPayloads[2];
                 case ScalerTaps.Four:
-                    return scalerPayloads[3];
+                    return scalerPayloads[1];
                 case ScalerTaps.Six:
-                    return scalerPayloads[4];
+                    return scalerPayloads[2];
                 case ScalerTaps.Eight:
+                    return scalerPayloads[3];
+                case ScalerTaps.Twelve:
+                    return scalerPayloads[4];
+                case ScalerTaps.Sixteen:
                     return scalerPayloads[5];
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -386,19 +400,34 @@ namespace Ixvanor.D3D9VideoRenderer
         {
             switch (scaler.TapCount)
             {
-                case ScalerTaps.Two:
-                    return scalerPayloads[1];
-                case ScalerTaps.Three:
-                    return scalerPayloads[2];
                 case ScalerTaps.Four:
-                    return scalerPayloads[3];
+                    return scalerPayloads[1];
                 case ScalerTaps.Six:
-                    return scalerPayloads[4];
+                    return scalerPayloads[2];
                 case ScalerTaps.Eight:
+                    return scalerPayloads[3];
+                case ScalerTaps.Twelve:
+                    return scalerPayloads[4];
+                case ScalerTaps.Sixteen:
                     return scalerPayloads[5];
                 default:
                     throw new ArgumentOutOfRangeException();
             }
         }
+    }
+
+    /// <summary>
+    /// First index of the final-pass table: YUV output, or RGB output with no, ordered or random
+    /// dithering, each also in a SplitUV variant for limited chroma.
+    /// </summary>
+    public enum FuncType
+    {
+        Yuv,
+        Unpack,
+        UnpackSplitUV,
+        Eight,
+        EightSplitUV,
+        Sixteen,
+        SixteenSplitUV
     }
 }

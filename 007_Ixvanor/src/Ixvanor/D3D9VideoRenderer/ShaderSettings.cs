@@ -14,6 +14,12 @@ namespace Ixvanor.D3D9VideoRenderer
         public Texture ScaledTexY { get; set; }
         public Texture ScaledTexU { get; set; }
         public Texture ScaledTexV { get; set; }
+        /// <summary>
+        /// The script renderer scales one texture at a time: its source and the target of the
+        /// horizontal pass.
+        /// </summary>
+        public Texture Tex { get; set; }
+        public Texture ScaledTex { get; set; }
         public Texture[] TexWeights { get; set; }
         public Vector2 Offset { get; set; }
         public bool UnormTexture { get; set; }

@@ -1,8 +1,8 @@
 using System.Runtime.InteropServices;
 using SharpDX;
-using SharpDX.Direct3D10;
+using SharpDX.Direct3D11;
 using SharpDX.DXGI;
-using Buffer = SharpDX.Direct3D10.Buffer;
+using Buffer = SharpDX.Direct3D11.Buffer;
 
 namespace Ixvanor.D3D9VideoRenderer
 {

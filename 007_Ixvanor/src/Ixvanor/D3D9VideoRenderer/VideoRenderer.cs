@@ -328,7 +328,7 @@ namespace Ixvanor.D3D9VideoRenderer
         /// </summary>
         private BitDepth GetEffectiveOutputBitDepth()
         {
-            return EnableFullScreen ? OutputBitDepth : BitDepth.Bpp8;
+            return EnableFullScreen ? OutputBitDepth : BitDepth.EightBits;
         }
 
         public event PaintOverlayEventHandler PaintOverlay;
@@ -902,29 +902,29 @@ namespace Ixvanor.D3D9VideoRenderer
         {
             switch (composerType)
             {
-                case FrameComposerType.Dx9:
+                case FrameComposerType.Direct3D9Ex:
                     return new Dx9FrameComposer(
                         AdapterId,
                         m_OriginalWindow, m_OverlayWindow,
                         m_WindowRect.Size,
                         m_hasD3D9Ex && flipPresent, waitableSwapChain);
 
-                case FrameComposerType.Dx11:
+                case FrameComposerType.Direct3D11:
                     return new Dx11FrameComposer(
                         Device,
                         AdapterId,
                         m_OriginalWindow, m_OverlayWindow,
                         m_WindowRect.Size,
-                        FrameComposerType.Dx11,
+                        FrameComposerType.Direct3D11,
                         m_hasD3D11DxgiFlipSwapChain && flipPresent, waitableSwapChain);
 
-                case FrameComposerType.Direct2D:
+                case FrameComposerType.Direct3D10:
                     return new Dx11FrameComposer(
                         Device,
                         AdapterId,
                         m_OriginalWindow, m_OverlayWindow,
                         m_WindowRect.Size,
-                        FrameComposerType.Direct2D,
+                        FrameComposerType.Direct3D10,
                         m_hasD3D11DxgiFlipSwapChain && flipPresent, waitableSwapChain);
 
                 default:
@@ -999,7 +999,7 @@ namespace Ixvanor.D3D9VideoRenderer
                 // everything that uses it checks for null.
                 Device11 = new D3D11.Device(
                         adapter,
-                        deviceFlags | D3D11.DeviceCreationFlags.PreventInternalThreadingOptimizations,
+                        deviceFlags | D3D11.DeviceCreationFlags.PreventThreadingOptimizations,
                         new[] { SharpDX.Direct3D.FeatureLevel.Level_11_0 });
             }
             catch (SharpDXException e)
@@ -1214,8 +1214,8 @@ namespace Ixvanor.D3D9VideoRenderer
                     {
                         Colorimetric.SetYuvToRgb(
                             m_ScaleFinalPassShader,
-                            (YuvColorimetric == YuvColorimetric.FullBT709)
-                                ? YuvColorimetric.FullBT601
+                            (YuvColorimetric == YuvColorimetric.Auto)
+                                ? YuvColorimetric.ItuBt709
                                 : YuvColorimetric,
                             VideoFormat,
                             OutputLimitedRange,
@@ -1291,13 +1291,13 @@ namespace Ixvanor.D3D9VideoRenderer
         private void ApplyDithering(ITextureEx som)
         {
             var ditherer = Ditherer;
-            if (ditherer.DitherType != DitherType.Dither10 && ditherer.DitherType != DitherType.Dither16)
+            if (ditherer.DitherType != DitherType.Ordered && ditherer.DitherType != DitherType.Random)
                 return;
 
             if (m_RenderScript == null)
                 return;
 
-            var ditherShader = ditherer.DitherType == DitherType.Dither10 ? m_OutputDither10Shader : m_OutputDither16Shader;
+            var ditherShader = ditherer.DitherType == DitherType.Ordered ? m_OutputDither10Shader : m_OutputDither16Shader;
             ditherer.Set(ditherShader, GetOutputBits());
             ditherer.SetSeed(ditherShader, m_TargetRect.Size);
             ditherShader.SetTextureConstant("s0", som.Texture, false, true);
@@ -1323,7 +1323,7 @@ namespace Ixvanor.D3D9VideoRenderer
             System.Threading.Monitor.Exit(m_RenderLock);
             try
             {
-                m_RenderScript.Render();
+                m_RenderScript.Execute();
             }
             finally
             {
@@ -1440,7 +1440,7 @@ namespace Ixvanor.D3D9VideoRenderer
             var scaleShader = m_ResizeShader;
             scaleShader.SetTextureConstant(
                 "s0", src,
-                current is HwBilinear || current.ScalerType == ImageScaler.NativeFilter,
+                current is HwBilinear || current.ScalerType == ImageScaler.NearestNeighbour,
                 true);
             scaleShader.SetConstant(
                 "c0", offset / new Vector2(levelDesc.Width, levelDesc.Height),
@@ -1736,13 +1736,13 @@ namespace Ixvanor.D3D9VideoRenderer
         {
             switch (RenderQuality)
             {
-                case RenderQuality.Low:
+                case RenderQuality.MaxPerformance:
                     return Format.A8R8G8B8;
-                case RenderQuality.Medium:
+                case RenderQuality.Performance:
                     return Format.A2R10G10B10;
-                case RenderQuality.High:
+                case RenderQuality.Quality:
                     return Format.A16B16G16R16;
-                case RenderQuality.Discrete:
+                case RenderQuality.MaxQuality:
                     return Format.A32B32G32R32F;
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -1753,11 +1753,11 @@ namespace Ixvanor.D3D9VideoRenderer
         {
             switch (RenderQuality)
             {
-                case RenderQuality.Low:
-                case RenderQuality.Medium:
-                case RenderQuality.High:
+                case RenderQuality.MaxPerformance:
+                case RenderQuality.Performance:
+                case RenderQuality.Quality:
                     return true;
-                case RenderQuality.Discrete:
+                case RenderQuality.MaxQuality:
                     return false;
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -1970,13 +1970,13 @@ namespace Ixvanor.D3D9VideoRenderer
         {
             switch (RenderQuality)
             {
-                case RenderQuality.Low:
+                case RenderQuality.MaxPerformance:
                     return 1;
-                case RenderQuality.Medium:
+                case RenderQuality.Performance:
                     return 1;
-                case RenderQuality.High:
+                case RenderQuality.Quality:
                     return 2;
-                case RenderQuality.Discrete:
+                case RenderQuality.MaxQuality:
                     return 4;
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -2200,11 +2200,11 @@ namespace Ixvanor.D3D9VideoRenderer
             var bitDepth = FrameComposer.CurrentOutputBitDepth;
             switch (bitDepth)
             {
-                case BitDepth.Bpp8:
+                case BitDepth.EightBits:
                     return 8;
-                case BitDepth.Bpp10:
+                case BitDepth.TenBits:
                     return 10;
-                case BitDepth.Bpp16:
+                case BitDepth.SixteenBits:
                     return 16;
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -2400,17 +2400,17 @@ namespace Ixvanor.D3D9VideoRenderer
 
             switch (FillMode)
             {
-                case FillMode.Fit:
+                case FillMode.ApplyLetterBoxing:
                     return FitRectangle(windowRect, videoWidth, videoHeight, arX, arY);
-                case FillMode.Zoom25:
+                case FillMode.Zoomed75PcLetterBoxing:
                     return ZoomRectangle(windowRect, videoWidth, videoHeight, arX, arY, 25);
-                case FillMode.Zoom50:
+                case FillMode.Zoomed50PcLetterBoxing:
                     return ZoomRectangle(windowRect, videoWidth, videoHeight, arX, arY, 50);
-                case FillMode.Zoom75:
+                case FillMode.Zoomed25PcLetterBoxing:
                     return ZoomRectangle(windowRect, videoWidth, videoHeight, arX, arY, 75);
-                case FillMode.Fill:
+                case FillMode.ZoomedNoLetterBoxing:
                     return ZoomRectangle(windowRect, videoWidth, videoHeight, arX, arY, 0);
-                case FillMode.Stretch:
+                case FillMode.Fill:
                     return windowRect;
                 default:
                     throw new ArgumentOutOfRangeException();

@@ -5,7 +5,7 @@ using Ixvanor;
 using Ixvanor.D3D9VideoRenderer.Script;
 using Ixvanor.DxvaHd;
 using Ixvanor.Utilities;
-using Ixvanor.Utilities.WinApi;
+using static Ixvanor.Utilities.WinApi;
 using SharpDX.Direct3D9;
 
 namespace Ixvanor.D3D9VideoRenderer.DxvaHd

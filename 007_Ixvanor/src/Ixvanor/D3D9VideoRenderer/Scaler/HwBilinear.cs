@@ -10,7 +10,7 @@ namespace Ixvanor.D3D9VideoRenderer.Scaler
         {
             // HwPoint reports the same ScalerType. The two differ only in the true flag passed at
             // the final pass.
-            get { return ImageScaler.NearestNeighbor; }
+            get { return ImageScaler.NearestNeighbour; }
         }
     }
 

@@ -8,7 +8,7 @@ namespace Ixvanor.D3D9VideoRenderer.Scaler
 
         public override ImageScaler ScalerType
         {
-            get { return ImageScaler.NearestNeighbor; }
+            get { return ImageScaler.NearestNeighbour; }
         }
     }
 

@@ -63,26 +63,26 @@ namespace Ixvanor.D3D9VideoRenderer.Scaler
 
             switch (tapCount)
             {
-                case ScalerTaps.Two:
-                    SetWeightTexture1(shader, s);
-                    break;
                 case ScalerTaps.Four:
                     SetWeightTexture1(shader, s);
-                    SetWeightTexture2(shader, s);
                     break;
-                // Six taps bind the same two weight textures as four taps.
                 case ScalerTaps.Six:
                     SetWeightTexture1(shader, s);
                     SetWeightTexture2(shader, s);
                     break;
+                // Eight taps bind the same two weight textures as six taps (four weights per texture).
                 case ScalerTaps.Eight:
+                    SetWeightTexture1(shader, s);
+                    SetWeightTexture2(shader, s);
+                    break;
+                case ScalerTaps.Twelve:
                     SetWeightTexture1(shader, s);
                     SetWeightTexture2(shader, s);
                     SetWeightTexture3(shader, s);
                     break;
-                // The Kernel case binds all four weight textures, so TexWeights needs at least
+                // The Sixteen case binds all four weight textures, so TexWeights needs at least
                 // four entries.
-                case ScalerTaps.Kernel:
+                case ScalerTaps.Sixteen:
                     SetWeightTexture1(shader, s);
                     SetWeightTexture2(shader, s);
                     SetWeightTexture3(shader, s);
@@ -126,12 +126,8 @@ namespace Ixvanor.D3D9VideoRenderer.Scaler
 
             switch (tapCount)
             {
-                case ScalerTaps.Two:
-                    SetLumaWeightTexture1(shader, s);
-                    break;
                 case ScalerTaps.Four:
                     SetLumaWeightTexture1(shader, s);
-                    SetLumaWeightTexture2(shader, s);
                     break;
                 case ScalerTaps.Six:
                     SetLumaWeightTexture1(shader, s);
@@ -140,9 +136,13 @@ namespace Ixvanor.D3D9VideoRenderer.Scaler
                 case ScalerTaps.Eight:
                     SetLumaWeightTexture1(shader, s);
                     SetLumaWeightTexture2(shader, s);
+                    break;
+                case ScalerTaps.Twelve:
+                    SetLumaWeightTexture1(shader, s);
+                    SetLumaWeightTexture2(shader, s);
                     SetLumaWeightTexture3(shader, s);
                     break;
-                case ScalerTaps.Kernel:
+                case ScalerTaps.Sixteen:
                     SetLumaWeightTexture1(shader, s);
                     SetLumaWeightTexture2(shader, s);
                     SetLumaWeightTexture3(shader, s);
@@ -182,12 +182,8 @@ namespace Ixvanor.D3D9VideoRenderer.Scaler
 
             switch (tapCount)
             {
-                case ScalerTaps.Two:
-                    SetChromaWeightTexture1(shader, s);
-                    break;
                 case ScalerTaps.Four:
                     SetChromaWeightTexture1(shader, s);
-                    SetChromaWeightTexture2(shader, s);
                     break;
                 case ScalerTaps.Six:
                     SetChromaWeightTexture1(shader, s);
@@ -196,9 +192,13 @@ namespace Ixvanor.D3D9VideoRenderer.Scaler
                 case ScalerTaps.Eight:
                     SetChromaWeightTexture1(shader, s);
                     SetChromaWeightTexture2(shader, s);
+                    break;
+                case ScalerTaps.Twelve:
+                    SetChromaWeightTexture1(shader, s);
+                    SetChromaWeightTexture2(shader, s);
                     SetChromaWeightTexture3(shader, s);
                     break;
-                case ScalerTaps.Kernel:
+                case ScalerTaps.Sixteen:
                     SetChromaWeightTexture1(shader, s);
                     SetChromaWeightTexture2(shader, s);
                     SetChromaWeightTexture3(shader, s);
@@ -344,73 +344,73 @@ namespace Ixvanor.D3D9VideoRenderer.Scaler
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected virtual void SetWeightTexture1(IShaderEx shader, ShaderSettings settings)
         {
-            shader.SetTextureConstant("texWeights1", settings.TexWeights[0]);
+            shader.SetTextureConstant("texWeights1", settings.TexWeights[0], true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected virtual void SetWeightTexture2(IShaderEx shader, ShaderSettings settings)
         {
-            shader.SetTextureConstant("texWeights2", settings.TexWeights[1]);
+            shader.SetTextureConstant("texWeights2", settings.TexWeights[1], true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected virtual void SetWeightTexture3(IShaderEx shader, ShaderSettings settings)
         {
-            shader.SetTextureConstant("texWeights3", settings.TexWeights[2]);
+            shader.SetTextureConstant("texWeights3", settings.TexWeights[2], true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected virtual void SetWeightTexture4(IShaderEx shader, ShaderSettings settings)
         {
-            shader.SetTextureConstant("texWeights4", settings.TexWeights[3]);
+            shader.SetTextureConstant("texWeights4", settings.TexWeights[3], true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected virtual void SetLumaWeightTexture1(IShaderEx shader, ShaderSettings settings)
         {
-            shader.SetTextureConstant("luma_texWeights1", settings.TexWeights[0]);
+            shader.SetTextureConstant("luma_texWeights1", settings.TexWeights[0], true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected virtual void SetLumaWeightTexture2(IShaderEx shader, ShaderSettings settings)
         {
-            shader.SetTextureConstant("luma_texWeights2", settings.TexWeights[1]);
+            shader.SetTextureConstant("luma_texWeights2", settings.TexWeights[1], true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected virtual void SetLumaWeightTexture3(IShaderEx shader, ShaderSettings settings)
         {
-            shader.SetTextureConstant("luma_texWeights3", settings.TexWeights[2]);
+            shader.SetTextureConstant("luma_texWeights3", settings.TexWeights[2], true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected virtual void SetLumaWeightTexture4(IShaderEx shader, ShaderSettings settings)
         {
-            shader.SetTextureConstant("luma_texWeights4", settings.TexWeights[3]);
+            shader.SetTextureConstant("luma_texWeights4", settings.TexWeights[3], true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected virtual void SetChromaWeightTexture1(IShaderEx shader, ShaderSettings settings)
         {
-            shader.SetTextureConstant("chroma_texWeights1", settings.TexWeights[0]);
+            shader.SetTextureConstant("chroma_texWeights1", settings.TexWeights[0], true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected virtual void SetChromaWeightTexture2(IShaderEx shader, ShaderSettings settings)
         {
-            shader.SetTextureConstant("chroma_texWeights2", settings.TexWeights[1]);
+            shader.SetTextureConstant("chroma_texWeights2", settings.TexWeights[1], true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected virtual void SetChromaWeightTexture3(IShaderEx shader, ShaderSettings settings)
         {
-            shader.SetTextureConstant("chroma_texWeights3", settings.TexWeights[2]);
+            shader.SetTextureConstant("chroma_texWeights3", settings.TexWeights[2], true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected virtual void SetChromaWeightTexture4(IShaderEx shader, ShaderSettings settings)
         {
-            shader.SetTextureConstant("chroma_texWeights4", settings.TexWeights[3]);
+            shader.SetTextureConstant("chroma_texWeights4", settings.TexWeights[3], true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -467,9 +467,9 @@ namespace Ixvanor.D3D9VideoRenderer.Script
                                                 Size outputSize, TextureFormat outputFormat, Ixvanor.DxvaHd.DxvaHdQuality quality)
         {
             // DXVA-HD is set up with a fixed 25/1 frame rate, whatever the video's actual rate.
-            return new DxvaHd.DxvaHd(this, new Utilities.WinApi.UNSIGNED_RATIO {uiNumerator = 25, uiDenominator = 1},
-                                     new Utilities.WinApi.SIZE(inputSize.Width, inputSize.Height),
-                                     new Utilities.WinApi.SIZE(outputSize.Width, outputSize.Height),
+            return new DxvaHd.DxvaHd(this, new Ixvanor.Utilities.WinApi.UNSIGNED_RATIO {uiNumerator = 25, uiDenominator = 1},
+                                     new Ixvanor.Utilities.WinApi.SIZE(inputSize.Width, inputSize.Height),
+                                     new Ixvanor.Utilities.WinApi.SIZE(outputSize.Width, outputSize.Height),
                                      quality, ConvertTextureFormat(inputFormat),
                                      ConvertTextureFormat(outputFormat));
         }
@@ -1171,7 +1171,7 @@ namespace Ixvanor.D3D9VideoRenderer.Script
             // The limitChroma flag selects the shader variant and is also passed to the constants,
             // so both must agree.
             var shader = m_ShaderFactory.GetYuvToRgbShader(limitChroma);
-            shader.SetTextureConstant("SamplerBase", textureEx.Texture, needsLinearInput: false, isOpaque: true);
+            shader.SetTextureConstant("SamplerBase", textureEx.Texture, enableHwFiltering: false, throwOnError: true);
             Ixvanor.D3D9VideoRenderer.Colorimetric.SetYuvToRgb(shader, yuvColorimetric, m_VideoRenderer.InputFormat, toRgbLimited, limitChroma);
 
             Render(renderTarget, shader);
@@ -1189,7 +1189,7 @@ namespace Ixvanor.D3D9VideoRenderer.Script
             var textureEx = (ITextureEx) texture;
 
             var shader = m_ShaderFactory.GetRgbToYuvShader();
-            shader.SetTextureConstant("SamplerBase", textureEx.Texture, needsLinearInput: false, isOpaque: true);
+            shader.SetTextureConstant("SamplerBase", textureEx.Texture, enableHwFiltering: false, throwOnError: true);
             Ixvanor.D3D9VideoRenderer.Colorimetric.SetRgbToYuv(shader, yuvColorimetric, m_VideoRenderer.InputFormat, fromRgbLimited);
 
             Render(renderTarget, shader);
@@ -1673,16 +1673,16 @@ namespace Ixvanor.D3D9VideoRenderer.Script
             // Higher quality uses more weight samples per tap. Low and Medium both use one.
             switch (RenderQuality)
             {
-                case RenderQuality.Low:
+                case RenderQuality.MaxPerformance:
                     return 1;
 
-                case RenderQuality.Medium:
+                case RenderQuality.Performance:
                     return 1;
 
-                case RenderQuality.High:
+                case RenderQuality.Quality:
                     return 2;
 
-                case RenderQuality.VeryHigh:
+                case RenderQuality.MaxQuality:
                     return 4;
 
                 default:
@@ -1848,16 +1848,16 @@ namespace Ixvanor.D3D9VideoRenderer.Script
             // The intermediate precision grows with quality, from 8-bit unorm up to 32-bit float.
             switch (renderQuality)
             {
-                case RenderQuality.Low:
+                case RenderQuality.MaxPerformance:
                     return TextureFormat.Unorm8;
 
-                case RenderQuality.Medium:
+                case RenderQuality.Performance:
                     return TextureFormat.Unorm10;
 
-                case RenderQuality.High:
+                case RenderQuality.Quality:
                     return TextureFormat.Unorm16;
 
-                case RenderQuality.VeryHigh:
+                case RenderQuality.MaxQuality:
                     return TextureFormat.Float32;
 
                 default:
@@ -1872,12 +1872,12 @@ namespace Ixvanor.D3D9VideoRenderer.Script
             // the shaders must normalize.
             switch (q)
             {
-                case RenderQuality.Low:
-                case RenderQuality.Medium:
-                case RenderQuality.High:
+                case RenderQuality.MaxPerformance:
+                case RenderQuality.Performance:
+                case RenderQuality.Quality:
                     return true;
 
-                case RenderQuality.VeryHigh:
+                case RenderQuality.MaxQuality:
                     return false;
 
                 default:
@@ -1996,7 +1996,7 @@ namespace Ixvanor.D3D9VideoRenderer.Script
             
             // Both hardware bilinear and point scalers report HwPoint as their type. Two of them
             // count as equal only when neither is the bilinear one.
-            if (s1.ScalerType == ImageScaler.HwPoint && s2.ScalerType == ImageScaler.HwPoint)
+            if (s1.ScalerType == ImageScaler.NearestNeighbour && s2.ScalerType == ImageScaler.NearestNeighbour)
                 return !(s1 is Scaler.HwBilinear) && !(s2 is HwBilinear);
 
             // Other scalers are compared by type and hash code, so hash equality stands for
@@ -2037,7 +2037,7 @@ namespace Ixvanor.D3D9VideoRenderer.Script
                 case ImageScaler.Bilinear:
                     return new Bilinear();
                 
-                case ImageScaler.HwPoint:
+                case ImageScaler.NearestNeighbour:
                     // The bilinear hardware scaler shares the HwPoint type value, so it must be
                     // told apart by its class.
                     if (scaler is Scaler.HwBilinear)

@@ -40,6 +40,28 @@ namespace Ixvanor.D3D9VideoRenderer.Script
         private ScriptPixelShader11 passThroughPixelShader11;
         private bool disposed;
 
+        /// <summary>
+        /// Three sets (by TextureChannels) of 8 horizontal and 14 vertical scaling shaders.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public ShaderFactory()
+        {
+            scalerSourcesX0 = new string[8];
+            scalerSourcesY0 = new string[14];
+            scalerSourcesX1 = new string[8];
+            scalerSourcesY1 = new string[14];
+            scalerSourcesX2 = new string[8];
+            scalerSourcesY2 = new string[14];
+            scalerShadersX0 = new ScriptPixelShader[8];
+            scalerShadersY0 = new ScriptPixelShader[14];
+            scalerShadersX1 = new ScriptPixelShader[8];
+            scalerShadersY1 = new ScriptPixelShader[14];
+            scalerShadersX2 = new ScriptPixelShader[8];
+            scalerShadersY2 = new ScriptPixelShader[14];
+            scalerShadersX = new ScriptPixelShader[3][];
+            scalerShadersY = new ScriptPixelShader[3][];
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void Dispose()
         {
@@ -161,9 +183,9 @@ namespace Ixvanor.D3D9VideoRenderer.Script
                     return false;
                 case ImageScaler.Bilinear:
                     return false;
-                case ImageScaler.Bicubic:
+                case ImageScaler.Softcubic:
                     return true;
-                case ImageScaler.Bicubic05:
+                case ImageScaler.Bicubic:
                     return true;
                 case ImageScaler.Lanczos:
                     return true;
@@ -195,13 +217,13 @@ namespace Ixvanor.D3D9VideoRenderer.Script
             {
                 switch (scaler.ScalerType)
                 {
-                    case ImageScaler.Bicubic:
+                    case ImageScaler.Softcubic:
                         // The integer value of channels selects one of the three shader sets, so
                         // only values 0 to 2 are valid. Any other value throws
                         // IndexOutOfRangeException.
                         return scalerShadersX[(int) channels][6];
 
-                    case ImageScaler.Bicubic05:
+                    case ImageScaler.Bicubic:
                         // Bicubic05 reads its anti-ringing flag through the Scaler.Bicubic type,
                         // so the scaler object must be that type or the cast throws.
                         var bicubic = (Scaler.Bicubic) scaler;
@@ -233,10 +255,10 @@ namespace Ixvanor.D3D9VideoRenderer.Script
             // with the two-tap case.
             switch (scaler.ScalerType)
             {
-                case ImageScaler.Bicubic:
+                case ImageScaler.Softcubic:
                     return scalerShadersX[(int) channels][0];
 
-                case ImageScaler.Bicubic05:
+                case ImageScaler.Bicubic:
                     return scalerShadersX[(int) channels][1];
 
                 case ImageScaler.Lanczos:
@@ -271,10 +293,10 @@ namespace Ixvanor.D3D9VideoRenderer.Script
             {
                 switch (scaler.ScalerType)
                 {
-                    case ImageScaler.Bicubic:
+                    case ImageScaler.Softcubic:
                         return scalerShadersY[(int) channels][6];
 
-                    case ImageScaler.Bicubic05:
+                    case ImageScaler.Bicubic:
                         var bicubic = (Scaler.Bicubic) scaler;
                         return scalerShadersY[(int) channels][bicubic.AntiRingingEnabled ? 7 : 6];
 
@@ -303,10 +325,10 @@ namespace Ixvanor.D3D9VideoRenderer.Script
             // with four taps uses slot 3, or slot 11 with anti-ringing.
             switch (scaler.ScalerType)
             {
-                case ImageScaler.Bicubic:
+                case ImageScaler.Softcubic:
                     return scalerShadersY[(int) channels][0];
 
-                case ImageScaler.Bicubic05:
+                case ImageScaler.Bicubic:
                     // Unlike X, Bicubic05 on Y goes through a helper so that it can honour
                     // anti-ringing. It uses slot 1 or slot 9.
                     return GetScalerYBicubic((Scaler.Bicubic) scaler, channels);
@@ -386,19 +408,19 @@ namespace Ixvanor.D3D9VideoRenderer.Script
         {
             switch (lanczos.TapCount)
             {
-                case ScalerTaps.Two:
+                case ScalerTaps.Four:
                     return scalerShadersX[(int) channels][1];
 
-                case ScalerTaps.Three:
+                case ScalerTaps.Six:
                     return scalerShadersX[(int) channels][2];
 
-                case ScalerTaps.Four:
+                case ScalerTaps.Eight:
                     return scalerShadersX[(int) channels][3];
 
-                case ScalerTaps.Five:
+                case ScalerTaps.Twelve:
                     return scalerShadersX[(int) channels][4];
 
-                case ScalerTaps.Six:
+                case ScalerTaps.Sixteen:
                     return scalerShadersX[(int) channels][5];
 
                 default:
@@ -415,11 +437,11 @@ namespace Ixvanor.D3D9VideoRenderer.Script
         {
             switch (spline.TapCount)
             {
-                case ScalerTaps.Two:
-                    return scalerShadersX[(int) channels][1];
-                case ScalerTaps.Three:
-                    return scalerShadersX[(int) channels][2];
                 case ScalerTaps.Four:
+                    return scalerShadersX[(int) channels][1];
+                case ScalerTaps.Six:
+                    return scalerShadersX[(int) channels][2];
+                case ScalerTaps.Eight:
                     return scalerShadersX[(int) channels][3];
 
                 default:
@@ -432,19 +454,19 @@ namespace Ixvanor.D3D9VideoRenderer.Script
         {
             switch (jinc.TapCount)
             {
-                case ScalerTaps.Two:
+                case ScalerTaps.Four:
                     return scalerShadersX[(int) channels][1];
 
-                case ScalerTaps.Three:
+                case ScalerTaps.Six:
                     return scalerShadersX[(int) channels][2];
 
-                case ScalerTaps.Four:
+                case ScalerTaps.Eight:
                     return scalerShadersX[(int) channels][3];
 
-                case ScalerTaps.Five:
+                case ScalerTaps.Twelve:
                     return scalerShadersX[(int) channels][4];
 
-                case ScalerTaps.Six:
+                case ScalerTaps.Sixteen:
                     return scalerShadersX[(int) channels][5];
 
                 default:
@@ -457,19 +479,19 @@ namespace Ixvanor.D3D9VideoRenderer.Script
         {
             switch (custom.TapCount)
             {
-                case ScalerTaps.Two:
+                case ScalerTaps.Four:
                     return scalerShadersX[(int) channels][1];
 
-                case ScalerTaps.Three:
+                case ScalerTaps.Six:
                     return scalerShadersX[(int) channels][2];
 
-                case ScalerTaps.Four:
+                case ScalerTaps.Eight:
                     return scalerShadersX[(int) channels][3];
 
-                case ScalerTaps.Five:
+                case ScalerTaps.Twelve:
                     return scalerShadersX[(int) channels][4];
 
-                case ScalerTaps.Six:
+                case ScalerTaps.Sixteen:
                     return scalerShadersX[(int) channels][5];
 
                 default:
@@ -498,19 +520,19 @@ namespace Ixvanor.D3D9VideoRenderer.Script
             var a = lanczos.AntiRingingEnabled;
             switch (lanczos.TapCount)
             {
-                case ScalerTaps.Two:
+                case ScalerTaps.Four:
                     return scalerShadersY[(int) channels][1 + (a ? 8 : 0)];
 
-                case ScalerTaps.Three:
+                case ScalerTaps.Six:
                     return scalerShadersY[(int) channels][2 + (a ? 8 : 0)];
 
-                case ScalerTaps.Four:
+                case ScalerTaps.Eight:
                     return scalerShadersY[(int) channels][3 + (a ? 8 : 0)];
 
-                case ScalerTaps.Five:
+                case ScalerTaps.Twelve:
                     return scalerShadersY[(int) channels][4 + (a ? 8 : 0)];
 
-                case ScalerTaps.Six:
+                case ScalerTaps.Sixteen:
                     return scalerShadersY[(int) channels][5 + (a ? 8 : 0)];
 
                 default:
@@ -528,13 +550,13 @@ namespace Ixvanor.D3D9VideoRenderer.Script
             var a = spline.AntiRingingEnabled;
             switch (spline.TapCount)
             {
-                case ScalerTaps.Two:
+                case ScalerTaps.Four:
                     return scalerShadersY[(int) channels][1 + (a ? 8 : 0)];
 
-                case ScalerTaps.Three:
+                case ScalerTaps.Six:
                     return scalerShadersY[(int) channels][2 + (a ? 8 : 0)];
 
-                case ScalerTaps.Four:
+                case ScalerTaps.Eight:
                     return scalerShadersY[(int) channels][3 + (a ? 8 : 0)];
 
                 default:
@@ -548,19 +570,19 @@ namespace Ixvanor.D3D9VideoRenderer.Script
             var a = jinc.AntiRingingEnabled;
             switch (jinc.TapCount)
             {
-                case ScalerTaps.Two:
+                case ScalerTaps.Four:
                     return scalerShadersY[(int) channels][1 + (a ? 8 : 0)];
 
-                case ScalerTaps.Three:
+                case ScalerTaps.Six:
                     return scalerShadersY[(int) channels][2 + (a ? 8 : 0)];
 
-                case ScalerTaps.Four:
+                case ScalerTaps.Eight:
                     return scalerShadersY[(int) channels][3 + (a ? 8 : 0)];
 
-                case ScalerTaps.Five:
+                case ScalerTaps.Twelve:
                     return scalerShadersY[(int) channels][4 + (a ? 8 : 0)];
 
-                case ScalerTaps.Six:
+                case ScalerTaps.Sixteen:
                     return scalerShadersY[(int) channels][5 + (a ? 8 : 0)];
 
                 default:
@@ -574,19 +596,19 @@ namespace Ixvanor.D3D9VideoRenderer.Script
             var a = custom.AntiRingingEnabled;
             switch (custom.TapCount)
             {
-                case ScalerTaps.Two:
+                case ScalerTaps.Four:
                     return scalerShadersY[(int) channels][1 + (a ? 8 : 0)];
 
-                case ScalerTaps.Three:
+                case ScalerTaps.Six:
                     return scalerShadersY[(int) channels][2 + (a ? 8 : 0)];
 
-                case ScalerTaps.Four:
+                case ScalerTaps.Eight:
                     return scalerShadersY[(int) channels][3 + (a ? 8 : 0)];
 
-                case ScalerTaps.Five:
+                case ScalerTaps.Twelve:
                     return scalerShadersY[(int) channels][4 + (a ? 8 : 0)];
 
-                case ScalerTaps.Six:
+                case ScalerTaps.Sixteen:
                     return scalerShadersY[(int) channels][5 + (a ? 8 : 0)];
 
                 default:

@@ -9,7 +9,7 @@ namespace Ixvanor.D3D9VideoRenderer.Shader
     /// </summary>
     public class PixelShader11 : Shader11
     {
-        private PixelShader m_PixelShader;
+        private SharpDX.Direct3D11.PixelShader m_PixelShader;
 
         public PixelShader11(Device device, ShaderBytecode bytecode)
             : base(device, bytecode) {}
@@ -17,11 +17,11 @@ namespace Ixvanor.D3D9VideoRenderer.Shader
         public PixelShader11(Device device, string shaderFile)
             : base(device, shaderFile) {}
 
-        public PixelShader Shader
+        public SharpDX.Direct3D11.PixelShader Shader
         {
             get
             {
-                return m_PixelShader ?? (m_PixelShader = new PixelShader(Device, Bytecode, null));
+                return m_PixelShader ?? (m_PixelShader = new SharpDX.Direct3D11.PixelShader(Device, Bytecode, null));
             }
         }
 
@@ -29,7 +29,7 @@ namespace Ixvanor.D3D9VideoRenderer.Shader
         /// A null wrapper converts to null, so it can be passed directly where a pixel shader is
         /// expected.
         /// </summary>
-        public static implicit operator PixelShader(PixelShader11 shader)
+        public static implicit operator SharpDX.Direct3D11.PixelShader(PixelShader11 shader)
         {
             return shader != null ? shader.Shader : null;
         }

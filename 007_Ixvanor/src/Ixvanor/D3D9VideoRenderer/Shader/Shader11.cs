@@ -13,7 +13,7 @@ namespace Ixvanor.D3D9VideoRenderer.Shader
     /// Base for Direct3D 11 pixel and compute shaders. Bytecode comes either directly or from an
     /// embedded resource loaded on first use.
     /// </summary>
-    public class Shader11 : IShader11
+    public partial class Shader11 : IShader11
     {
         private readonly Buffer[] m_ConstantBuffers;
         private readonly string m_File;

@@ -10,12 +10,12 @@ namespace Ixvanor.D3D9VideoRenderer.Shader
     /// </summary>
     public class VertexShader11 : Shader11
     {
-        private VertexShader shader;
+        private SharpDX.Direct3D11.VertexShader shader;
 
-        public VertexShader Shader
+        public SharpDX.Direct3D11.VertexShader Shader
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get { return shader ?? (shader = new VertexShader(Device, Bytecode)); }
+            get { return shader ?? (shader = new SharpDX.Direct3D11.VertexShader(Device, Bytecode)); }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -31,7 +31,7 @@ namespace Ixvanor.D3D9VideoRenderer.Shader
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static implicit operator VertexShader(VertexShader11 shader)
+        public static implicit operator SharpDX.Direct3D11.VertexShader(VertexShader11 shader)
         {
             // A null wrapper converts to a null VertexShader, so it can be passed straight to
             // device calls.

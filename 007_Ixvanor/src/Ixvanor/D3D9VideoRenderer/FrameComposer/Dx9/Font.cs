@@ -66,7 +66,7 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx9
 
         public int DrawText(string text, Rectangle rect, FontDrawFlags drawFlags, Color4 color)
         {
-            return m_Font.DrawText(null, text, rect, drawFlags, new ColorBGRA((Vector4) color));
+            return m_Font.DrawText(null, text, rect, (SharpDX.Direct3D9.FontDrawFlags) drawFlags, new ColorBGRA((Vector4) color));
         }
 
         /// <summary>
@@ -84,7 +84,7 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx9
                 text = newText + new string('-', text.Length - newText.Length);
             }
 
-            return m_Font.MeasureText(null, text, rect, drawFlags);
+            return m_Font.MeasureText(null, text, rect, (SharpDX.Direct3D9.FontDrawFlags) drawFlags);
         }
 
         public void PreloadCharacters(int first, int last)

@@ -32,7 +32,7 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx9
 
         public FrameComposerType FrameComposerType
         {
-            get { return FrameComposerType.DirectX9; }
+            get { return FrameComposerType.Direct3D9Ex; }
         }
 
         public BitDepth CurrentOutputBitDepth { get; private set; }
@@ -90,6 +90,29 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx9
 
         private PixelShader m_PixelShader;
 
+        /// <summary>
+        /// Creates its own Direct3D 9Ex device on the video window; the full-screen window is used
+        /// for exclusive mode. The windowed back buffer takes the adapter's current display mode
+        /// format, and 10-bit output is offered only when the adapter accepts an A2R10G10B10
+        /// full-screen mode.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public FrameComposer(int adapterNumber, IntPtr handle, IntPtr adapterWindow, Size clientSize,
+            bool bufferedPresent, bool tripleBuffer)
+        {
+            m_AdapterNumber = adapterNumber;
+            m_Handle = handle;
+            m_AdapterWindow = adapterWindow;
+            m_BufferedPresent = bufferedPresent;
+            m_TripleBuffer = tripleBuffer;
+            m_Direct3D9 = new Direct3DEx();
+            m_CurrentMode = m_Direct3D9.GetAdapterDisplayMode(adapterNumber);
+            Has10BitSupport = m_Direct3D9.CheckDeviceType(adapterNumber, SharpDX.Direct3D9.DeviceType.Hardware,
+                Format.A2R10G10B10, Format.A2R10G10B10, false);
+            m_ViewportSize = clientSize;
+            CreateDevice(GetBufferedPresenterFlags(), clientSize, BitDepth.EightBits);
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         ~FrameComposer()
         {
@@ -138,7 +161,7 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx9
                 m_Presenter.ResetEx(ref d3Dppv);
                 // Windowed output always reports Bpp8, because the back buffer takes the current
                 // display mode's format whatever bitDepth was asked for.
-                CurrentOutputBitDepth = BitDepth.Bpp8;
+                CurrentOutputBitDepth = BitDepth.EightBits;
             }
             else
             {
@@ -148,9 +171,9 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx9
                 // This follows the back buffer format that CreatePresentParameters chose for
                 // fullscreen. 10-bit is reported only when the device supports it and a depth
                 // other than Bpp8 was asked for.
-                CurrentOutputBitDepth = Has10BitSupport && bitDepth != BitDepth.Bpp8
-                    ? BitDepth.Bpp10
-                    : BitDepth.Bpp8;
+                CurrentOutputBitDepth = Has10BitSupport && bitDepth != BitDepth.EightBits
+                    ? BitDepth.TenBits
+                    : BitDepth.EightBits;
             }
         }
 
@@ -216,8 +239,8 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx9
 
             // The blend textures and factor have to be set on the shader before the draw below,
             // because that draw binds this pixel shader.
-            m_PixelShader.SetTextureConstant("blendLhs", m_RenderTargets[index1].Texture, isLinear: true, mipMap: true);
-            m_PixelShader.SetTextureConstant("blendRhs", m_RenderTargets[index2].Texture, isLinear: true, mipMap: true);
+            m_PixelShader.SetTextureConstant("blendLhs", m_RenderTargets[index1].Texture, true);
+            m_PixelShader.SetTextureConstant("blendRhs", m_RenderTargets[index2].Texture, true);
             m_PixelShader.SetConstant("blendFactor", blendFactor, true);
 
             RenderToRenderTarget(m_DefaultRenderTarget, m_VertexBuffer, m_VertexShader, m_PixelShader, actionAfterRender);
@@ -285,17 +308,17 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx9
         [MethodImpl(MethodImplOptions.NoInlining)]
         public IFont CreateFont(global::Ixvanor.D3D9VideoRenderer.FrameComposer.FontDescription fontDescription)
         {
-            var description = new FontDescription
+            var description = new SharpDX.Direct3D9.FontDescription
                 {
                     Height = fontDescription.Height,
                     Width = fontDescription.Width,
-                    Weight = fontDescription.Weight,
+                    Weight = (SharpDX.Direct3D9.FontWeight) fontDescription.Weight,
                     MipLevels = fontDescription.MipLevels,
                     Italic = fontDescription.Italic,
-                    CharacterSet = fontDescription.CharacterSet,
-                    OutputPrecision = fontDescription.OutputPrecision,
-                    Quality = fontDescription.Quality,
-                    PitchAndFamily = fontDescription.PitchAndFamily,
+                    CharacterSet = (SharpDX.Direct3D9.FontCharacterSet) fontDescription.CharacterSet,
+                    OutputPrecision = (SharpDX.Direct3D9.FontPrecision) fontDescription.OutputPrecision,
+                    Quality = (SharpDX.Direct3D9.FontQuality) fontDescription.Quality,
+                    PitchAndFamily = (SharpDX.Direct3D9.FontPitchAndFamily) fontDescription.PitchAndFamily,
                     FaceName = fontDescription.FaceName,
                 };
             return new Font(this, description);
@@ -312,7 +335,7 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx9
         {
             // The device is first created windowed, so output starts at 8-bit, matching the
             // windowed rule in ResizeSwapChain.
-            CurrentOutputBitDepth = BitDepth.Bpp8;
+            CurrentOutputBitDepth = BitDepth.EightBits;
             
             m_Parameters = CreatePresentParameters(true, destClientSize, bitDepth);
             Device = new DeviceEx(m_Direct3D9, m_AdapterNumber, SharpDX.Direct3D9.DeviceType.Hardware, m_Handle,
@@ -324,7 +347,7 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx9
             m_Presenter = new Presenter(Device);
 
             m_VertexShader = new VertexShader(Device, "ro.mrv", false);
-            m_PixelShader = new PixelShader(Device, "ro.mrp", vectorized: true);
+            m_PixelShader = new PixelShader(Device, "ro.mrp", loadFromResource: true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -382,7 +405,7 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx9
                 // Fullscreen takes the size of the monitor attached to the adapter and uses the
                 // adapter window. The client size passed in is ignored here.
                 var monitorInfo = GetMonitorInfo(m_AdapterNumber);
-                var monitor = (Rectangle) monitorInfo.Monitor;
+                var monitor = (System.Drawing.Rectangle) monitorInfo.Monitor;
                 width = monitor.Width;
                 height = monitor.Height;
                 hWnd = m_AdapterWindow;
@@ -404,7 +427,7 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx9
 	                                           : PresentInterval.One,
 	                BackBufferFormat = windowed
 	                                       ? m_CurrentMode.Format
-	                                       : Has10BitSupport && bitDepth != BitDepth.Bpp8
+	                                       : Has10BitSupport && bitDepth != BitDepth.EightBits
 	                                             ? Format.A2R10G10B10
 	                                             : Format.X8R8G8B8,
 	                BackBufferCount = windowed ? WindowedBackBufferSize : ExclusiveBackBufferSize,
