@@ -53,7 +53,7 @@ namespace Ixvanor.D3D9VideoRenderer
             Vector4 yuvToRgbWeights;
             switch (colorimetric)
             {
-                case YuvColorimetric.ItuBt601:
+                case YuvColorimetric.FullRangePc601:
                     // The BT.601 standard specifies Kb = 0.114; Kr = 0.299; Kg = 0.587
 
                     limits = toRgbLimited ? limitChromaScaleOffset : limits;
@@ -62,7 +62,7 @@ namespace Ixvanor.D3D9VideoRenderer
                     yuvToRgbWeights = GetYuvToRgbWeights(0.299, 0.114, toRgbLimited ? invLumaScaleLimited : invLumaScale);
                     break;
 
-                case YuvColorimetric.ItuBt709:
+                case YuvColorimetric.FullRangePc709:
                     // The BT.709 standard specifies Kb = 0.0722; Kr = 0.2126; Kg = 0.7152
                     
                     limits = toRgbLimited ? limitChromaScaleOffset : limits;
@@ -71,7 +71,7 @@ namespace Ixvanor.D3D9VideoRenderer
                     yuvToRgbWeights = GetYuvToRgbWeights(0.2126, 0.0722, toRgbLimited ? invLumaScaleLimited : invLumaScale);
                     break;
 
-                case YuvColorimetric.ItuBt2020:
+                case YuvColorimetric.FullRangePc2020:
                     // The BT.2020 standard specifies Kb = 0.0593; Kr = 0.2627; Kg = 0.6780
 
                     limits = toRgbLimited ? limitChromaScaleOffset : limits;
@@ -80,7 +80,7 @@ namespace Ixvanor.D3D9VideoRenderer
                     yuvToRgbWeights = GetYuvToRgbWeights(0.2627, 0.0593, toRgbLimited ? invLumaScaleLimited : invLumaScale);
                     break;
 
-                case YuvColorimetric.FullRangePc601:
+                case YuvColorimetric.ItuBt601:
                     // The BT.601 standard specifies Kb = 0.114; Kr = 0.299; Kg = 0.587
 
                     limits = toRgbLimited ? limits : invLimitChromaScaleOffset;
@@ -89,7 +89,7 @@ namespace Ixvanor.D3D9VideoRenderer
                     yuvToRgbWeights = GetYuvToRgbWeights(0.299, 0.114, toRgbLimited ? invLumaScale : invLumaScaleLimited);
                     break;
 
-                case YuvColorimetric.FullRangePc709:
+                case YuvColorimetric.ItuBt709:
                     // The BT.709 standard specifies Kb = 0.0722; Kr = 0.2126; Kg = 0.7152
 
                     limits = toRgbLimited ? limits : invLimitChromaScaleOffset;
@@ -98,7 +98,7 @@ namespace Ixvanor.D3D9VideoRenderer
                     yuvToRgbWeights = GetYuvToRgbWeights(0.2126, 0.0722, toRgbLimited ? invLumaScale : invLumaScaleLimited);
                     break;
 
-                case YuvColorimetric.FullRangePc2020:
+                case YuvColorimetric.ItuBt2020:
                     // The BT.2020 standard specifies Kb = 0.0593; Kr = 0.2627; Kg = 0.6780
 
                     limits = toRgbLimited ? limits : invLimitChromaScaleOffset;
@@ -174,7 +174,7 @@ namespace Ixvanor.D3D9VideoRenderer
 
             switch (colorimetric)
             {
-                case YuvColorimetric.ItuBt601:
+                case YuvColorimetric.FullRangePc601:
                     // Limited RGB input is shifted down by black before scaling; full-range RGB
                     // needs no shift.
                     yoffset = fromRgbLimited ? invChromaOffset : 0.0f;
@@ -189,7 +189,7 @@ namespace Ixvanor.D3D9VideoRenderer
                         );
                     break;
 
-                case YuvColorimetric.ItuBt709:
+                case YuvColorimetric.FullRangePc709:
                     yoffset = fromRgbLimited ? invChromaOffset : 0.0f;
 
                     // The BT.709 standard specifies Kb = 0.0722; Kr = 0.2126; Kg = 0.7152
@@ -202,7 +202,7 @@ namespace Ixvanor.D3D9VideoRenderer
                         );
                     break;
 
-                case YuvColorimetric.ItuBt2020:
+                case YuvColorimetric.FullRangePc2020:
                     yoffset = fromRgbLimited ? invChromaOffset : 0.0f;
 
                     // The BT.2020 standard specifies Kb = 0.0593; Kr = 0.2627; Kg = 0.6780
@@ -215,7 +215,7 @@ namespace Ixvanor.D3D9VideoRenderer
                         );
                     break;
 
-                case YuvColorimetric.FullRangePc601:
+                case YuvColorimetric.ItuBt601:
                     yoffset = fromRgbLimited ? 0.0f : chromaOffset;
 
                     // The BT.601 standard specifies Kb = 0.114; Kr = 0.299; Kg = 0.587
@@ -228,7 +228,7 @@ namespace Ixvanor.D3D9VideoRenderer
                         );
                     break;
 
-                case YuvColorimetric.FullRangePc709:
+                case YuvColorimetric.ItuBt709:
                     yoffset = fromRgbLimited ? 0.0f : chromaOffset;
 
                     // The BT.709 standard specifies Kb = 0.0722; Kr = 0.2126; Kg = 0.7152
@@ -241,7 +241,7 @@ namespace Ixvanor.D3D9VideoRenderer
                         );
                     break;
 
-                case YuvColorimetric.FullRangePc2020:
+                case YuvColorimetric.ItuBt2020:
                     yoffset = fromRgbLimited ? 0.0f : chromaOffset;
 
                     // The BT.2020 standard specifies Kb = 0.0593; Kr = 0.2627; Kg = 0.6780
