@@ -199,6 +199,29 @@ namespace Ixvanor.Tests
                 new byte[] {255, 67}, new byte[] {128, 92}, new byte[] {128, 255});
         }
 
+        [DllImport("libOpenCL.so.1")]
+        private static extern int clGetPlatformIDs(uint count, IntPtr[] platforms, out uint available);
+
+        [DllImport("libOpenCL.so.1")]
+        private static extern int clGetDeviceIDs(IntPtr platform, ulong type, uint count, IntPtr[] devices, out uint available);
+
+        /// <summary>
+        /// The device information the renderer hands to scripts is read through "OpenCL.dll", which
+        /// the program's config maps to the ICD loader; here it reads the installed CPU driver.
+        /// </summary>
+        [Fact]
+        public void OpenClDeviceInfoIsReadThroughTheMappedLibrary()
+        {
+            var platforms = new IntPtr[1];
+            var devices = new IntPtr[1];
+            uint count;
+            Assert.Equal(0, clGetPlatformIDs(1, platforms, out count));
+            Assert.Equal(0, clGetDeviceIDs(platforms[0], 0xFFFFFFFF, 1, devices, out count));
+            var info = new Ixvanor.OpenCl.OpenClDeviceInfo(devices[0]);
+            Assert.True(info.MaxWorkGroupSize > 0);
+            Assert.True(info.MaxComputeUnits > 0);
+        }
+
         private delegate void Converter(IntPtr src, uint width, uint height, IntPtr dstY, uint pitchY,
             IntPtr dstU, uint pitchU, IntPtr dstV, uint pitchV);
 
