@@ -43,8 +43,6 @@ namespace SharpDX.Direct3D9
             CheckAdapter(adapter);
             return new Capabilities
             {
-                DeviceType = deviceType,
-                AdapterOrdinal = adapter,
                 VertexShaderVersion = new Version(3, 0),
                 PixelShaderVersion = new Version(3, 0),
                 VertexProcessingCaps = VertexProcessingCaps.TextureGen | VertexProcessingCaps.MaterialSource7 |
@@ -88,8 +86,6 @@ namespace SharpDX.Direct3D9
                     adapters[i] = new AdapterInformationEx(i, new AdapterDetails
                     {
                         Description = "Direct3D 9 stand-in adapter (no GPU)",
-                        DeviceName = screens[i].DeviceName,
-                        Driver = "Stubs",
                     });
                 }
                 return adapters;
@@ -100,14 +96,10 @@ namespace SharpDX.Direct3D9
     public class AdapterDetails
     {
         public string Description { get; set; }
-        public string DeviceName { get; set; }
-        public string Driver { get; set; }
     }
 
     public struct Capabilities
     {
-        public DeviceType DeviceType;
-        public int AdapterOrdinal;
         public Version VertexShaderVersion;
         public Version PixelShaderVersion;
         public VertexProcessingCaps VertexProcessingCaps;
@@ -227,10 +219,7 @@ namespace SharpDX.Direct3D9
     {
         public VertexDeclaration(Device device, VertexElement[] elements) : base(device)
         {
-            Elements = (VertexElement[]) elements.Clone();
         }
-
-        public VertexElement[] Elements { get; private set; }
 
         protected override void Dispose(bool disposing)
         {
@@ -285,10 +274,7 @@ namespace SharpDX.Direct3D9
 
         public Query(Device device, QueryType type) : base(device)
         {
-            Type = type;
         }
-
-        public QueryType Type { get; private set; }
 
         public void Issue(Issue flags)
         {
@@ -327,9 +313,6 @@ namespace SharpDX.Direct3D9
             if (presentParameters == null || presentParameters.Length == 0)
                 throw new SharpDXException(ResultCode.InvalidCall);
             Direct3D = direct3D;
-            AdapterOrdinal = adapter;
-            CreationFlags = createFlags;
-            PresentParameters = presentParameters[0];
             var pp = presentParameters[0];
             var format = pp.BackBufferFormat == Format.Unknown ? Format.X8R8G8B8 : pp.BackBufferFormat;
             var none = IntPtr.Zero;
@@ -347,17 +330,13 @@ namespace SharpDX.Direct3D9
         }
 
         public Direct3D Direct3D { get; private set; }
-        public int AdapterOrdinal { get; private set; }
-        public CreateFlags CreationFlags { get; private set; }
-        public PresentParameters PresentParameters { get; private set; }
 
         public VertexShader VertexShader { get; set; }
         public PixelShader PixelShader { get; set; }
         public VertexDeclaration VertexDeclaration { get; set; }
         public Viewport Viewport { get; set; }
 
-        public VertexBuffer StreamSource { get; private set; }
-        public int StreamStride { get; private set; }
+        private VertexBuffer StreamSource { get; set; }
 
         /// <summary>
         /// Setting a render target resets the viewport to cover it, as Direct3D 9 does.
@@ -429,12 +408,6 @@ namespace SharpDX.Direct3D9
             m_RenderStates[state] = value.ToInt32(null);
         }
 
-        public int GetRenderState(RenderState state)
-        {
-            int value;
-            return m_RenderStates.TryGetValue(state, out value) ? value : 0;
-        }
-
         public void SetSamplerState(int sampler, SamplerState type, TextureAddress textureAddress)
         {
             m_SamplerStates[((long) sampler << 32) | (uint) type] = (int) textureAddress;
@@ -448,12 +421,6 @@ namespace SharpDX.Direct3D9
         public void SetTexture(int sampler, BaseTexture texture)
         {
             m_Textures[sampler] = texture;
-        }
-
-        public BaseTexture GetTexture(int sampler)
-        {
-            BaseTexture texture;
-            return m_Textures.TryGetValue(sampler, out texture) ? texture : null;
         }
 
         public void SetPixelShaderConstant(int startRegister, Matrix[] data)
@@ -489,7 +456,6 @@ namespace SharpDX.Direct3D9
         public void SetStreamSource(int stream, VertexBuffer streamData, int offsetInBytes, int stride)
         {
             StreamSource = streamData;
-            StreamStride = stride;
         }
 
         /// <summary>

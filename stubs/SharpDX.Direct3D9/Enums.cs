@@ -30,15 +30,12 @@ namespace SharpDX.Direct3D9
     public enum Pool
     {
         Default = 0,
-        Managed = 1,
-        SystemMemory = 2,
     }
 
     [Flags]
     public enum LockFlags
     {
         None = 0,
-        ReadOnly = 0x10,
         Discard = 0x2000,
     }
 
@@ -61,7 +58,6 @@ namespace SharpDX.Direct3D9
     public enum DeviceType
     {
         Hardware = 1,
-        Reference = 2,
     }
 
     [Flags]
@@ -87,14 +83,11 @@ namespace SharpDX.Direct3D9
     public enum Cull
     {
         None = 1,
-        Clockwise = 2,
-        Counterclockwise = 3,
     }
 
     public enum ZBufferType
     {
         DontUseZBuffer = 0,
-        UseZBuffer = 1,
     }
 
     public enum BlendOperation
@@ -104,7 +97,6 @@ namespace SharpDX.Direct3D9
 
     public enum Blend
     {
-        Zero = 1,
         One = 2,
         SourceAlpha = 5,
         InverseSourceAlpha = 6,
@@ -122,7 +114,6 @@ namespace SharpDX.Direct3D9
 
     public enum TextureAddress
     {
-        Wrap = 1,
         Clamp = 3,
     }
 
@@ -142,8 +133,6 @@ namespace SharpDX.Direct3D9
     public enum SwapEffect
     {
         Discard = 1,
-        Flip = 2,
-        Copy = 3,
         FlipEx = 5,
     }
 
@@ -171,7 +160,6 @@ namespace SharpDX.Direct3D9
     public enum Issue
     {
         End = 1,
-        Begin = 2,
     }
 
     public enum DeclarationType : byte
@@ -231,27 +219,17 @@ namespace SharpDX.Direct3D9
     public enum ScanlineOrdering
     {
         Unknown = 0,
-        Progressive = 1,
-        Interlaced = 2,
     }
 
     public enum FontWeight
     {
         DoNotCare = 0,
-        Thin = 100,
-        ExtraLight = 200,
-        Light = 300,
         Normal = 400,
-        Medium = 500,
-        DemiBold = 600,
         Bold = 700,
-        ExtraBold = 800,
-        Heavy = 900,
     }
 
     public enum FontCharacterSet : byte
     {
-        Ansi = 0,
         Default = 1,
     }
 
@@ -263,8 +241,6 @@ namespace SharpDX.Direct3D9
     public enum FontQuality : byte
     {
         Default = 0,
-        Antialiased = 4,
-        ClearType = 5,
     }
 
     [Flags]
@@ -277,16 +253,7 @@ namespace SharpDX.Direct3D9
     public enum FontDrawFlags
     {
         Left = 0,
-        Top = 0,
-        Center = 0x1,
-        Right = 0x2,
-        VerticalCenter = 0x4,
-        Bottom = 0x8,
-        WordBreak = 0x10,
-        SingleLine = 0x20,
-        ExpandTabs = 0x40,
         NoClip = 0x100,
-        CalcRect = 0x400,
     }
 
     /// <summary>
