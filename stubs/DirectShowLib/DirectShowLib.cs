@@ -2,11 +2,26 @@
 // player names, as plain managed declarations without COM attributes. There is no DirectShow on
 // this system, so nothing here talks to a real filter graph.
 using System;
+using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
 
 namespace DirectShowLib
 {
+    /// <summary>
+    /// A media type; the format block at formatPtr is CoTaskMem memory (DsUtils.FreeAMMediaType).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
     public class AMMediaType
     {
+        public Guid majorType;
+        public Guid subType;
+        [MarshalAs(UnmanagedType.Bool)] public bool fixedSizeSamples;
+        [MarshalAs(UnmanagedType.Bool)] public bool temporalCompression;
+        public int sampleSize;
+        public Guid formatType;
+        public IntPtr unkPtr;
+        public int formatSize;
+        public IntPtr formatPtr;
     }
 
     public class WaveFormatEx
@@ -17,8 +32,20 @@ namespace DirectShowLib
     {
     }
 
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
     public class BitmapInfoHeader
     {
+        public int Size;
+        public int Width;
+        public int Height;
+        public short Planes;
+        public short BitCount;
+        public int Compression;
+        public int ImageSize;
+        public int XPelsPerMeter;
+        public int YPelsPerMeter;
+        public int ClrUsed;
+        public int ClrImportant;
     }
 
     [Flags]
@@ -35,18 +62,32 @@ namespace DirectShowLib
 
     public interface IMediaSample
     {
+        int GetPointer(out IntPtr ppBuffer);
+        int GetActualDataLength();
+        int IsPreroll();
     }
 
     public interface IPin
     {
+        int Connect(IPin pReceivePin, AMMediaType pmt);
+        int ReceiveConnection(IPin pConnector, AMMediaType pmt);
+        int ConnectionMediaType(AMMediaType pmt);
+        int QueryPinInfo(out PinInfo pInfo);
+        int QueryDirection(out PinDirection pPinDir);
     }
 
-    public interface IBaseFilter
+    public interface IBaseFilter : IMediaFilter
     {
+        int EnumPins(out IEnumPins ppEnum);
+        int QueryFilterInfo(out FilterInfo pInfo);
+        int JoinFilterGraph(IFilterGraph pGraph, string pName);
     }
 
     public interface IFilterGraph
     {
+        int AddFilter(IBaseFilter pFilter, string pName);
+        int EnumFilters(out IEnumFilters ppEnum);
+        int ConnectDirect(IPin ppinOut, IPin ppinIn, AMMediaType pmt);
     }
 
     public interface IGraphBuilder : IFilterGraph
@@ -55,13 +96,21 @@ namespace DirectShowLib
 
     public interface IFilterGraph2 : IGraphBuilder
     {
+        int AddSourceFilterForMoniker(IMoniker pMoniker, IBindCtx pCtx, string lpcwstrFilterName,
+            out IBaseFilter ppFilter);
     }
 
     public interface IAMExtendedSeeking
     {
+        int GetMarkerTime(int MarkerNum, out double pMarkerTime);
+        int GetMarkerName(int MarkerNum, out string pbstrMarkerName);
     }
 
     public interface IAMStreamSelect
     {
+        int Count(out int pcStreams);
+        int Info(int lIndex, out AMMediaType ppmt, out AMStreamSelectInfoFlags pdwFlags, out int plcid,
+            out int pdwGroup, out string ppszName, out object ppObject, out object ppUnk);
+        int Enable(int lIndex, AMStreamSelectEnableFlags dwFlags);
     }
 }

@@ -1,0 +1,186 @@
+// Stand-in for DirectShowLib (not served here): the Null Renderer filter, a plain managed class
+// (the library's creatable class is a COM object). It has one input pin, "In", that accepts any
+// media type and keeps the type it was connected with; it drops whatever it would receive.
+using System;
+using System.Runtime.InteropServices;
+
+namespace DirectShowLib
+{
+    public class NullRenderer : IBaseFilter
+    {
+        private static readonly Guid s_ClassId = new Guid("C1F400A4-3F08-11d3-9F0B-006008039E37");
+
+        private readonly InputPin m_Input;
+        private IFilterGraph m_Graph;
+        private string m_Name;
+        private FilterState m_State;
+        private IReferenceClock m_Clock;
+
+        public NullRenderer()
+        {
+            m_Input = new InputPin(this, "In");
+        }
+
+        public int GetClassID(out Guid pClassID)
+        {
+            pClassID = s_ClassId;
+            return 0;
+        }
+
+        public int Stop()
+        {
+            m_State = FilterState.Stopped;
+            return 0;
+        }
+
+        public int Pause()
+        {
+            m_State = FilterState.Paused;
+            return 0;
+        }
+
+        public int Run(long tStart)
+        {
+            m_State = FilterState.Running;
+            return 0;
+        }
+
+        public int GetState(int dwMilliSecsTimeout, out FilterState filtState)
+        {
+            filtState = m_State;
+            return 0;
+        }
+
+        public int SetSyncSource(IReferenceClock pClock)
+        {
+            m_Clock = pClock;
+            return 0;
+        }
+
+        public int GetSyncSource(out IReferenceClock pClock)
+        {
+            pClock = m_Clock;
+            return 0;
+        }
+
+        public int EnumPins(out IEnumPins ppEnum)
+        {
+            ppEnum = new PinEnum(new IPin[] {m_Input});
+            return 0;
+        }
+
+        public int QueryFilterInfo(out FilterInfo pInfo)
+        {
+            pInfo = new FilterInfo {achName = m_Name, pGraph = m_Graph};
+            return 0;
+        }
+
+        public int JoinFilterGraph(IFilterGraph pGraph, string pName)
+        {
+            m_Graph = pGraph;
+            m_Name = pName;
+            return 0;
+        }
+    }
+
+    /// <summary>
+    /// An input pin: the upstream output pin connects to it through ReceiveConnection.
+    /// </summary>
+    internal class InputPin : IPin
+    {
+        private const int VFW_E_ALREADY_CONNECTED = unchecked((int) 0x80040204);
+        private const int VFW_E_INVALID_DIRECTION = unchecked((int) 0x80040208);
+        private const int VFW_E_NOT_CONNECTED = unchecked((int) 0x80040209);
+
+        private readonly IBaseFilter m_Filter;
+        private readonly string m_Name;
+        private IPin m_Connected;
+        private AMMediaType m_MediaType;
+
+        public InputPin(IBaseFilter filter, string name)
+        {
+            m_Filter = filter;
+            m_Name = name;
+        }
+
+        public int Connect(IPin pReceivePin, AMMediaType pmt)
+        {
+            return VFW_E_INVALID_DIRECTION;
+        }
+
+        public int ReceiveConnection(IPin pConnector, AMMediaType pmt)
+        {
+            if (m_Connected != null)
+                return VFW_E_ALREADY_CONNECTED;
+            m_Connected = pConnector;
+            m_MediaType = new AMMediaType();
+            CopyMediaType(pmt, m_MediaType);
+            return 0;
+        }
+
+        /// <summary>
+        /// Fills pmt with the connection type; its format block is a new CoTaskMem copy that the
+        /// caller frees.
+        /// </summary>
+        public int ConnectionMediaType(AMMediaType pmt)
+        {
+            if (m_Connected == null)
+                return VFW_E_NOT_CONNECTED;
+            CopyMediaType(m_MediaType, pmt);
+            return 0;
+        }
+
+        public int QueryPinInfo(out PinInfo pInfo)
+        {
+            pInfo = new PinInfo {filter = m_Filter, dir = PinDirection.Input, name = m_Name};
+            return 0;
+        }
+
+        public int QueryDirection(out PinDirection pPinDir)
+        {
+            pPinDir = PinDirection.Input;
+            return 0;
+        }
+
+        private static void CopyMediaType(AMMediaType src, AMMediaType dst)
+        {
+            dst.majorType = src.majorType;
+            dst.subType = src.subType;
+            dst.fixedSizeSamples = src.fixedSizeSamples;
+            dst.temporalCompression = src.temporalCompression;
+            dst.sampleSize = src.sampleSize;
+            dst.formatType = src.formatType;
+            dst.unkPtr = IntPtr.Zero;
+            dst.formatSize = src.formatSize;
+            dst.formatPtr = IntPtr.Zero;
+            if (src.formatSize > 0 && src.formatPtr != IntPtr.Zero)
+            {
+                var format = new byte[src.formatSize];
+                Marshal.Copy(src.formatPtr, format, 0, format.Length);
+                dst.formatPtr = Marshal.AllocCoTaskMem(format.Length);
+                Marshal.Copy(format, 0, dst.formatPtr, format.Length);
+            }
+        }
+    }
+
+    internal class PinEnum : IEnumPins
+    {
+        private readonly IPin[] m_Pins;
+        private int m_Next;
+
+        public PinEnum(IPin[] pins)
+        {
+            m_Pins = pins;
+        }
+
+        public int Next(int cPins, IPin[] ppPins, IntPtr pcFetched)
+        {
+            int fetched = 0;
+            while (fetched < cPins && m_Next < m_Pins.Length)
+                ppPins[fetched++] = m_Pins[m_Next++];
+            if (pcFetched != IntPtr.Zero)
+                Marshal.WriteInt32(pcFetched, fetched);
+            return fetched == cPins ? 0 : 1;
+        }
+    }
+}
