@@ -12,12 +12,13 @@ using System.Runtime.InteropServices.ComTypes;
 using System.Threading;
 using System.Windows.Forms;
 using DirectShowLib;
-using Dxva;
+using static Ixvanor.Dxva;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using Ixvanor.Threading;
 using Ixvanor.Utilities;
 using Timer = Ixvanor.Utilities.Timer.HighResolution.HighResTimer;
+using Filter = Ixvanor.DirectShow.Filter;
 
 namespace Ixvanor.VideoPlayer
 {
@@ -109,22 +110,22 @@ namespace Ixvanor.VideoPlayer
                     case YuvColorimetric.Auto:
                         chars = 0;
                         return E_FAIL;
-                    case YuvColorimetric.PcRec601:
+                    case YuvColorimetric.FullRangePc601:
                         value = "PC.601";
                         break;
-                    case YuvColorimetric.PcRec709:
+                    case YuvColorimetric.FullRangePc709:
                         value = "PC.709";
                         break;
-                    case YuvColorimetric.PcRec2020:
+                    case YuvColorimetric.FullRangePc2020:
                         value = "PC.2020";
                         break;
-                    case YuvColorimetric.TvRec601:
+                    case YuvColorimetric.ItuBt601:
                         value = "TV.601";
                         break;
-                    case YuvColorimetric.TvRec709:
+                    case YuvColorimetric.ItuBt709:
                         value = "TV.709";
                         break;
-                    case YuvColorimetric.TvRec2020:
+                    case YuvColorimetric.ItuBt2020:
                         value = "TV.2020";
                         break;
                     default:
@@ -1316,6 +1317,16 @@ namespace Ixvanor.VideoPlayer
                 filter.Base, filter.Name)));
 
             return true;
+        }
+
+        public void ComInvoke(Action action)
+        {
+            m_StaThread.Invoke(action);
+        }
+
+        public void ComInvokeAsync(Action action)
+        {
+            m_StaThread.BeginInvoke(action);
         }
 
         #region DirectShow Load

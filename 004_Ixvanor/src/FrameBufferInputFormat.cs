@@ -37,6 +37,14 @@ namespace Ixvanor
         [Description("RGB32 8-bit")]
         Rgb32,
         [Description("RGB48 16-bit")]
-        Rgb48
+        Rgb48,
+        [Description("P410 10-bit 4:4:4")]
+        P410,
+        [Description("V210 10-bit 4:2:2")]
+        V210,
+        [Description("V410 10-bit 4:4:4")]
+        V410,
+        [Description("ARGB32 8-bit")]
+        Argb32
     }
 }

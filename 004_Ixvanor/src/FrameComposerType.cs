@@ -12,6 +12,8 @@ namespace Ixvanor
         [Description("Direct3D 10.1")]
         Direct3D10 = 1,
         [Description("Direct3D 11")]
-        Direct3D11 = 2
+        Direct3D11 = 2,
+        [Description("Software")]
+        Software = 3
     }
 }

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
-using DirectShowVideo;
+using static Ixvanor.VideoPlayer.DirectShowVideo;
 using Ixvanor.Threading;
 using Ixvanor.VideoFrameServices;
 

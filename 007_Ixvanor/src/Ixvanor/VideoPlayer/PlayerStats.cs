@@ -15,7 +15,7 @@ namespace Ixvanor.VideoPlayer
     /// Gathers rolling playback timings and counters. Rolling data is guarded by locking the stats
     /// objects themselves, and counters use atomic operations.
     /// </summary>
-    public class PlayerStats
+    public class PlayerStats : IPlayerStats
     {
         readonly RollingStats m_PresentedFrameIntervalStats;
         long m_LastPresentFormTickQpc;
@@ -104,6 +104,18 @@ namespace Ixvanor.VideoPlayer
             {
                 lock (m_RefClockDeviationLock)
                     return m_RefClockDeviation;
+            }
+        }
+
+        /// <summary>
+        /// The display refresh period DWM reports, e.g. about 16666.7 at 60 Hz.
+        /// </summary>
+        public double DisplayRefreshIntervalUsec
+        {
+            get
+            {
+                UpdateDwmTimingInfo();
+                return HighResTimer.QpcToUsec((double) m_DwmTimingInfo.qpcRefreshPeriod);
             }
         }
 

@@ -220,7 +220,7 @@ namespace Ixvanor.VideoPlayer
             var inputFormat = videoPlayer.CurrentInputFormat;
             bool isDirectPixelFormat = inputFormat == FrameBufferInputFormat.P210 ||
                                        inputFormat == FrameBufferInputFormat.P216 ||
-                                       inputFormat == FrameBufferInputFormat.NV12;
+                                       inputFormat == FrameBufferInputFormat.Nv12;
             string inputTypeDescription = inputFormat.ToDescription();
 
             BitmapInfoHeader bitmapHeader = videoPlayer.Video.VideoInfo.BmiHeader;

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
-using Dxva;
+using static Ixvanor.Dxva;
 using DirectShowLib;
 using Ixvanor.Collection.LockFree;
 using Ixvanor.D3D9VideoRenderer;
@@ -235,6 +235,44 @@ namespace Ixvanor.VideoPlayer
         #endregion Properties
 
         #region Constructor
+
+        /// <summary>
+        /// Creates the player on the control it renders into. Resizing the control or the form
+        /// refreshes the renderer, which also uses the form for full-screen exclusive mode. The
+        /// three handlers run on the UI thread with the sample time: after a frame is decoded,
+        /// after it is rendered and after it is presented.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public VideoPlayer(Control control, Form videoForm, FrameComposerType frameComposerType, int hdrCodepath,
+                           bool reinit10bit, bool hdr10Present, bool useCurve, FrameEventHandler drawPresent,
+                           FrameEventHandler outputFrame, FrameEventHandler updatePosition)
+        {
+            Control        = control;
+            DrawPresent    = drawPresent;
+            OutputFrame    = outputFrame;
+            UpdatePosition = updatePosition;
+
+            mSampleReadyEvent     = new AutoResetEvent(false);
+            mPresentEvent         = new AutoResetEvent(false);
+            mRenderEvent          = new ManualResetEvent(false);
+            mAudioLock            = new object();
+            mLock                 = new object();
+            mRenderLock           = new object();
+            mDeviceLock           = new object();
+            mDecodedSamples       = new LockFreeQueue<MediaSample>();
+            mPreProcessedSamples  = new LockFreeQueue<MediaSample>();
+            mRenderedSamples      = new LockFreeQueue<MediaSample>();
+            // Until SetRate, the graph plays at normal speed.
+            mPlaybackRate         = 1.0;
+
+            mResizeTimer = new System.Windows.Forms.Timer();
+            mResizeTimer.Tick += ResetResizeTimerTimerTick;
+            Control.Resize += ControlResized;
+            Control.Paint  += ControlPaint;
+
+            AttachForm(videoForm);
+            SetupVideoRendererAndPresenter(videoForm, frameComposerType, hdrCodepath, reinit10bit, hdr10Present, useCurve);
+        }
 
         ~VideoPlayer() { Dispose(false); }
 
@@ -656,16 +694,16 @@ namespace Ixvanor.VideoPlayer
                     // A 4:2:0 format that is cosited moves the chroma sample a quarter pixel left
                     // or up. A 4:2:2 format subsamples only across, so it needs only the X offset.
                     // Other formats keep no offset.
-                    if ((chromaSubFormat & VideoChromaSubsampling.Horizontally_Cosited) != 0)
+                    if ((chromaSubFormat & VideoChromaSubsampling.HorizontallyCosited) != 0)
                         chromaOffset.X = -0.25f;
-                    if ((chromaSubFormat & VideoChromaSubsampling.Vertically_Cosited) != 0)
+                    if ((chromaSubFormat & VideoChromaSubsampling.VerticallyCosited) != 0)
                         chromaOffset.Y = -0.25f;
                     break;
                 case FrameBufferInputFormat.Yuy2:
                 case FrameBufferInputFormat.Uyvy:
                 case FrameBufferInputFormat.P210:
                 case FrameBufferInputFormat.P216:
-                    if ((chromaSubFormat & VideoChromaSubsampling.Horizontally_Cosited) != 0)
+                    if ((chromaSubFormat & VideoChromaSubsampling.HorizontallyCosited) != 0)
                         chromaOffset.X = -0.25f;
                     break;
             }
@@ -696,7 +734,7 @@ namespace Ixvanor.VideoPlayer
 
         private InterlaceFlags DirectShowInterlaceFlags
         {
-            get { return mVideo.VideoInfo.InterlaceFlags; }
+            get { return (InterlaceFlags) mVideo.VideoInfo.InterlaceFlags; }
         }
 
         /// <summary>
@@ -1980,7 +2018,7 @@ namespace Ixvanor.VideoPlayer
             {
                 // RGB input passes its colorimetric to the renderer unchanged. The user's YUV
                 // choice is ignored here, and by the YuvColorimetric setter as well.
-                mColorimetric = YuvColorimetric.FullRange_Bt2020;
+                mColorimetric = YuvColorimetric.FullRangePc2020;
                 Renderer.YuvColorimetric = mColorimetric;
             }
             else
@@ -2010,26 +2048,26 @@ namespace Ixvanor.VideoPlayer
             {
                 case NominalRange.Unknown:
                     return GetDefaultColorimetric(info);
-                case NominalRange.Normal_0_255:
+                case NominalRange.From0To255:
                     switch (format.VideoTransferMatrix)
                     {
                         case Dxva.VideoTransferMatrix.Unknown:
                             return GetFullRangeColorimetric(info);
-                        case Dxva.VideoTransferMatrix.BT709:
-                            return YuvColorimetric.FullRange_Bt709;
+                        case Dxva.VideoTransferMatrix.Bt709:
+                            return YuvColorimetric.FullRangePc709;
                         default:
-                            return YuvColorimetric.FullRange_Bt601;
+                            return YuvColorimetric.FullRangePc601;
                     }
-                case NominalRange.Normal_16_235:
-                case NominalRange.Normal_48_208:
+                case NominalRange.From16To235:
+                case NominalRange.From48To208:
                     switch (format.VideoTransferMatrix)
                     {
                         case Dxva.VideoTransferMatrix.Unknown:
                             return GetDefaultColorimetric(info);
-                        case Dxva.VideoTransferMatrix.BT709:
-                            return YuvColorimetric.ItuR_Bt709;
+                        case Dxva.VideoTransferMatrix.Bt709:
+                            return YuvColorimetric.ItuBt709;
                         default:
-                            return YuvColorimetric.ItuR_Bt601;
+                            return YuvColorimetric.ItuBt601;
                     }
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -2044,12 +2082,12 @@ namespace Ixvanor.VideoPlayer
             // Size sets the default matrix when none is signalled. Both sides must be under
             // 1280x720 for BT.601 and under 3840x2160 for BT.709, so 1280x544 already gets BT.709.
             if (videoWidth < 1280 && videoHeight < 720)
-                return YuvColorimetric.ItuR_Bt601;
+                return YuvColorimetric.ItuBt601;
 
             if (videoWidth < 3840 && videoHeight < 2160)
-                return YuvColorimetric.ItuR_Bt709;
+                return YuvColorimetric.ItuBt709;
 
-            return YuvColorimetric.ItuR_Bt2020;
+            return YuvColorimetric.ItuBt2020;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -2058,12 +2096,12 @@ namespace Ixvanor.VideoPlayer
             var videoWidth = info.BmiHeader.Width;
             var videoHeight = info.BmiHeader.Height;
             if (videoWidth < 1280 && videoHeight < 720)
-                return YuvColorimetric.FullRange_Bt601;
+                return YuvColorimetric.FullRangePc601;
 
             if (videoWidth < 3840 && videoHeight < 2160)
-                return YuvColorimetric.FullRange_Bt709;
+                return YuvColorimetric.FullRangePc709;
 
-            return YuvColorimetric.FullRange_Bt2020;
+            return YuvColorimetric.FullRangePc2020;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
