@@ -28,6 +28,12 @@ namespace Ixvanor.Config
             ShowMenuBar = true;
             ShowStatusBar = true;
             ShowCaptionBar = true;
+            ShowSeekBar = true;
+            ShowSidebar = false;
+            ShowSidebarButtons = false;
+            ShowVideoInfoBottomLeft = false;
+            ShowVideoInfoAboveSidebar = false;
+            ShowVideoInfoBelowSidebar = false;
             AutoHideControlBar = false;
             LockToAspectRatio = false;
             SnapToScreenEdges = false;
@@ -81,6 +87,16 @@ namespace Ixvanor.Config
         public bool ShowMenuBar { get; set; }
         public bool ShowStatusBar { get; set; }
         public bool ShowCaptionBar { get; set; }
+        /// <summary>
+        /// The View menu's "on load" toggles that no other setting covers: the seek bar, the
+        /// sidebar and its buttons, and the three places of the video information.
+        /// </summary>
+        public bool ShowSeekBar { get; set; }
+        public bool ShowSidebar { get; set; }
+        public bool ShowSidebarButtons { get; set; }
+        public bool ShowVideoInfoBottomLeft { get; set; }
+        public bool ShowVideoInfoAboveSidebar { get; set; }
+        public bool ShowVideoInfoBelowSidebar { get; set; }
         public bool AutoHideControlBar { get; set; }
         public bool LockToAspectRatio { get; set; }
         public bool SnapToScreenEdges { get; set; }

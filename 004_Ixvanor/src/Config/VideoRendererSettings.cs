@@ -39,6 +39,11 @@ namespace Ixvanor.Config
             // both 4:2:0 and 4:2:2.
             ChromaOffset420 = new PointF(-0.25f, 0);
             ChromaOffset422 = new PointF(-0.25f, 0);
+            LumaUpscaler = new LumaUpscalerSettings();
+            LumaDownscaler = new LumaDownscalerSettings();
+            ChromaUpscaler = new ChromaUpscalerSettings();
+            ChromaDownscaler = new ChromaDownscalerSettings();
+            Ditherer = new DitheringSettings();
             FluidMotionSettings = new FluidMotionSettings();
             RenderScript = new RenderScript();
         }
@@ -72,8 +77,8 @@ namespace Ixvanor.Config
         public bool ForceAltOclInterop { get; set; }
 
         /// <summary>
-        /// Stays null until a container is assigned. Null assignments are ignored, so once set it
-        /// can never be cleared.
+        /// The constructor assigns a default container. Null assignments are ignored, so it can
+        /// never be cleared.
         /// </summary>
         private IScalerSettingsContainer m_LumaUpscaler;
 
@@ -132,7 +137,7 @@ namespace Ixvanor.Config
         }
 
         /// <summary>
-        /// The same null-ignoring rule applies here, and this field starts null too.
+        /// The same null-ignoring rule applies here, and the constructor assigns a default too.
         /// </summary>
         private IDitheringSettingsContainer m_Ditherer;
 

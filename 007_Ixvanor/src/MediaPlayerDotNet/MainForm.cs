@@ -23,6 +23,7 @@ namespace MediaPlayerDotNet
         public MainForm()
         {
             InitializeComponent();
+            LoadSettings();
         }
 
         protected override void Dispose(bool disposing)
@@ -95,6 +96,7 @@ namespace MediaPlayerDotNet
             m_GuiTimer.Stop();
             m_TimerStatus.Stop();
             m_TimerInit.Stop();
+            SaveSettingsOnClose();
         }
 
         private void TimerInit_Tick(object sender, EventArgs e)
@@ -165,6 +167,7 @@ namespace MediaPlayerDotNet
 
         private void GuiTimer_Tick(object sender, EventArgs e)
         {
+            ApplyAlwaysOnTop();
         }
 
         private void timeHider_Tick(object sender, EventArgs e)
