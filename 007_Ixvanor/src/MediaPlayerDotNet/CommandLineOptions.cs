@@ -1,15 +1,24 @@
+using System.Collections.Generic;
 using CommandLine;
 using CommandLine.Text;
 
 namespace MediaPlayerDotNet
 {
     /// <summary>
-    /// The program's command line: the media file to open.
+    /// The program's command line: the media file to open, or the media file extensions to register
+    /// or unregister (IPlayerControl.RegisterMediaFileExtensions / UnregisterMediaFileExtensions),
+    /// after which the program exits.
     /// </summary>
     public class CommandLineOptions
     {
         [Value(0, MetaName = "file", HelpText = "The media file to open.")]
         public string FileName { get; set; }
+
+        [Option("register-media-file-extensions", HelpText = "Registers the given media file extensions with the player, then exits.")]
+        public IEnumerable<string> RegisterMediaFileExtensions { get; set; }
+
+        [Option("unregister-media-file-extensions", HelpText = "Unregisters the given media file extensions, then exits.")]
+        public IEnumerable<string> UnregisterMediaFileExtensions { get; set; }
 
         public static string GetHelpText()
         {
@@ -20,12 +29,13 @@ namespace MediaPlayerDotNet
 
     internal static partial class MainEntryPoint
     {
+        /// <summary>
+        /// One line per parsing error, in CommandLineParser's own wording. Help and version requests
+        /// stop processing and never reach here.
+        /// </summary>
         private static string FormatParsingError(Error error)
         {
-            var unknownOption = error as UnknownOptionError;
-            if (unknownOption != null)
-                return string.Format("Unknown option '{0}'.", unknownOption.Token);
-            return error.Tag.ToString();
+            return SentenceBuilder.Create().FormatError(error);
         }
     }
 

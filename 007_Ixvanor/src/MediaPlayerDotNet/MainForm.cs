@@ -64,6 +64,7 @@ namespace MediaPlayerDotNet
 
         private void MainForm_Load(object sender, EventArgs e)
         {
+            ListenForOtherInstances();
             timerGui.Start();
             timeHider.Start();
             m_GuiTimer.Start();
@@ -73,6 +74,7 @@ namespace MediaPlayerDotNet
 
         private void MainForm_Shown(object sender, EventArgs e)
         {
+            OpenCommandLineFile();
         }
 
         private void MainForm_Activated(object sender, EventArgs e)
