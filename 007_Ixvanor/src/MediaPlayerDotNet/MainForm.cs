@@ -65,6 +65,7 @@ namespace MediaPlayerDotNet
 
         private void MainForm_Load(object sender, EventArgs e)
         {
+            ListenForOtherInstances();
             timerGui.Start();
             timeHider.Start();
             m_GuiTimer.Start();
@@ -74,6 +75,7 @@ namespace MediaPlayerDotNet
 
         private void MainForm_Shown(object sender, EventArgs e)
         {
+            OpenCommandLineFile();
         }
 
         private void MainForm_Activated(object sender, EventArgs e)
