@@ -7,6 +7,9 @@ namespace DirectShowLib
 {
     public class AMMediaType
     {
+        public Guid majorType;
+        public Guid subType;
+        public Guid formatType;
     }
 
     public class WaveFormatEx
@@ -19,6 +22,8 @@ namespace DirectShowLib
 
     public class BitmapInfoHeader
     {
+        public int Width;
+        public int Height;
     }
 
     [Flags]
