@@ -85,7 +85,7 @@ namespace Ixvanor.Tests
         }
 
         [Fact]
-        public void ConsolePaneShowsATracedLineAndKeepsItWhenClosed()
+        public void ConsolePaneShowsATracedLineKeepsItWhenClosedAndGoesWithTheMainWindow()
         {
             Ui.Run(form =>
             {
@@ -107,6 +107,8 @@ namespace Ixvanor.Tests
                 Assert.Same(pane, Ui.Field<ConsolePane>(form, "m_ConsolePane"));
                 Assert.Contains("console pane test line", output.Text);
             });
+            // The pane goes with the main window, and its listener with it.
+            Assert.DoesNotContain(System.Diagnostics.Trace.Listeners.Cast<System.Diagnostics.TraceListener>(), l => l.GetType().DeclaringType == typeof(ConsolePane));
         }
 
         [Fact]

@@ -38,6 +38,8 @@ namespace MediaPlayerDotNet
             if (m_ConsolePane == null || m_ConsolePane.IsDisposed)
             {
                 m_ConsolePane = new ConsolePane {Owner = this};
+                // The pane only hides when closed, so it goes with the main window.
+                FormClosed += (o, args) => m_ConsolePane.Dispose();
             }
             m_ConsolePane.Show();
             m_ConsolePane.Activate();
