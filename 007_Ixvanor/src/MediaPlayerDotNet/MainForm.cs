@@ -69,6 +69,7 @@ namespace MediaPlayerDotNet
             m_GuiTimer.Start();
             m_TimerStatus.Start();
             m_TimerInit.Start();
+            LoadExtensions();
         }
 
         private void MainForm_Shown(object sender, EventArgs e)
@@ -95,6 +96,7 @@ namespace MediaPlayerDotNet
             m_GuiTimer.Stop();
             m_TimerStatus.Stop();
             m_TimerInit.Stop();
+            DestroyExtensions();
         }
 
         private void TimerInit_Tick(object sender, EventArgs e)
