@@ -71,6 +71,7 @@ namespace MediaPlayerDotNet
             m_GuiTimer.Start();
             m_TimerStatus.Start();
             m_TimerInit.Start();
+            LoadExtensions();
         }
 
         private void MainForm_Shown(object sender, EventArgs e)
@@ -99,6 +100,7 @@ namespace MediaPlayerDotNet
             m_TimerStatus.Stop();
             m_TimerInit.Stop();
             SaveSettingsOnClose();
+            DestroyExtensions();
         }
 
         private void TimerInit_Tick(object sender, EventArgs e)
