@@ -17,9 +17,13 @@ namespace Stubs.Windows
             return Control.FromHandle(hWnd) != null;
         }
 
+        /// <summary>
+        /// Mono's WinForms draws at the display's own pixels and never scales a window, which is
+        /// what a DPI-aware process sees.
+        /// </summary>
         public static bool IsProcessDPIAware()
         {
-            return false;
+            return true;
         }
 
         /// <summary>

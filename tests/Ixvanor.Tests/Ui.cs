@@ -14,28 +14,37 @@ namespace Ixvanor.Tests
         public static void Run(Action<MainForm> body)
         {
             Exception failure = null;
+            var ran = false;
             var thread = new System.Threading.Thread(() =>
             {
-                using (var form = new MainForm())
+                try
                 {
-                    // The body runs from the message loop, as a user's action would.
-                    form.Shown += (sender, args) => form.BeginInvoke((MethodInvoker) delegate
+                    using (var form = new MainForm())
                     {
-                        try
+                        // The body runs from the message loop, as a user's action would.
+                        form.Shown += (sender, args) => form.BeginInvoke((MethodInvoker) delegate
                         {
-                            body(form);
-                        }
-                        catch (Exception ex)
-                        {
-                            failure = ex;
-                        }
-                        finally
-                        {
-                            if (!form.IsDisposed)
-                                form.Close();
-                        }
-                    });
-                    Application.Run(form);
+                            try
+                            {
+                                ran = true;
+                                body(form);
+                            }
+                            catch (Exception ex)
+                            {
+                                failure = ex;
+                            }
+                            finally
+                            {
+                                if (!form.IsDisposed)
+                                    form.Close();
+                            }
+                        });
+                        Application.Run(form);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    failure = failure ?? ex;
                 }
             });
             thread.SetApartmentState(System.Threading.ApartmentState.STA);
@@ -43,6 +52,8 @@ namespace Ixvanor.Tests
             thread.Join();
             if (failure != null)
                 throw new Exception("UI test failed", failure);
+            if (!ran)
+                throw new Exception("The main window never ran the test");
         }
 
         public static T Field<T>(object owner, string name)
