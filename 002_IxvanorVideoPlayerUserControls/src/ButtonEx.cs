@@ -12,11 +12,12 @@ namespace Ixvanor.VideoPlayer.UserControls
     public class ButtonEx : Button
     {
         /// <summary>
-        /// The cached copy is valid only for the current size and for the Enabled state recorded in
-        /// m_ResizedImageEnabled.
+        /// The cached copy is valid only for the current size, for the Enabled state recorded in
+        /// m_ResizedImageEnabled and for the image it was scaled from (the images can be swapped).
         /// </summary>
         private Image m_ResizedImage;
         private bool m_ResizedImageEnabled;
+        private Image m_ResizedImageSource;
 
         public Image DisabledImage { get; set; }
         public Image NormalImage { get; set; }
@@ -85,7 +86,7 @@ namespace Ixvanor.VideoPlayer.UserControls
             // disposed and rebuilt once, so each resize costs one high-quality scale rather than
             // one per paint.
             if (m_ResizedImage != null && m_ResizedImage.Width == Width && m_ResizedImage.Height == Height &&
-                m_ResizedImageEnabled == Enabled)
+                m_ResizedImageEnabled == Enabled && m_ResizedImageSource == (Enabled ? NormalImage : DisabledImage))
             {
                 g.DrawImageUnscaled(m_ResizedImage, ClientRectangle);
                 return;
@@ -103,6 +104,7 @@ namespace Ixvanor.VideoPlayer.UserControls
             }
             m_ResizedImage = resizedImage;
             m_ResizedImageEnabled = Enabled;
+            m_ResizedImageSource = Enabled ? NormalImage : DisabledImage;
             g.DrawImageUnscaled(m_ResizedImage, ClientRectangle);
         }
 

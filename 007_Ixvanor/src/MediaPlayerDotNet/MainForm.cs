@@ -71,11 +71,13 @@ namespace MediaPlayerDotNet
             m_GuiTimer.Start();
             m_TimerStatus.Start();
             m_TimerInit.Start();
+            SetUpPlayerControl();
             LoadExtensions();
         }
 
         private void MainForm_Shown(object sender, EventArgs e)
         {
+            RaisePlayerLoaded();
             OpenCommandLineFile();
         }
 
@@ -99,6 +101,7 @@ namespace MediaPlayerDotNet
             m_GuiTimer.Stop();
             m_TimerStatus.Stop();
             m_TimerInit.Stop();
+            ClosePlayer();
             SaveSettingsOnClose();
             DestroyExtensions();
         }
