@@ -313,7 +313,7 @@ namespace Ixvanor.Tests
         /// Runs the action while a timer answers the modal windows it opens: an open file dialog
         /// is accepted, an error box is read and ignored. Returns the error boxes' texts.
         /// </summary>
-        private static List<string> AnswerDialogs(Action action)
+        internal static List<string> AnswerDialogs(Action action)
         {
             var errors = new List<string>();
             using (var timer = new Timer {Interval = 50})
@@ -329,7 +329,7 @@ namespace Ixvanor.Tests
                             errors.Add(string.Join("\n", controls.OfType<Label>().Select(l => l.Text)));
                             ignore.PerformClick();
                         }
-                        else if (dialog.AcceptButton != null)
+                        else if (dialog.GetType().FullName.StartsWith("System.Windows.Forms.CommonDialog"))
                         {
                             // Clicked after this tick, so that later ticks answer what the click opens.
                             var accept = dialog.AcceptButton;
