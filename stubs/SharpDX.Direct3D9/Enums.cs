@@ -78,6 +78,17 @@ namespace SharpDX.Direct3D9
         DestinationBlend = 20,
         MultisampleAntialias = 161,
         BlendOperation = 171,
+        ColorWriteEnable = 168,
+    }
+
+    [Flags]
+    public enum ColorWriteEnable
+    {
+        Red = 0x1,
+        Green = 0x2,
+        Blue = 0x4,
+        Alpha = 0x8,
+        All = Red | Green | Blue | Alpha,
     }
 
     public enum Cull

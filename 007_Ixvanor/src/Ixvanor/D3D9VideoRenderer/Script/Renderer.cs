@@ -511,6 +511,26 @@ namespace Ixvanor.D3D9VideoRenderer.Script
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
+        public IDisposable CreateStructuredBuffer<T>(T[] data) where T : struct
+        {
+            CheckDx11Availability();
+
+            // One element of T per structure; the script binds it with IShader11.SetStructuredBuffer.
+            return Buffer.Create(m_VideoRenderer.Device11, BindFlags.ShaderResource, data, 0, ResourceUsage.Default,
+                                 CpuAccessFlags.None, ResourceOptionFlags.BufferStructured,
+                                 SharpDX.Utilities.SizeOf<T>());
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public IDisposable CreateConstantBuffer<T>(T data) where T : struct
+        {
+            CheckDx11Availability();
+
+            // Direct3D 11 takes only constant buffers whose size is a multiple of 16 bytes.
+            return Buffer.Create(m_VideoRenderer.Device11, BindFlags.ConstantBuffer, ref data);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public IDisposable CreateClBuffer(bool[] data)
         {
             return m_VideoRenderer.OpenClDevice.CreateBuffer(data);
@@ -608,6 +628,18 @@ namespace Ixvanor.D3D9VideoRenderer.Script
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
+        public unsafe void UpdateTexture(ISourceTexture texture, byte[,] data)
+        {
+            if (data == null)
+                throw new ArgumentNullException("data");
+            CheckShape(data, texture.Height, texture.Width*4);
+            fixed (byte* p = data)
+            {
+                SetTextureFromByteBuffer(texture, p);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         unsafe void IRenderer.UpdateTexture3D(ISourceTexture3D texture, byte* data)
         {
             if (data == null)
@@ -620,6 +652,18 @@ namespace Ixvanor.D3D9VideoRenderer.Script
         {
             if (data == null)
                 throw new ArgumentNullException("data");
+            fixed (byte* p = data)
+            {
+                SetTexture3DFromByteBuffer(texture, p);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public unsafe void UpdateTexture3D(ISourceTexture3D texture, byte[,,] data)
+        {
+            if (data == null)
+                throw new ArgumentNullException("data");
+            CheckShape(data, texture.Depth, texture.Height, texture.Width*4);
             fixed (byte* p = data)
             {
                 SetTexture3DFromByteBuffer(texture, p);
@@ -646,6 +690,18 @@ namespace Ixvanor.D3D9VideoRenderer.Script
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
+        public unsafe void UpdateTexture(ISourceTexture texture, ushort[,] data)
+        {
+            if (data == null)
+                throw new ArgumentNullException("data");
+            CheckShape(data, texture.Height, texture.Width*4);
+            fixed (ushort* p = data)
+            {
+                SetTextureFromUshortBuffer(texture, p);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         unsafe void IRenderer.UpdateTexture3D(ISourceTexture3D texture, ushort* data)
         {
             if (data == null)
@@ -658,6 +714,18 @@ namespace Ixvanor.D3D9VideoRenderer.Script
         {
             if (data == null)
                 throw new ArgumentNullException("data");
+            fixed (ushort* p = data)
+            {
+                SetTexture3DFromUshortBuffer(texture, p);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public unsafe void UpdateTexture3D(ISourceTexture3D texture, ushort[,,] data)
+        {
+            if (data == null)
+                throw new ArgumentNullException("data");
+            CheckShape(data, texture.Depth, texture.Height, texture.Width*4);
             fixed (ushort* p = data)
             {
                 SetTexture3DFromUshortBuffer(texture, p);
@@ -684,6 +752,18 @@ namespace Ixvanor.D3D9VideoRenderer.Script
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
+        public unsafe void UpdateTexture(ISourceTexture texture, float[,] data)
+        {
+            if (data == null)
+                throw new ArgumentNullException("data");
+            CheckShape(data, texture.Height, texture.Width*4);
+            fixed (float* p = data)
+            {
+                SetTextureFromFloatBuffer(texture, p);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         unsafe void IRenderer.UpdateTexture3D(ISourceTexture3D texture, float* data)
         {
             if (data == null)
@@ -696,6 +776,18 @@ namespace Ixvanor.D3D9VideoRenderer.Script
         {
             if (data == null)
                 throw new ArgumentNullException("data");
+            fixed (float* p = data)
+            {
+                SetTexture3DFromFloatBuffer(texture, p);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public unsafe void UpdateTexture3D(ISourceTexture3D texture, float[,,] data)
+        {
+            if (data == null)
+                throw new ArgumentNullException("data");
+            CheckShape(data, texture.Depth, texture.Height, texture.Width*4);
             fixed (float* p = data)
             {
                 SetTexture3DFromFloatBuffer(texture, p);
@@ -722,6 +814,18 @@ namespace Ixvanor.D3D9VideoRenderer.Script
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
+        public unsafe void UpdateTexture(ISourceTexture texture, Half[,] data)
+        {
+            if (data == null)
+                throw new ArgumentNullException("data");
+            CheckShape(data, texture.Height, texture.Width*4);
+            fixed (Half* p = data)
+            {
+                SetTextureFromHalfBuffer(texture, p);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         unsafe void IRenderer.UpdateTexture3D(ISourceTexture3D texture, Half* data)
         {
             if (data == null)
@@ -741,6 +845,18 @@ namespace Ixvanor.D3D9VideoRenderer.Script
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
+        public unsafe void UpdateTexture3D(ISourceTexture3D texture, Half[,,] data)
+        {
+            if (data == null)
+                throw new ArgumentNullException("data");
+            CheckShape(data, texture.Depth, texture.Height, texture.Width*4);
+            fixed (Half* p = data)
+            {
+                SetTexture3DFromHalfBuffer(texture, p);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public IShader CompileShader(string filename, string entryPoint, string profile,
                                      string macroDefinitions)
         {
@@ -748,6 +864,20 @@ namespace Ixvanor.D3D9VideoRenderer.Script
             var macros = macroDefs.Select(m => new Macro(m.Item1, m.Item2)).ToArray();
 
             var shaderBytecode = Shader.Compiler.Compile(filename, entryPoint, profile, macros);
+            return CompileShader(shaderBytecode);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public IShader CompileShaderFromString(string shaderCode, string entryPoint, string profile,
+                                               string macroDefinitions = null)
+        {
+            var macroDefs = ParseMacroDefinitions(macroDefinitions);
+            var macros = macroDefs.Select(m => new Macro(m.Item1, m.Item2)).ToArray();
+
+            // Source text has no folder of its own, so an #include resolves as a bare file name
+            // does: from the current directory.
+            var shaderBytecode = Shader.Compiler.Compile(Encoding.ASCII.GetBytes(shaderCode), string.Empty,
+                                                         entryPoint, profile, macros);
             return CompileShader(shaderBytecode);
         }
 
@@ -780,6 +910,20 @@ namespace Ixvanor.D3D9VideoRenderer.Script
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
+        public IShader11 CompileShader11FromString(string shaderCode, string entryPoint, string profile,
+                                                   string macroDefinitions = null)
+        {
+            CheckDx11Availability();
+
+            var macroDefs = ParseMacroDefinitions(macroDefinitions);
+            var macros = macroDefs.Select(m => new SharpDX.Direct3D.ShaderMacro(m.Item1, m.Item2)).ToArray();
+
+            var shaderBytecode = Shader.Compiler11.Compile(Encoding.ASCII.GetBytes(shaderCode), string.Empty,
+                                                           entryPoint, profile, macros);
+            return CompileShader11(shaderBytecode);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public IShader11 LoadShader11(string filename)
         {
             if (!File.Exists(filename))
@@ -807,6 +951,14 @@ namespace Ixvanor.D3D9VideoRenderer.Script
             var kernelString = Encoding.ASCII.GetString(kernelCode);
 
             return m_VideoRenderer.OpenClDevice.Compile(kernelString, entryPoint, options);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public IKernel CompileClKernelFromString(string kernelCode, string entryPoint, string options = null)
+        {
+            CheckOpenClAvailability();
+
+            return m_VideoRenderer.OpenClDevice.Compile(kernelCode, entryPoint, options);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1178,6 +1330,32 @@ namespace Ixvanor.D3D9VideoRenderer.Script
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ConvertToRgb(ITargetTexture renderTarget, ITexture2D texY, ITexture2D texUv,
+                                 YuvColorimetric yuvColorimetric, bool toRgbLimited, bool limitChroma)
+        {
+            if (renderTarget == null)
+                throw new ArgumentNullException("renderTarget");
+
+            // The planes are merged into one YUV texture at the output size, which the one-texture
+            // conversion then reads.
+            var merged = GetTempRenderTarget(renderTarget.Width, renderTarget.Height);
+            Merge(merged, texY, texUv);
+            ConvertToRgb(renderTarget, merged, yuvColorimetric, toRgbLimited, limitChroma);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ConvertToRgb(ITargetTexture renderTarget, ITexture2D texY, ITexture2D texU, ITexture2D texV,
+                                 YuvColorimetric yuvColorimetric, bool toRgbLimited, bool limitChroma)
+        {
+            if (renderTarget == null)
+                throw new ArgumentNullException("renderTarget");
+
+            var merged = GetTempRenderTarget(renderTarget.Width, renderTarget.Height);
+            Merge(merged, texY, texU, texV);
+            ConvertToRgb(renderTarget, merged, yuvColorimetric, toRgbLimited, limitChroma);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void ConvertToYuv(ITargetTexture renderTarget, ITexture2D texture, YuvColorimetric yuvColorimetric, bool fromRgbLimited)
         {
             if (renderTarget == null || texture == null)
@@ -1193,6 +1371,62 @@ namespace Ixvanor.D3D9VideoRenderer.Script
             Ixvanor.D3D9VideoRenderer.Colorimetric.SetRgbToYuv(shader, yuvColorimetric, m_VideoRenderer.InputFormat, fromRgbLimited);
 
             Render(renderTarget, shader);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ConvertToYuv(ITargetTexture renderTarget, ITexture2D texR, ITexture2D texGb,
+                                 YuvColorimetric yuvColorimetric, bool fromRgbLimited)
+        {
+            if (renderTarget == null)
+                throw new ArgumentNullException("renderTarget");
+
+            var merged = GetTempRenderTarget(renderTarget.Width, renderTarget.Height);
+            Merge(merged, texR, texGb);
+            ConvertToYuv(renderTarget, merged, yuvColorimetric, fromRgbLimited);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ConvertToYuv(ITargetTexture renderTarget, ITexture2D texR, ITexture2D texG, ITexture2D texB,
+                                 YuvColorimetric yuvColorimetric, bool fromRgbLimited)
+        {
+            if (renderTarget == null)
+                throw new ArgumentNullException("renderTarget");
+
+            var merged = GetTempRenderTarget(renderTarget.Width, renderTarget.Height);
+            Merge(merged, texR, texG, texB);
+            ConvertToYuv(renderTarget, merged, yuvColorimetric, fromRgbLimited);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Merge(ITargetTexture renderTarget, ITexture2D texY, ITexture2D texUv)
+        {
+            if (renderTarget == null || texY == null || texUv == null)
+                throw new ArgumentNullException(renderTarget == null ? "renderTarget" : texY == null ? "texY" : "texUv");
+
+            if (ReferenceEquals(renderTarget, texY) || ReferenceEquals(renderTarget, texUv))
+                ThrowCannotReadFromRenderTargetSuchIs();
+
+            // Luma sits in the red channel and chroma in green and blue, the channels that
+            // TextureChannels.LumaOnly and ChromaOnly name.
+            MergePlane(renderTarget, texY, ColorWriteEnable.Red);
+            MergePlane(renderTarget, texUv, ColorWriteEnable.Green | ColorWriteEnable.Blue);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Merge(ITargetTexture renderTarget, ITexture2D texR, ITexture2D texG, ITexture2D texB)
+        {
+            if (renderTarget == null || texR == null || texG == null || texB == null)
+                throw new ArgumentNullException(renderTarget == null
+                                                    ? "renderTarget"
+                                                    : texR == null ? "texR" : texG == null ? "texG" : "texB");
+
+            if (ReferenceEquals(renderTarget, texR) || ReferenceEquals(renderTarget, texG) ||
+                ReferenceEquals(renderTarget, texB))
+                ThrowCannotReadFromRenderTargetSuchIs();
+
+            MergePlane(renderTarget, texR, ColorWriteEnable.Red);
+            MergePlane(renderTarget, texG, ColorWriteEnable.Green);
+            MergePlane(renderTarget, texB, ColorWriteEnable.Blue);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1430,6 +1664,18 @@ namespace Ixvanor.D3D9VideoRenderer.Script
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void CheckShape(Array data, params int[] lengths)
+        {
+            // A 2D array holds one row of four-channel texels per texture row ([height, width*4]);
+            // a 3D array holds one such block per slice ([depth, height, width*4]).
+            for (var dimension = 0; dimension < lengths.Length; dimension++)
+            {
+                if (data.GetLength(dimension) != lengths[dimension])
+                    throw new ArgumentException("Array shape does not match the texture size", "data");
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private static RenderTarget11 CreateRenderTarget(SharpDX.Direct3D11.Device device, SharpDX.DXGI.Format format, int width, int height)
         {
             var desc = new Texture2DDescription
@@ -1541,6 +1787,24 @@ namespace Ixvanor.D3D9VideoRenderer.Script
             // Casting null to IShader selects the overload without a pixel shader, so the
             // fixed-function stage does the copy.
             Render(renderTarget, (IShader) null);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void MergePlane(ITargetTexture renderTarget, ITexture2D plane, ColorWriteEnable channels)
+        {
+            var device = m_VideoRenderer.Device;
+            // The plane is copied over the whole target, stretched to its size with point
+            // sampling, but only into the given channels; the others keep what earlier planes
+            // wrote.
+            device.SetRenderState(RenderState.ColorWriteEnable, channels);
+            try
+            {
+                Render(renderTarget, ((ITextureEx) plane).Texture, false);
+            }
+            finally
+            {
+                device.SetRenderState(RenderState.ColorWriteEnable, ColorWriteEnable.All);
+            }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

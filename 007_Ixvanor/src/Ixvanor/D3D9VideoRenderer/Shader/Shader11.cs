@@ -13,7 +13,7 @@ namespace Ixvanor.D3D9VideoRenderer.Shader
     /// Base for Direct3D 11 pixel and compute shaders. Bytecode comes either directly or from an
     /// embedded resource loaded on first use.
     /// </summary>
-    public partial class Shader11 : IShader11
+    public class Shader11 : IShader11
     {
         private readonly Buffer[] m_ConstantBuffers;
         private readonly string m_File;
@@ -163,6 +163,42 @@ namespace Ixvanor.D3D9VideoRenderer.Shader
             if (!ValidateShaderInput(registerIndex, ShaderInputType.ConstantBuffer, throwOnError))
                 return;
             SetConstantBuffer(registerIndex, value);
+        }
+
+        /// <summary>
+        /// Binds a buffer the script made with IRenderer.CreateConstantBuffer, found by name.
+        /// </summary>
+        public void SetConstantBuffer(string identifier, IDisposable buffer, bool throwOnError = true)
+        {
+            var registerIndex = ValidateShaderInput(identifier, ShaderInputType.ConstantBuffer, throwOnError);
+            if (registerIndex < 0)
+                return;
+            BindConstantBuffer(registerIndex, (Buffer) buffer);
+        }
+
+        public void SetConstantBuffer(int registerIndex, IDisposable buffer, bool throwOnError = true)
+        {
+            if (!ValidateShaderInput(registerIndex, ShaderInputType.ConstantBuffer, throwOnError))
+                return;
+            BindConstantBuffer(registerIndex, (Buffer) buffer);
+        }
+
+        /// <summary>
+        /// Binds a buffer the script made with IRenderer.CreateStructuredBuffer, found by name.
+        /// </summary>
+        public void SetStructuredBuffer(string identifier, IDisposable buffer, bool throwOnError = true)
+        {
+            var registerIndex = ValidateShaderInput(identifier, ShaderInputType.Structured, throwOnError);
+            if (registerIndex < 0)
+                return;
+            BindStructuredBuffer(registerIndex, (Buffer) buffer);
+        }
+
+        public void SetStructuredBuffer(int registerIndex, IDisposable buffer, bool throwOnError = true)
+        {
+            if (!ValidateShaderInput(registerIndex, ShaderInputType.Structured, throwOnError))
+                return;
+            BindStructuredBuffer(registerIndex, (Buffer) buffer);
         }
 
         /// <summary>
@@ -362,6 +398,54 @@ namespace Ixvanor.D3D9VideoRenderer.Shader
                 return;
             }
             throw new InvalidOperationException();
+        }
+
+        private void BindConstantBuffer(int registerIndex, Buffer buffer)
+        {
+            var pixelShader11 = this as PixelShader11;
+            if (pixelShader11 != null)
+            {
+                Device.ImmediateContext.PixelShader.SetConstantBuffer(registerIndex, buffer);
+                return;
+            }
+            var computeShader11 = this as ComputeShader11;
+            if (computeShader11 != null)
+            {
+                Device.ImmediateContext.ComputeShader.SetConstantBuffer(registerIndex, buffer);
+                return;
+            }
+            throw new InvalidOperationException();
+        }
+
+        /// <summary>
+        /// The buffer is read through a view over all its structures; the view is released once
+        /// bound, as the context holds the bound view.
+        /// </summary>
+        private void BindStructuredBuffer(int registerIndex, Buffer buffer)
+        {
+            var description = buffer.Description;
+            var viewDescription = new ShaderResourceViewDescription
+            {
+                Format = SharpDX.DXGI.Format.Unknown,
+                Dimension = SharpDX.Direct3D.ShaderResourceViewDimension.Buffer,
+            };
+            viewDescription.Buffer.ElementCount = description.SizeInBytes/description.StructureByteStride;
+            using (var view = new ShaderResourceView(Device, buffer, viewDescription))
+            {
+                var pixelShader11 = this as PixelShader11;
+                if (pixelShader11 != null)
+                {
+                    Device.ImmediateContext.PixelShader.SetShaderResource(registerIndex, view);
+                    return;
+                }
+                var computeShader11 = this as ComputeShader11;
+                if (computeShader11 != null)
+                {
+                    Device.ImmediateContext.ComputeShader.SetShaderResource(registerIndex, view);
+                    return;
+                }
+                throw new InvalidOperationException();
+            }
         }
 
         protected virtual void Load(string shaderFile)

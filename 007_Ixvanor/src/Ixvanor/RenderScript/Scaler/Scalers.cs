@@ -1,18 +1,40 @@
-using System;
 using Ixvanor.D3D9VideoRenderer;
+using SharpDX.Direct3D9;
 using VideoScaler = Ixvanor.D3D9VideoRenderer.Scaler;
 
 namespace Ixvanor.RenderScript.Scaler
 {
     // The script renderer's scalers: the renderer's scalers with the settings the script renderer
-    // copies into them (Script.Renderer.ConvertScaler). Their passes read the script settings; the
-    // final pass is left to the issue "Render scripts: the script renderer serves all of IRenderer".
+    // copies into them (Script.Renderer.ConvertScaler). The script renderer scales one texture at a
+    // time, so their passes are the luma passes of the renderer's scalers, run on the script
+    // settings: the source texture (Tex) and the result of the horizontal pass (ScaledTex) take the
+    // places of the luma plane and of the prescaled luma.
+
+    internal static class ScriptSettings
+    {
+        public static ShaderSettings AsLuma(IShaderSettings settings)
+        {
+            var s = (ShaderSettings) settings;
+            return new ShaderSettings
+            {
+                TexY = s.Tex,
+                ScaledTexY = s.ScaledTex,
+                TexWeights = s.TexWeights,
+                Offset = s.Offset,
+                UnormTexture = s.UnormTexture,
+                HalfCount = s.HalfCount,
+                Downscaling = s.Downscaling,
+                SinglePass = s.SinglePass,
+                FirstPassNorm = s.FirstPassNorm
+            };
+        }
+    }
 
     public class HwPoint : VideoScaler.HwPoint
     {
         public override void ApplyFinalPassShaderSettings(IShaderEx shader, IShaderSettings settings)
         {
-            throw new NotImplementedException();
+            ApplyCommonSinglePassLumaShaderSettings(shader, ScriptSettings.AsLuma(settings), false);
         }
     }
 
@@ -20,7 +42,7 @@ namespace Ixvanor.RenderScript.Scaler
     {
         public override void ApplyFinalPassShaderSettings(IShaderEx shader, IShaderSettings settings)
         {
-            throw new NotImplementedException();
+            ApplyCommonSinglePassLumaShaderSettings(shader, ScriptSettings.AsLuma(settings), true);
         }
     }
 
@@ -28,7 +50,7 @@ namespace Ixvanor.RenderScript.Scaler
     {
         public override void ApplyFinalPassShaderSettings(IShaderEx shader, IShaderSettings settings)
         {
-            throw new NotImplementedException();
+            ApplyCommonSinglePassLumaShaderSettings(shader, ScriptSettings.AsLuma(settings), true);
         }
     }
 
@@ -38,9 +60,14 @@ namespace Ixvanor.RenderScript.Scaler
         {
         }
 
+        public override void ApplyScalingPassShaderSettings(IShaderEx shader, IShaderSettings settings, Texture texture)
+        {
+            ApplyCommonScalingPassShaderSettings(shader, settings, texture, ScalerTaps.Four);
+        }
+
         public override void ApplyFinalPassShaderSettings(IShaderEx shader, IShaderSettings settings)
         {
-            throw new NotImplementedException();
+            ApplyCommonFinalPassLumaShaderSettings(shader, ScriptSettings.AsLuma(settings), false, ScalerTaps.Four);
         }
     }
 
@@ -50,9 +77,15 @@ namespace Ixvanor.RenderScript.Scaler
         {
         }
 
+        public override void ApplyScalingPassShaderSettings(IShaderEx shader, IShaderSettings settings, Texture texture)
+        {
+            ApplyCommonScalingPassShaderSettings(shader, settings, texture, ScalerTaps.Four);
+        }
+
         public override void ApplyFinalPassShaderSettings(IShaderEx shader, IShaderSettings settings)
         {
-            throw new NotImplementedException();
+            ApplyCommonFinalPassLumaShaderSettings(shader, ScriptSettings.AsLuma(settings), AntiRingingEnabled,
+                ScalerTaps.Four);
         }
     }
 
@@ -62,9 +95,14 @@ namespace Ixvanor.RenderScript.Scaler
         {
         }
 
+        public override void ApplyScalingPassShaderSettings(IShaderEx shader, IShaderSettings settings, Texture texture)
+        {
+            ApplyCommonScalingPassShaderSettings(shader, settings, texture, TapCount);
+        }
+
         public override void ApplyFinalPassShaderSettings(IShaderEx shader, IShaderSettings settings)
         {
-            throw new NotImplementedException();
+            ApplyCommonFinalPassLumaShaderSettings(shader, ScriptSettings.AsLuma(settings), AntiRingingEnabled, TapCount);
         }
     }
 
@@ -74,9 +112,14 @@ namespace Ixvanor.RenderScript.Scaler
         {
         }
 
+        public override void ApplyScalingPassShaderSettings(IShaderEx shader, IShaderSettings settings, Texture texture)
+        {
+            ApplyCommonScalingPassShaderSettings(shader, settings, texture, TapCount);
+        }
+
         public override void ApplyFinalPassShaderSettings(IShaderEx shader, IShaderSettings settings)
         {
-            throw new NotImplementedException();
+            ApplyCommonFinalPassLumaShaderSettings(shader, ScriptSettings.AsLuma(settings), AntiRingingEnabled, TapCount);
         }
     }
 
@@ -86,9 +129,14 @@ namespace Ixvanor.RenderScript.Scaler
         {
         }
 
+        public override void ApplyScalingPassShaderSettings(IShaderEx shader, IShaderSettings settings, Texture texture)
+        {
+            ApplyCommonScalingPassShaderSettings(shader, settings, texture, TapCount);
+        }
+
         public override void ApplyFinalPassShaderSettings(IShaderEx shader, IShaderSettings settings)
         {
-            throw new NotImplementedException();
+            ApplyCommonFinalPassLumaShaderSettings(shader, ScriptSettings.AsLuma(settings), AntiRingingEnabled, TapCount);
         }
     }
 
@@ -99,9 +147,14 @@ namespace Ixvanor.RenderScript.Scaler
         {
         }
 
+        public override void ApplyScalingPassShaderSettings(IShaderEx shader, IShaderSettings settings, Texture texture)
+        {
+            ApplyCommonScalingPassShaderSettings(shader, settings, texture, TapCount);
+        }
+
         public override void ApplyFinalPassShaderSettings(IShaderEx shader, IShaderSettings settings)
         {
-            throw new NotImplementedException();
+            ApplyCommonFinalPassLumaShaderSettings(shader, ScriptSettings.AsLuma(settings), AntiRingingEnabled, TapCount);
         }
     }
 }
