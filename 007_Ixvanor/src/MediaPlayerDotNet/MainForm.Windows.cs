@@ -22,6 +22,27 @@ namespace MediaPlayerDotNet
 
         private void ShowConfig(object sender, EventArgs e)
         {
+            ShowOptions();
+        }
+
+        /// <summary>
+        /// The options dialog (Tools > Options, key O, IPlayerControl.ShowOptionsDialog). After OK
+        /// with a changed choice the player picks up the settings and Quick Save is enabled.
+        /// </summary>
+        private void ShowOptions()
+        {
+            using (var dialog = new OptionsForm(m_Config))
+            {
+                if (dialog.ShowDialog(this) != DialogResult.OK || !dialog.SettingsChanged)
+                    return;
+            }
+
+            var player = this as IPlayerControl;
+            if (player != null)
+            {
+                player.RefreshSettings();
+            }
+            PlayerControl.OnSettingsChanged();
         }
 
         private void menuViewVideoInfo_Click(object sender, EventArgs e)

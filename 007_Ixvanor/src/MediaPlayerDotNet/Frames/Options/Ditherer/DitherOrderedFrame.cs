@@ -2,7 +2,6 @@
 
 using System;
 using System.Runtime.CompilerServices;
-using MediaPlayerDotNet.Config.Ditherer;
 using Ixvanor.Config.Ditherer;
 
 #endregion

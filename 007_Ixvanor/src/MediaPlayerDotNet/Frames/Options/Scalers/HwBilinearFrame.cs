@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using MediaPlayerDotNet.Config.Scaler;
 using Ixvanor.Config.Scaler;
 
 namespace MediaPlayerDotNet.Frames.Options.Scalers
