@@ -1,11 +1,13 @@
 // Stand-in for the gdi32 memory device contexts and BitBlt, for Mono off Windows: a memory DC is a
 // System.Drawing bitmap with a Graphics on it, whose handle is the toolkit's own device context
-// (what Graphics.GetHdc gives and Graphics.FromHdc takes), so code that draws with
+// (its native graphics object: what Graphics.GetHdc gives and Graphics.FromHdc takes), so code that draws with
 // Graphics.FromHdc(memoryDc) draws into the bitmap, and BitBlt copies the bitmap to another DC.
 using System;
 using System.Collections.Concurrent;
 using System.Drawing;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 
 namespace Stubs.Windows
 {
@@ -14,6 +16,7 @@ namespace Stubs.Windows
         private static readonly ConcurrentDictionary<IntPtr, MemoryDc> s_Dcs = new ConcurrentDictionary<IntPtr, MemoryDc>();
         private static readonly ConcurrentDictionary<IntPtr, Size> s_Bitmaps = new ConcurrentDictionary<IntPtr, Size>();
         private static long s_NextBitmap;
+        private static readonly FieldInfo NativeObject = typeof (Graphics).GetField("nativeObject", BindingFlags.Instance | BindingFlags.NonPublic);
 
         private class MemoryDc
         {
@@ -23,23 +26,17 @@ namespace Stubs.Windows
         }
 
         /// <summary>
-        /// The DC draws on a bitmap the size of the reference DC's surface (a control's client
-        /// area), which is the size the bitmaps selected into it are made with.
+        /// The DC draws on a bitmap as large as the screen, so any bitmap selected into it (each
+        /// is made for a window on the screen) fits; the selected bitmap only names the size.
         /// </summary>
         public static IntPtr CreateCompatibleDC(IntPtr hdc)
         {
-            var size = new Size(1, 1);
-            if (hdc != IntPtr.Zero)
-            {
-                using (var reference = Graphics.FromHdc(hdc))
-                {
-                    var bounds = reference.VisibleClipBounds;
-                    size = new Size(Math.Max(1, (int) bounds.Width), Math.Max(1, (int) bounds.Height));
-                }
-            }
+            var size = SystemInformation.VirtualScreen.Size;
             var dc = new MemoryDc { Bitmap = new Bitmap(size.Width, size.Height) };
             dc.Graphics = Graphics.FromImage(dc.Bitmap);
-            var handle = dc.Graphics.GetHdc();
+            // The toolkit's device context for a Graphics is its native object (what GetHdc returns);
+            // it is read directly so the Graphics is not left locked in the GetHdc state.
+            var handle = (IntPtr) NativeObject.GetValue(dc.Graphics);
             s_Dcs[handle] = dc;
             return handle;
         }
@@ -75,7 +72,6 @@ namespace Stubs.Windows
             MemoryDc dc;
             if (!s_Dcs.TryRemove(hdc, out dc))
                 return false;
-            dc.Graphics.ReleaseHdc(hdc);
             dc.Graphics.Dispose();
             dc.Bitmap.Dispose();
             return true;
