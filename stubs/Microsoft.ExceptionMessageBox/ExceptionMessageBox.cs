@@ -62,7 +62,7 @@ namespace Microsoft.SqlServer.MessageBox
             {
                 form.Text = Caption;
                 form.Size = new Size(640, 420);
-                form.StartPosition = FormStartPosition.CenterParent;
+                form.StartPosition = FormStartPosition.CenterScreen;
                 form.ShowInTaskbar = owner == null;
 
                 var message = new Label
