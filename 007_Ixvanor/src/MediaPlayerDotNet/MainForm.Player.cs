@@ -164,6 +164,18 @@ namespace MediaPlayerDotNet
             renderer.OutputBitDepth = settings.OutputBitDepth;
             renderer.OutputLimitedRange = settings.OutputLimitedRange;
             renderer.RenderQuality = settings.RenderQuality;
+            // A scaler or ditherer the options chose (null keeps the renderer's own).
+            var customScalers = new List<ICustomLinearScaler>();
+            if (settings.LumaUpscaler.Scaler != null)
+                renderer.LumaUpscaler = settings.LumaUpscaler.Scaler.CreateLumaScaler(customScalers);
+            if (settings.LumaDownscaler.Scaler != null)
+                renderer.LumaDownscaler = settings.LumaDownscaler.Scaler.CreateLumaScaler(customScalers);
+            if (settings.ChromaUpscaler.Scaler != null)
+                renderer.ChromaUpscaler = settings.ChromaUpscaler.Scaler.CreateChromaScaler(customScalers);
+            if (settings.ChromaDownscaler.Scaler != null)
+                renderer.ChromaDownscaler = settings.ChromaDownscaler.Scaler.CreateChromaScaler(customScalers);
+            if (settings.Ditherer.Ditherer != null)
+                renderer.Ditherer = settings.Ditherer.Ditherer.CreateDitherer();
             if (Video != null)
                 m_Player.YuvColorimetric = settings.OutputLevels;
 
