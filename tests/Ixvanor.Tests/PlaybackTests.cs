@@ -281,6 +281,39 @@ namespace Ixvanor.Tests
             }
         }
 
+        /// <summary>
+        /// The command line's --register/--unregister-media-file-extensions, as Main runs them
+        /// before the window: the current user's file type for the extension opens the program.
+        /// </summary>
+        [Fact]
+        public void MediaFileExtensionsAreRegisteredAndUnregisteredForTheCurrentUser()
+        {
+            const string ext = ".ixvanortest";
+            Func<string, string> value = key =>
+            {
+                using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Classes\" + key))
+                    return k == null ? null : (string) k.GetValue(string.Empty);
+            };
+            var parse = typeof (MainForm).Assembly.GetType("MediaPlayerDotNet.MainEntryPoint")
+                .GetMethod("DoCommandLineOptions", BindingFlags.NonPublic | BindingFlags.Static);
+            using (var form = new MainForm())
+            try
+            {
+                Assert.False((bool) parse.Invoke(null, new object[] {new[] {"--register-media-file-extensions", ext.Substring(1)}, form}));
+                var fileType = value(ext);
+                Assert.EndsWith(ext, fileType);
+                Assert.Equal(string.Format("\"{0}\" \"%1\"", Application.ExecutablePath), value(fileType + @"\shell\open\command"));
+
+                Assert.False((bool) parse.Invoke(null, new object[] {new[] {"--unregister-media-file-extensions", ext}, form}));
+                Assert.Null(value(ext));
+                Assert.Null(value(fileType + @"\shell\open\command"));
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\" + ext, false);
+            }
+        }
+
         private static void Open(MainForm form, string way, string file)
         {
             switch (way)
