@@ -18,7 +18,8 @@ namespace Ixvanor.Tests
         [Fact]
         public void OpenLocationRefusesAnEmptyEntryAndTakesAGivenOne()
         {
-            Ui.Run(form => WithDialog<OpenLocationForm>(form, "menuFileOpenLocation", dialog =>
+            // The given location is opened, which here ends in the player's error box.
+            Ui.Run(form => Assert.Single(PlaybackTests.AnswerDialogs(() => WithDialog<OpenLocationForm>(form, "menuFileOpenLocation", dialog =>
             {
                 var ok = (Button) dialog.AcceptButton;
                 dialog.MediaLocation = "   ";
@@ -30,7 +31,7 @@ namespace Ixvanor.Tests
                 ok.PerformClick();
                 Assert.Equal(DialogResult.OK, dialog.DialogResult);
                 Assert.Equal("/media/clip.mkv", dialog.MediaLocation);
-            }));
+            }))));
         }
 
         [Fact]
