@@ -83,14 +83,21 @@ namespace MediaPlayerDotNet
 
         private void MainForm_Activated(object sender, EventArgs e)
         {
+            // Coming back to the window shows the control bar again.
+            m_LastMouseMove = DateTime.UtcNow;
         }
 
         private void MainForm_Resize(object sender, EventArgs e)
         {
+            PlaceCaptionButtons();
         }
 
         private void MainForm_ResizeEnd(object sender, EventArgs e)
         {
+            if (m_Config.GeneralSettings.LockToAspectRatio && WindowState == FormWindowState.Normal)
+            {
+                FitAspectRatio();
+            }
         }
 
         private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
@@ -110,6 +117,10 @@ namespace MediaPlayerDotNet
         {
             // Deferred start-up work runs once, after the window is up.
             m_TimerInit.Stop();
+            if (m_Config.GeneralSettings.PlayerStartupMode == Ixvanor.Config.PlayerStartupMode.FullScreen)
+            {
+                GoFullScreen();
+            }
         }
 
         private void m_ContextMenu_File_Exit_Click(object sender, EventArgs e)
@@ -163,7 +174,14 @@ namespace MediaPlayerDotNet
 
         private void timerGui_Tick(object sender, EventArgs e)
         {
-            // Without a title bar, the caption buttons stand in the window's top right corner.
+            PlaceCaptionButtons();
+        }
+
+        /// <summary>
+        /// Without a title bar, the caption buttons stand in the window's top right corner.
+        /// </summary>
+        private void PlaceCaptionButtons()
+        {
             panel6.Visible = FormBorderStyle == FormBorderStyle.None;
             if (panel6.Visible)
             {
