@@ -93,6 +93,7 @@ namespace Microsoft.SqlServer.MessageBox
                     };
                     buttons.Controls.Add(button);
                 }
+                form.Shown += (sender, args) => details.Select(0, 0);
                 form.Controls.Add(details);
                 form.Controls.Add(message);
                 form.Controls.Add(buttons);
