@@ -190,15 +190,7 @@ namespace Ixvanor.VideoFrameServices
         public static void CopyRgb24ToYuv444(IntPtr src, uint width, uint height, IntPtr dstY, uint pitchY,
             IntPtr dstU, uint pitchU, IntPtr dstV, uint pitchV)
         {
-            var s = (byte*) src.ToPointer();
-            for (uint row = 0; row < height; row++)
-            {
-                var y = (byte*) dstY.ToPointer() + row*pitchY;
-                var u = (byte*) dstU.ToPointer() + row*pitchU;
-                var v = (byte*) dstV.ToPointer() + row*pitchV;
-                for (uint x = 0; x < width; x++, s += 3)
-                    RgbToYuv(s[2], s[1], s[0], 0xFF, out y[x], out u[x], out v[x]);
-            }
+            CopyBgrToYuv444(src, 3, width, height, dstY, pitchY, dstU, pitchU, dstV, pitchV);
         }
 
         /// <summary>
@@ -208,13 +200,19 @@ namespace Ixvanor.VideoFrameServices
         public static void CopyRgb32ToYuv444(IntPtr src, uint width, uint height, IntPtr dstY, uint pitchY,
             IntPtr dstU, uint pitchU, IntPtr dstV, uint pitchV)
         {
+            CopyBgrToYuv444(src, 4, width, height, dstY, pitchY, dstU, pitchU, dstV, pitchV);
+        }
+
+        private static void CopyBgrToYuv444(IntPtr src, uint bytesPerPixel, uint width, uint height, IntPtr dstY,
+            uint pitchY, IntPtr dstU, uint pitchU, IntPtr dstV, uint pitchV)
+        {
             var s = (byte*) src.ToPointer();
             for (uint row = 0; row < height; row++)
             {
                 var y = (byte*) dstY.ToPointer() + row*pitchY;
                 var u = (byte*) dstU.ToPointer() + row*pitchU;
                 var v = (byte*) dstV.ToPointer() + row*pitchV;
-                for (uint x = 0; x < width; x++, s += 4)
+                for (uint x = 0; x < width; x++, s += bytesPerPixel)
                     RgbToYuv(s[2], s[1], s[0], 0xFF, out y[x], out u[x], out v[x]);
             }
         }
