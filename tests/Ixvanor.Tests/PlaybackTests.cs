@@ -57,8 +57,7 @@ namespace Ixvanor.Tests
                 Ui.Run(form =>
                 {
                     var error = Assert.Single(AnswerDialogs(() => Open(form, way, file)));
-                    Assert.Contains("The video player could not be created.", error);
-                    Assert.Contains("D3D9NativeServices", error);
+                    Assert.Contains("Load source failed", error);
                     Assert.Equal(new[] {file}, loading);
                     Assert.Equal(0, loaded);
                     Assert.Equal(PlayerState.Closed, ((IPlayerControl) form).PlayerState);
@@ -113,14 +112,13 @@ namespace Ixvanor.Tests
                     Assert.Equal("0011111111110000 1101", enabled());
                     Assert.Equal("Pause", toggle());
 
-                    // P plays, which is disabled while playing; Space pauses, through the player,
-                    // which ends in its error here.
+                    // P plays, which is disabled while playing; Space pauses, through the player.
                     Key(form, Keys.P);
-                    var error = Assert.Throws<TargetInvocationException>(() => Key(form, Keys.Space));
-                    Assert.Contains("could not be created", error.InnerException.Message);
                     Assert.Equal(PlayerState.Playing, ((IPlayerControl) form).PlayerState);
+                    Key(form, Keys.Space);
+                    Assert.Equal(PlayerState.Paused, ((IPlayerControl) form).PlayerState);
                 });
-                Assert.Equal(new[] {"Closed>Stopped", "Stopped>Playing", "Playing>Closed"}, states);
+                Assert.Equal(new[] {"Closed>Stopped", "Stopped>Playing", "Playing>Paused", "Paused>Closed"}, states);
             }
             finally
             {

@@ -149,10 +149,8 @@ namespace Ixvanor.Tests
                 {
                     var panel = Ui.Field<VideoPanel>(form, "m_VideoPanel");
                     var settings = Ui.Field<Ixvanor.Config.Configuration>(form, "m_Config").VideoRendererSettings;
-                    var error = Record.Exception(() => new VideoPlayer.VideoPlayer(panel, form, settings.FrameComposerType,
-                        settings.AdapterId, settings.UseFlipEx, settings.NoWindowedVSync, settings.DebugDx11,
-                        t => { }, t => { }, t => { }));
-                    Assert.True(error is NotSupportedException || error is DllNotFoundException, error?.ToString());
+                    new VideoPlayer.VideoPlayer(panel, form, settings.FrameComposerType, settings.AdapterId,
+                        settings.UseFlipEx, settings.NoWindowedVSync, settings.DebugDx11, t => { }, t => { }, t => { }).Dispose();
 
                     var createParams = new DirectShowVideo.CreateParams
                     {

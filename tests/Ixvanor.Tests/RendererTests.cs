@@ -20,25 +20,34 @@ namespace Ixvanor.Tests
     {
         /// <summary>
         /// The renderer is created on the main window's video panel with the settings' composer, as
-        /// VideoPlayer creates it. Here it stops at the first piece of the host that is missing (the
-        /// process is not DPI aware, or D3D9NativeServices.dll for the vertical-sync tracker); that
-        /// must come back as an exception, and the half-built renderer must finalize quietly.
+        /// VideoPlayer creates it, on the stand-in device and native libraries; a video frame passes
+        /// through it (Render, Present) with no render-script error, and it closes cleanly.
         /// </summary>
         [Fact]
-        public void CreatingOnTheVideoPanelFailsWithAnExceptionAndTheWindowStaysUp()
+        public void OnTheVideoPanelAFrameIsRenderedAndPresented()
         {
             Ui.Run(form =>
             {
                 var panel = Ui.Field<VideoPanel>(form, "m_VideoPanel");
                 var settings = Ui.Field<Ixvanor.Config.Configuration>(form, "m_Config").VideoRendererSettings;
-                var error = Record.Exception(() =>
+                using (var renderer = new VideoRenderer(panel, form, settings.FrameComposerType, settings.AdapterId,
+                    settings.UseFlipEx, settings.NoWindowedVSync, settings.DebugDx11))
                 {
-                    new VideoRenderer(panel, form, settings.FrameComposerType, settings.AdapterId, settings.UseFlipEx,
-                        settings.NoWindowedVSync, settings.DebugDx11);
-                });
-                Assert.True(error is NotSupportedException || error is DllNotFoundException, error?.ToString());
-                GC.Collect();
-                GC.WaitForPendingFinalizers();
+                    renderer.FlushRenderQueue();
+                    renderer.SetVideoParams("test", FrameBufferInputFormat.Nv12, 160, 120, 4, 3, InterlaceFlags.None, 10);
+                    var frame = Marshal.AllocHGlobal(160*120*3/2);
+                    try
+                    {
+                        Assert.True(renderer.Render(0, frame, new IntPtr[0], new Size[0], new SharpDX.RectangleF[0]));
+                        Assert.True(renderer.Present(true, false, out var result, out _));
+                        Assert.True(result.Success);
+                    }
+                    finally
+                    {
+                        Marshal.FreeHGlobal(frame);
+                    }
+                    Assert.False(renderer.RenderScriptError);
+                }
                 Assert.True(form.Visible);
             });
         }

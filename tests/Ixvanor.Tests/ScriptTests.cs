@@ -29,8 +29,8 @@ namespace Ixvanor.Tests
         /// The render script the settings name is handed to the renderer as the player does; the
         /// renderer updates it when it sets up its passes and runs it for the frame it renders, and
         /// the script's calls reach each member the script renderer lacked. Here they stop only at
-        /// what this machine does not have: a Direct3D 9 HLSL compiler, a Direct3D 11 or OpenCL
-        /// device, and the compiled conversion shaders.
+        /// what this machine does not have: a Direct3D 9 HLSL compiler and a Direct3D 11 or OpenCL
+        /// device.
         /// </summary>
         [Fact]
         public void ScriptChosenInTheSettingsIsUpdatedThenRunForEachFrameAndReachesTheRenderer()
@@ -59,16 +59,11 @@ namespace Ixvanor.Tests
                 Assert.Equal(19, script.Results.Count);
                 Assert.All(script.Results.Where(r => r.Key.StartsWith("Update") || r.Key.StartsWith("Merge")),
                     r => Assert.Null(r.Value));
-                // The compiler's error becomes a SharpDXException, which words itself through
-                // kernel32's FormatMessageW: under Mono that call is missing.
-                var compileError = script.Results["CompileShaderFromString"];
-                Assert.True(compileError is SharpDXException || compileError is EntryPointNotFoundException);
+                Assert.IsType<SharpDXException>(script.Results["CompileShaderFromString"]);
                 foreach (var name in new[] {"CompileShader11FromString", "CompileClKernelFromString", "CreateStructuredBuffer", "CreateConstantBuffer"})
                     Assert.IsType<NotSupportedException>(script.Results[name]);
-                // The planes are merged, then the conversion shader is loaded: no compiled shader is
-                // in the tree, so the stand-in is handed no bytecode stream.
-                Assert.All(script.Results.Where(r => r.Key.StartsWith("Convert")),
-                    r => Assert.Equal("stream", Assert.IsType<ArgumentNullException>(r.Value).ParamName));
+                // The planes are merged, then converted by the (placeholder) conversion shader.
+                Assert.All(script.Results.Where(r => r.Key.StartsWith("Convert")), r => Assert.Null(r.Value));
             });
         }
 

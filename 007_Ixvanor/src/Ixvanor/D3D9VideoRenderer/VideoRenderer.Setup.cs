@@ -34,6 +34,7 @@ namespace Ixvanor.D3D9VideoRenderer
             m_InputScaleResult = new RenderTarget[3];
             m_FillQueue = new Queue<RenderQueueItem>();
             m_ReadyQueue = new Stack<RenderQueueItem>();
+            m_AllRenderQueueItems = new RenderQueueItem[0];
             m_ResetTimer = new Ixvanor.Threading.Timer();
             m_D3DWindow = new RenderForm();
             m_LumaPointScaler = new HwPointLuma();
