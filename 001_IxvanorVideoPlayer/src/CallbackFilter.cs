@@ -22,6 +22,9 @@ namespace Ixvanor.VideoPlayer
 
         public ICallbackFilter CreateInstance()
         {
+            // Off Windows the native module cannot be loaded: the same filter, written in C#.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return new ManagedCallbackFilter();
             return (ICallbackFilter) CreateCallbackFilter();
         }
 

@@ -2413,8 +2413,7 @@ lavVideo, baseCallbackFilter, hasSubtitlePin, out directVobSubConnected);
                 throw new ArgumentNullException("graphBuilder");
             }
 
-            var devType = Type.GetTypeFromCLSID(clsid);
-            var baseSource = (IBaseFilter) Activator.CreateInstance(devType);
+            var baseSource = (IBaseFilter) WinApi.CoCreateInstance(clsid);
 
             return baseSource;
         }

@@ -1,6 +1,7 @@
 // Stand-in for DirectShowLib (the managed DirectShow interop library, not served here): the types the
 // player names, as plain managed declarations without COM attributes. There is no DirectShow on
-// this system, so nothing here talks to a real filter graph.
+// this system: the filters these interfaces reach are the managed stand-ins, and samples are pushed
+// from pin to pin through IMemInputPin.Receive.
 using System;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
@@ -63,6 +64,8 @@ namespace DirectShowLib
     public interface IMediaSample
     {
         int GetPointer(out IntPtr ppBuffer);
+        int GetSize();
+        int GetTime(out long pTimeStart, out long pTimeEnd);
         int GetActualDataLength();
         int IsPreroll();
     }
@@ -71,9 +74,20 @@ namespace DirectShowLib
     {
         int Connect(IPin pReceivePin, AMMediaType pmt);
         int ReceiveConnection(IPin pConnector, AMMediaType pmt);
+        int ConnectedTo(out IPin ppPin);
         int ConnectionMediaType(AMMediaType pmt);
         int QueryPinInfo(out PinInfo pInfo);
         int QueryDirection(out PinDirection pPinDir);
+        int EndOfStream();
+    }
+
+    /// <summary>
+    /// An input pin's transport: the upstream output pin hands each sample to Receive, on its
+    /// streaming thread.
+    /// </summary>
+    public interface IMemInputPin
+    {
+        int Receive(IMediaSample pSample);
     }
 
     public interface IBaseFilter : IMediaFilter

@@ -1,7 +1,9 @@
 // Stand-in for DirectShowLib (not served here): the Filter Graph Manager, as a plain managed
-// class (the library's creatable class is a COM object). It keeps its filters, state, clock,
-// positions and rate in memory and passes state and clock changes on to its filters. Nothing
-// streams through it here, so it never queues a graph event.
+// class (the library's creatable class is a COM object). It keeps its filters, state, clock and
+// rate, and passes state, clock and seeks on to its filters. While it runs, the position is the
+// last seek's plus the clock's time since then times the rate, clamped at the stop (the duration
+// unless set); its filters' streaming threads pace themselves against it. When every renderer has
+// reported the end of its stream, it queues EC_COMPLETE and signals its event handle.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -12,7 +14,7 @@ using System.Threading;
 namespace DirectShowLib
 {
     public class FilterGraph : IFilterGraph2, IMediaControl, IMediaSeeking, IMediaEventEx, IMediaFilter,
-        IVideoFrameStep
+        IVideoFrameStep, IMediaEventSink
     {
         private const int E_ABORT = unchecked((int) 0x80004004);
         private const int E_INVALIDARG = unchecked((int) 0x80070057);
@@ -21,12 +23,17 @@ namespace DirectShowLib
 
         private readonly List<IBaseFilter> m_Filters = new List<IBaseFilter>();
         private readonly ManualResetEvent m_EventPending = new ManualResetEvent(false);
-        private FilterState m_State;
+        private readonly Queue<Tuple<EventCode, IntPtr, IntPtr>> m_Events = new Queue<Tuple<EventCode, IntPtr, IntPtr>>();
+        private readonly object m_PositionLock = new object();
+        private volatile FilterState m_State;
         private IReferenceClock m_Clock;
         private bool m_ClockSetByApp;
-        private long m_Current;
-        private long m_Stop;
+        private long m_Start;
+        private long m_StreamTime;
+        private long m_RunStart;
+        private long? m_Stop;
         private double m_Rate = 1.0;
+        private int m_Completed;
 
         #region IFilterGraph2
 
@@ -36,6 +43,7 @@ namespace DirectShowLib
             if (hr != 0)
                 return hr;
             m_Filters.Add(pFilter);
+            pFilter.SetSyncSource(m_Clock);
             return 0;
         }
 
@@ -72,13 +80,24 @@ namespace DirectShowLib
             return Run(0);
         }
 
+        /// <summary>
+        /// The stream time goes on from where a pause left it: the filters get the clock time at
+        /// which it was 0 (the tStart given is not used; the graph works it out, as IMediaControl.Run
+        /// does).
+        /// </summary>
         public int Run(long tStart)
         {
             if (m_State == FilterState.Stopped)
                 Pause();
+            if (m_State == FilterState.Running)
+                return 0;
+            lock (m_PositionLock)
+            {
+                m_RunStart = Now() - m_StreamTime;
+                m_State = FilterState.Running;
+            }
             foreach (var filter in m_Filters)
-                filter.Run(tStart);
-            m_State = FilterState.Running;
+                filter.Run(m_RunStart);
             return 0;
         }
 
@@ -90,18 +109,36 @@ namespace DirectShowLib
         {
             if (m_Clock == null && !m_ClockSetByApp)
                 SetClock(new SystemClock());
+            lock (m_PositionLock)
+            {
+                if (m_State == FilterState.Running)
+                    m_StreamTime = Now() - m_RunStart;
+                else if (m_State == FilterState.Stopped)
+                    m_Completed = 0;
+                m_State = FilterState.Paused;
+            }
             foreach (var filter in m_Filters)
                 filter.Pause();
-            m_State = FilterState.Paused;
             return 0;
         }
 
+        /// <summary>
+        /// The position reached stays: the filters are stopped, then seeked there, so the next run
+        /// goes on from it.
+        /// </summary>
         public int Stop()
         {
+            long current;
+            lock (m_PositionLock)
+            {
+                current = Position();
+                Rebase(current);
+                m_State = FilterState.Stopped;
+            }
             foreach (var filter in m_Filters)
                 filter.Stop();
-            m_State = FilterState.Stopped;
-            return 0;
+            return SetPositions(current, AMSeekingSeekingFlags.AbsolutePositioning, null,
+                AMSeekingSeekingFlags.NoPositioning);
         }
 
         public int GetState(int msTimeout, out FilterState pfs)
@@ -142,32 +179,70 @@ namespace DirectShowLib
 
         public int GetCurrentPosition(out long pCurrent)
         {
-            pCurrent = m_Current;
+            lock (m_PositionLock)
+                pCurrent = Position();
             return 0;
         }
 
+        /// <summary>
+        /// A new current position starts the stream time again from it, and reaches the filters
+        /// that seek (the source), which restart their streams there.
+        /// </summary>
         public int SetPositions(DsLong pCurrent, AMSeekingSeekingFlags dwCurrentFlags, DsLong pStop,
             AMSeekingSeekingFlags dwStopFlags)
         {
-            if (pCurrent != null && dwCurrentFlags.HasFlag(AMSeekingSeekingFlags.AbsolutePositioning))
-                m_Current = pCurrent.ToInt64();
             if (pStop != null && dwStopFlags.HasFlag(AMSeekingSeekingFlags.AbsolutePositioning))
                 m_Stop = pStop.ToInt64();
+            if (pCurrent == null || !dwCurrentFlags.HasFlag(AMSeekingSeekingFlags.AbsolutePositioning))
+                return 0;
+            lock (m_PositionLock)
+                Rebase(pCurrent.ToInt64());
+            Interlocked.Exchange(ref m_Completed, 0);
+            foreach (var filter in m_Filters)
+            {
+                var seeking = filter as IMediaSeeking;
+                if (seeking != null)
+                    seeking.SetPositions(pCurrent, dwCurrentFlags, null, AMSeekingSeekingFlags.NoPositioning);
+            }
             return 0;
         }
 
         public int GetPositions(out long pCurrent, out long pStop)
         {
-            pCurrent = m_Current;
-            pStop = m_Stop;
+            lock (m_PositionLock)
+                pCurrent = Position();
+            pStop = StopPosition();
             return 0;
         }
 
+        /// <summary>
+        /// The longest of the filters' durations.
+        /// </summary>
+        public int GetDuration(out long pDuration)
+        {
+            pDuration = 0;
+            foreach (var filter in m_Filters)
+            {
+                var seeking = filter as IMediaSeeking;
+                long duration;
+                if (seeking != null && seeking.GetDuration(out duration) == 0)
+                    pDuration = Math.Max(pDuration, duration);
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// The position goes on from where it is at the new rate.
+        /// </summary>
         public int SetRate(double dRate)
         {
             if (dRate == 0)
                 return E_INVALIDARG;
-            m_Rate = dRate;
+            lock (m_PositionLock)
+            {
+                Rebase(Position());
+                m_Rate = dRate;
+            }
             return 0;
         }
 
@@ -175,6 +250,39 @@ namespace DirectShowLib
         {
             pdRate = m_Rate;
             return 0;
+        }
+
+        private long Now()
+        {
+            long now = 0;
+            if (m_Clock != null)
+                m_Clock.GetTime(out now);
+            return now;
+        }
+
+        /// <summary>
+        /// The last seek's position plus the stream time (the clock's time since the run started,
+        /// less the pauses) times the rate, clamped at the stop. Called under the position lock.
+        /// </summary>
+        private long Position()
+        {
+            long streamTime = m_State == FilterState.Running && m_Clock != null ? Now() - m_RunStart : m_StreamTime;
+            long position = m_Start + (long) (streamTime*m_Rate);
+            return Math.Max(0, Math.Min(position, StopPosition()));
+        }
+
+        private long StopPosition()
+        {
+            long duration;
+            GetDuration(out duration);
+            return m_Stop ?? duration;
+        }
+
+        private void Rebase(long position)
+        {
+            m_Start = position;
+            m_StreamTime = 0;
+            m_RunStart = Now();
         }
 
         #endregion
@@ -190,12 +298,58 @@ namespace DirectShowLib
             return 0;
         }
 
+        /// <summary>
+        /// The oldest pending event; E_ABORT when none comes within the timeout.
+        /// </summary>
         public int GetEvent(out EventCode lEventCode, out IntPtr lParam1, out IntPtr lParam2, int msTimeout)
         {
             lEventCode = 0;
             lParam1 = IntPtr.Zero;
             lParam2 = IntPtr.Zero;
-            return E_ABORT;
+            if (!m_EventPending.WaitOne(msTimeout))
+                return E_ABORT;
+            lock (m_Events)
+            {
+                if (m_Events.Count == 0)
+                    return E_ABORT;
+                var e = m_Events.Dequeue();
+                if (m_Events.Count == 0)
+                    m_EventPending.Reset();
+                lEventCode = e.Item1;
+                lParam1 = e.Item2;
+                lParam2 = e.Item3;
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// EC_COMPLETE from a renderer is held until every renderer (a filter with only input pins,
+        /// connected) has sent it; other events are queued at once.
+        /// </summary>
+        public int Notify(EventCode evCode, IntPtr EventParam1, IntPtr EventParam2)
+        {
+            if (evCode == EventCode.Complete && Interlocked.Increment(ref m_Completed) < CountRenderers())
+                return 0;
+            lock (m_Events)
+            {
+                m_Events.Enqueue(Tuple.Create(evCode, EventParam1, EventParam2));
+                m_EventPending.Set();
+            }
+            return 0;
+        }
+
+        private int CountRenderers()
+        {
+            int count = 0;
+            foreach (var filter in m_Filters)
+            {
+                IPin output = DsFindPin.ByDirection(filter, PinDirection.Output, 0);
+                IPin input = DsFindPin.ByDirection(filter, PinDirection.Input, 0);
+                IPin connected;
+                if (output == null && input != null && input.ConnectedTo(out connected) == 0)
+                    count++;
+            }
+            return count;
         }
 
         public int FreeEventParams(EventCode lEvCode, IntPtr lParam1, IntPtr lParam2)

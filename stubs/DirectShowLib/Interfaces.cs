@@ -49,6 +49,7 @@ namespace DirectShowLib
         int SetPositions(DsLong pCurrent, AMSeekingSeekingFlags dwCurrentFlags, DsLong pStop,
             AMSeekingSeekingFlags dwStopFlags);
         int GetPositions(out long pCurrent, out long pStop);
+        int GetDuration(out long pDuration);
         int SetRate(double dRate);
         int GetRate(out double pdRate);
     }
@@ -62,6 +63,15 @@ namespace DirectShowLib
 
     public interface IMediaEventEx : IMediaEvent
     {
+    }
+
+    /// <summary>
+    /// The graph's side of events: filters report to it (a renderer reports EC_COMPLETE at the end
+    /// of its stream).
+    /// </summary>
+    public interface IMediaEventSink
+    {
+        int Notify(EventCode evCode, IntPtr EventParam1, IntPtr EventParam2);
     }
 
     public interface IVideoFrameStep

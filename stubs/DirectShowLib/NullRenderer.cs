@@ -1,6 +1,7 @@
 // Stand-in for DirectShowLib (not served here): the Null Renderer filter, a plain managed class
 // (the library's creatable class is a COM object). It has one input pin, "In", that accepts any
-// media type and keeps the type it was connected with; it drops whatever it would receive.
+// media type and keeps the type it was connected with; it drops the samples it receives and, as a
+// renderer, reports EC_COMPLETE to its graph at the end of the stream.
 using System;
 using System.Runtime.InteropServices;
 
@@ -18,7 +19,8 @@ namespace DirectShowLib
 
         public NullRenderer()
         {
-            m_Input = new InputPin(this, "In");
+            m_Input = new InputPin(this, "In", endOfStream: () =>
+                (m_Graph as IMediaEventSink)?.Notify(EventCode.Complete, IntPtr.Zero, IntPtr.Zero));
         }
 
         public int GetClassID(out Guid pClassID)
@@ -84,23 +86,41 @@ namespace DirectShowLib
     }
 
     /// <summary>
-    /// An input pin: the upstream output pin connects to it through ReceiveConnection.
+    /// An input pin: the upstream output pin connects to it through ReceiveConnection (refused for a
+    /// type the filter does not accept), then pushes samples to Receive and ends with EndOfStream;
+    /// the filter gives what to do with each.
     /// </summary>
-    internal class InputPin : IPin
+    internal class InputPin : IPin, IMemInputPin
     {
         private const int VFW_E_ALREADY_CONNECTED = unchecked((int) 0x80040204);
         private const int VFW_E_INVALID_DIRECTION = unchecked((int) 0x80040208);
         private const int VFW_E_NOT_CONNECTED = unchecked((int) 0x80040209);
+        private const int VFW_E_TYPE_NOT_ACCEPTED = unchecked((int) 0x8004022A);
 
         private readonly IBaseFilter m_Filter;
         private readonly string m_Name;
+        private readonly Func<AMMediaType, bool> m_Accept;
+        private readonly Func<IMediaSample, int> m_Receive;
+        private readonly Action m_EndOfStream;
         private IPin m_Connected;
         private AMMediaType m_MediaType;
 
-        public InputPin(IBaseFilter filter, string name)
+        public InputPin(IBaseFilter filter, string name, Func<AMMediaType, bool> accept = null,
+            Func<IMediaSample, int> receive = null, Action endOfStream = null)
         {
             m_Filter = filter;
             m_Name = name;
+            m_Accept = accept;
+            m_Receive = receive;
+            m_EndOfStream = endOfStream;
+        }
+
+        /// <summary>
+        /// The connection type (the pin's own copy), or null while unconnected.
+        /// </summary>
+        public AMMediaType MediaType
+        {
+            get { return m_Connected == null ? null : m_MediaType; }
         }
 
         public int Connect(IPin pReceivePin, AMMediaType pmt)
@@ -112,16 +132,31 @@ namespace DirectShowLib
         {
             if (m_Connected != null)
                 return VFW_E_ALREADY_CONNECTED;
+            if (m_Accept != null && !m_Accept(pmt))
+                return VFW_E_TYPE_NOT_ACCEPTED;
             m_Connected = pConnector;
             m_MediaType = new AMMediaType();
             CopyMediaType(pmt, m_MediaType);
             return 0;
         }
 
-        /// <summary>
-        /// Fills pmt with the connection type; its format block is a new CoTaskMem copy that the
-        /// caller frees.
-        /// </summary>
+        public int ConnectedTo(out IPin ppPin)
+        {
+            ppPin = m_Connected;
+            return m_Connected == null ? VFW_E_NOT_CONNECTED : 0;
+        }
+
+        public int Receive(IMediaSample pSample)
+        {
+            return m_Receive == null ? 0 : m_Receive(pSample);
+        }
+
+        public int EndOfStream()
+        {
+            m_EndOfStream?.Invoke();
+            return 0;
+        }
+
         public int ConnectionMediaType(AMMediaType pmt)
         {
             if (m_Connected == null)
@@ -142,7 +177,7 @@ namespace DirectShowLib
             return 0;
         }
 
-        private static void CopyMediaType(AMMediaType src, AMMediaType dst)
+        internal static void CopyMediaType(AMMediaType src, AMMediaType dst)
         {
             dst.majorType = src.majorType;
             dst.subType = src.subType;

@@ -193,6 +193,7 @@ namespace DirectShowLib
         public static readonly Guid AYUV = new Guid("56555941-0000-0010-8000-00AA00389B71");
         public static readonly Guid RGB24 = new Guid("e436eb7d-524f-11ce-9f53-0020af0ba770");
         public static readonly Guid RGB32 = new Guid("e436eb7e-524f-11ce-9f53-0020af0ba770");
+        public static readonly Guid PCM = new Guid("00000001-0000-0010-8000-00AA00389B71");
     }
 
     public static class FormatType
@@ -201,5 +202,6 @@ namespace DirectShowLib
         public static readonly Guid VideoInfo2 = new Guid("f72a76A0-eb0a-11d0-ace4-0000c0cc16ba");
         public static readonly Guid MpegVideo = new Guid("05589f82-c356-11ce-bf01-00aa0055595a");
         public static readonly Guid Mpeg2Video = new Guid("e06d80e3-db46-11cf-b4d1-00805f6cbbea");
+        public static readonly Guid WaveEx = new Guid("05589f81-c356-11ce-bf01-00aa0055595a");
     }
 }

@@ -1,8 +1,8 @@
 /* Stand-in for the project's own D3D9NativeServices.dll (not in the first commit): the vsync
  * tracker, the Direct3D 9Ex presenter, DXVA-HD and the Direct3D-OpenCL interop, as a plain device
- * answers them. The display is a 60 Hz mode of 1125 scan lines (1080 visible), timed on the clock
- * Mono's Stopwatch reads (CLOCK_MONOTONIC in 100 ns ticks); presents and resets succeed and show
- * nothing; there is no DXVA-HD and no OpenCL interop, so the callers take their own error paths.
+ * answers them. The display is a 60 Hz mode of 1125 scan lines (1080 visible, so the vertical blank
+ * lasts 45 lines), timed on the clock Mono's Stopwatch reads (CLOCK_MONOTONIC in 100 ns ticks);
+ * presents and resets succeed and show nothing; there is no DXVA-HD and no OpenCL interop, so the callers take their own error paths.
  * Built as libD3D9NativeServices.so, which Mono finds for [DllImport("D3D9NativeServices.dll")]. */
 #include <stdint.h>
 #include <stdlib.h>
@@ -11,6 +11,7 @@
 #define QPC_PER_SECOND 10000000.0
 #define REFRESH_RATE 60.0
 #define SCAN_LINES 1125
+#define VISIBLE_LINES 1080
 #define E_NOTIMPL 0x80004001u
 
 static double Now(void)
@@ -30,15 +31,14 @@ double GetRefreshRate(void) { return REFRESH_RATE; }
 int64_t GetLastModeChangeQpc(void) { return 0; }
 int GetScanLineCount(void) { return SCAN_LINES; }
 
-/* The last vertical blank: refreshes start at whole multiples of the interval. */
-double GetVBlankQpc(void)
-{
-    return (int64_t) (Now() / Interval()) * Interval();
-}
+/* The length of the vertical blank (the caller adds it to scan-out times). */
+double GetVBlankQpc(void) { return (SCAN_LINES - VISIBLE_LINES) * GetQpcPerLine(); }
 
+/* Refreshes start at whole multiples of the interval. */
 int GetCurrentScanLine(void)
 {
-    return (int) ((Now() - GetVBlankQpc()) / GetQpcPerLine()) % SCAN_LINES;
+    double sinceRefresh = Now() - (int64_t) (Now() / Interval()) * Interval();
+    return (int) (sinceRefresh / GetQpcPerLine()) % SCAN_LINES;
 }
 
 /* A presenter is only a handle: presenting takes no time. */

@@ -29,9 +29,9 @@ namespace Ixvanor.Tests
     }
 
     /// <summary>
-    /// The main window driving the player (MainForm.Player.cs, MainForm.PlayerControl.cs). The
-    /// player cannot be made here (its renderer needs D3D9NativeServices.dll), so an open ends in
-    /// that error; a loaded file is stood in for by the state and video size a load sets.
+    /// The main window driving the player (MainForm.Player.cs, MainForm.PlayerControl.cs). Where a
+    /// test needs no real file, a loaded file is stood in for by the state and video size a load
+    /// sets (PlayingTests plays one).
     /// </summary>
     public class PlaybackTests
     {
@@ -39,13 +39,13 @@ namespace Ixvanor.Tests
         [InlineData("dialog")]
         [InlineData("drop")]
         [InlineData("recent")]
-        public void OpeningEndsInThePlayersErrorBoxAndTheWindowGoesOn(string way)
+        public void OpeningByDialogDropOrRecentFilePlaysTheFile(string way)
         {
             // A folder of its own: Mono's file dialog makes thumbnails of the folder's files, and
             // accepting it while it does so never returns.
             var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "playback-test-" + Guid.NewGuid())).FullName;
             var file = Path.Combine(folder, "movie.mkv");
-            File.WriteAllBytes(file, new byte[1024]);
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof (PlaybackTests).Assembly.Location), "Media", "two-tracks.mkv"), file);
             var loading = new List<string>();
             var loaded = 0;
             EventHandler<MediaLoadingEventArgs> onLoading = (sender, e) => loading.Add(e.Filename);
@@ -56,19 +56,11 @@ namespace Ixvanor.Tests
             {
                 Ui.Run(form =>
                 {
-                    var error = Assert.Single(AnswerDialogs(() => Open(form, way, file)));
-                    Assert.Contains("Load source failed", error);
+                    Assert.Empty(AnswerDialogs(() => Open(form, way, file)));
                     Assert.Equal(new[] {file}, loading);
-                    Assert.Equal(0, loaded);
-                    Assert.Equal(PlayerState.Closed, ((IPlayerControl) form).PlayerState);
-
-                    // The window goes on: another open ends in the same error, and the loop runs.
-                    Assert.Single(AnswerDialogs(() => Open(form, "drop", file)));
-                    var ran = false;
-                    form.BeginInvoke((MethodInvoker) (() => ran = true));
-                    Application.DoEvents();
-                    Assert.True(ran);
-                    Assert.True(form.Visible);
+                    Assert.Equal(1, loaded);
+                    Assert.Equal(PlayerState.Playing, ((IPlayerControl) form).PlayerState);
+                    Assert.Equal(file, ((IPlayerControl) form).MediaFilePath);
                 });
             }
             finally

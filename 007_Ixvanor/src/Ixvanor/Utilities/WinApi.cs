@@ -372,6 +372,15 @@ namespace Ixvanor.Utilities
             return User32.E_NOTIMPL;
         }
 
+        /// <summary>
+        /// A new object of the COM class; COMException REGDB_E_CLASSNOTREG (0x80040154) when the
+        /// class is not registered. Off Windows the registered classes are the managed stand-ins.
+        /// </summary>
+        public static object CoCreateInstance(Guid clsid)
+        {
+            return IsWindows ? Activator.CreateInstance(Type.GetTypeFromCLSID(clsid)) : Ole32.CoCreateInstance(clsid);
+        }
+
         public static int OleCreatePropertyFrame(IntPtr hwndOwner, int x, int y, string caption, int objects,
             object[] unknownObjects, int pages, IntPtr pageClsIds, int lcid, int reserved, IntPtr reserved2)
         {
