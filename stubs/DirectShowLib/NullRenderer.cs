@@ -7,81 +7,11 @@ using System.Runtime.InteropServices;
 
 namespace DirectShowLib
 {
-    public class NullRenderer : IBaseFilter
+    public class NullRenderer : Stubs.DirectShow.BaseFilter
     {
-        private static readonly Guid s_ClassId = new Guid("C1F400A4-3F08-11d3-9F0B-006008039E37");
-
-        private readonly InputPin m_Input;
-        private IFilterGraph m_Graph;
-        private string m_Name;
-        private FilterState m_State;
-        private IReferenceClock m_Clock;
-
-        public NullRenderer()
+        public NullRenderer() : base(new Guid("C1F400A4-3F08-11d3-9F0B-006008039E37"))
         {
-            m_Input = new InputPin(this, "In", endOfStream: () =>
-                (m_Graph as IMediaEventSink)?.Notify(EventCode.Complete, IntPtr.Zero, IntPtr.Zero));
-        }
-
-        public int GetClassID(out Guid pClassID)
-        {
-            pClassID = s_ClassId;
-            return 0;
-        }
-
-        public int Stop()
-        {
-            m_State = FilterState.Stopped;
-            return 0;
-        }
-
-        public int Pause()
-        {
-            m_State = FilterState.Paused;
-            return 0;
-        }
-
-        public int Run(long tStart)
-        {
-            m_State = FilterState.Running;
-            return 0;
-        }
-
-        public int GetState(int dwMilliSecsTimeout, out FilterState filtState)
-        {
-            filtState = m_State;
-            return 0;
-        }
-
-        public int SetSyncSource(IReferenceClock pClock)
-        {
-            m_Clock = pClock;
-            return 0;
-        }
-
-        public int GetSyncSource(out IReferenceClock pClock)
-        {
-            pClock = m_Clock;
-            return 0;
-        }
-
-        public int EnumPins(out IEnumPins ppEnum)
-        {
-            ppEnum = new PinEnum(new IPin[] {m_Input});
-            return 0;
-        }
-
-        public int QueryFilterInfo(out FilterInfo pInfo)
-        {
-            pInfo = new FilterInfo {achName = m_Name, pGraph = m_Graph};
-            return 0;
-        }
-
-        public int JoinFilterGraph(IFilterGraph pGraph, string pName)
-        {
-            m_Graph = pGraph;
-            m_Name = pName;
-            return 0;
+            Pins = new IPin[] {new InputPin(this, "In", endOfStream: NotifyComplete)};
         }
     }
 
