@@ -1,7 +1,7 @@
 // Stand-in for the DirectShow base classes (the SDK's C++ filter, output pin and media sample
-// classes, not served here), for the managed stand-in filters: a filter keeps its state, clock,
-// graph and pins; an output pin offers its filter's media type and pushes samples downstream; a
-// sample is a block of unmanaged memory with its times.
+// classes, not served here), for the managed stand-in filters and the program's managed callback
+// filter: a filter keeps its state, clock, graph and pins; an output pin offers its filter's media
+// type and pushes samples downstream; a sample is a block of unmanaged memory with its times.
 using System;
 using System.Runtime.InteropServices;
 using DirectShowLib;
@@ -13,7 +13,7 @@ namespace Stubs.DirectShow
         private readonly Guid m_ClassId;
         private string m_Name;
 
-        internal IPin[] Pins = new IPin[0];
+        protected internal IPin[] Pins = new IPin[0];
         protected IFilterGraph Graph;
         protected volatile FilterState State;
         protected IReferenceClock Clock;

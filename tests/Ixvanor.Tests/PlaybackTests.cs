@@ -366,7 +366,7 @@ namespace Ixvanor.Tests
             return errors;
         }
 
-        private static void Key(MainForm form, Keys keys)
+        internal static void Key(MainForm form, Keys keys)
         {
             typeof (Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] {new KeyEventArgs(keys)});
         }

@@ -75,12 +75,12 @@ namespace Ixvanor.Tests
             Play((form, player) =>
             {
                 WaitFor(() => player.MediaPosition > Second/5);
-                Key(form, Keys.Space);
+                PlaybackTests.Key(form, Keys.Space);
                 Assert.Equal(PlayerState.Paused, player.PlayerState);
                 var paused = player.MediaPosition;
                 Pump(300);
                 Assert.InRange(player.MediaPosition, paused - Second/20, paused + Second/20);
-                Key(form, Keys.P);
+                PlaybackTests.Key(form, Keys.P);
                 Assert.Equal(PlayerState.Playing, player.PlayerState);
                 WaitFor(() => player.MediaPosition > paused + Second/5);
             });
@@ -118,7 +118,7 @@ namespace Ixvanor.Tests
         {
             Play((form, player) =>
             {
-                Key(form, Keys.Control | Keys.Oemplus);
+                PlaybackTests.Key(form, Keys.Control | Keys.Oemplus);
                 Assert.Equal(2.0, player.PlaybackRate);
                 Pump(1100);
                 Status(form);
@@ -171,7 +171,7 @@ namespace Ixvanor.Tests
                 player.Volume = 10;
                 audio.get_Volume(out var volume);
                 Assert.Equal(-2000, volume);
-                Key(form, Keys.M);
+                PlaybackTests.Key(form, Keys.M);
                 audio.get_Volume(out volume);
                 Assert.Equal(-10000, volume);
             });
@@ -271,11 +271,6 @@ namespace Ixvanor.Tests
         private static void Status(MainForm form)
         {
             typeof (MainForm).GetMethod("TimerStatus_Tick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] {null, EventArgs.Empty});
-        }
-
-        private static void Key(MainForm form, Keys keys)
-        {
-            typeof (Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] {new KeyEventArgs(keys)});
         }
 
         private static void Mouse(Control control, string method, int x)

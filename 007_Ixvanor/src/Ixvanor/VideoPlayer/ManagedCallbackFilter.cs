@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using DirectShowLib;
 
 namespace Ixvanor.VideoPlayer
@@ -10,88 +9,22 @@ namespace Ixvanor.VideoPlayer
     /// an "Out" pin offering the same type. Each sample received is handed to the callback's
     /// SampleCb with its start time, then passed on downstream, as is the end of the stream.
     /// </summary>
-    internal sealed class ManagedCallbackFilter : IBaseFilter, ICallbackFilter
+    internal sealed class ManagedCallbackFilter : Stubs.DirectShow.BaseFilter, ICallbackFilter
     {
-        private static readonly Guid s_ClassId = new Guid("420C1BFA-5EEB-40B0-B454-161A68AEBDB7");
-
         private readonly Pin m_In;
         private readonly Pin m_Out;
         private ICallbackFilterCB m_Callback;
-        private IFilterGraph m_Graph;
-        private string m_Name;
-        private FilterState m_State;
-        private IReferenceClock m_Clock;
 
-        public ManagedCallbackFilter()
+        public ManagedCallbackFilter() : base(new Guid("420C1BFA-5EEB-40B0-B454-161A68AEBDB7"))
         {
             m_In = new Pin(this, "In", PinDirection.Input);
             m_Out = new Pin(this, "Out", PinDirection.Output);
+            Pins = new IPin[] {m_In, m_Out};
         }
 
         public int SetCallback(ICallbackFilterCB callback)
         {
             m_Callback = callback;
-            return 0;
-        }
-
-        public int GetClassID(out Guid pClassID)
-        {
-            pClassID = s_ClassId;
-            return 0;
-        }
-
-        public int Stop()
-        {
-            m_State = FilterState.Stopped;
-            return 0;
-        }
-
-        public int Pause()
-        {
-            m_State = FilterState.Paused;
-            return 0;
-        }
-
-        public int Run(long tStart)
-        {
-            m_State = FilterState.Running;
-            return 0;
-        }
-
-        public int GetState(int dwMilliSecsTimeout, out FilterState filtState)
-        {
-            filtState = m_State;
-            return 0;
-        }
-
-        public int SetSyncSource(IReferenceClock pClock)
-        {
-            m_Clock = pClock;
-            return 0;
-        }
-
-        public int GetSyncSource(out IReferenceClock pClock)
-        {
-            pClock = m_Clock;
-            return 0;
-        }
-
-        public int EnumPins(out IEnumPins ppEnum)
-        {
-            ppEnum = new PinEnum(new IPin[] {m_In, m_Out});
-            return 0;
-        }
-
-        public int QueryFilterInfo(out FilterInfo pInfo)
-        {
-            pInfo = new FilterInfo {achName = m_Name, pGraph = m_Graph};
-            return 0;
-        }
-
-        public int JoinFilterGraph(IFilterGraph pGraph, string pName)
-        {
-            m_Graph = pGraph;
-            m_Name = pName;
             return 0;
         }
 
@@ -186,27 +119,6 @@ namespace Ixvanor.VideoPlayer
                 m_Filter.m_Callback?.SampleCb(start, pSample);
                 var downstream = m_Filter.m_Out.m_Connected as IMemInputPin;
                 return downstream == null ? 0 : downstream.Receive(pSample);
-            }
-        }
-
-        private sealed class PinEnum : IEnumPins
-        {
-            private readonly IPin[] m_Pins;
-            private int m_Next;
-
-            public PinEnum(IPin[] pins)
-            {
-                m_Pins = pins;
-            }
-
-            public int Next(int cPins, IPin[] ppPins, IntPtr pcFetched)
-            {
-                int fetched = 0;
-                while (fetched < cPins && m_Next < m_Pins.Length)
-                    ppPins[fetched++] = m_Pins[m_Next++];
-                if (pcFetched != IntPtr.Zero)
-                    Marshal.WriteInt32(pcFetched, fetched);
-                return fetched == cPins ? 0 : 1;
             }
         }
     }
