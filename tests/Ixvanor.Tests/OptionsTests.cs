@@ -15,23 +15,8 @@ namespace Ixvanor.Tests
     /// <summary>
     /// Tools > Options. Each test keeps its settings file in a folder of its own.
     /// </summary>
-    public class OptionsTests : IDisposable
+    public class OptionsTests : OwnSettingsFolder
     {
-        private readonly string m_OldRootPath = AppPath.RootPath;
-        private readonly string m_RootPath = Path.Combine(Path.GetTempPath(), "IxvanorOptionsTests." + Guid.NewGuid().ToString("N"));
-
-        public OptionsTests()
-        {
-            AppPath.RootPath = m_RootPath;
-        }
-
-        public void Dispose()
-        {
-            AppPath.RootPath = m_OldRootPath;
-            if (Directory.Exists(m_RootPath))
-                Directory.Delete(m_RootPath, true);
-        }
-
         [Fact]
         public void OkStoresTheChosenScalerAndDithererAndTheyAndThePageAreKeptAcrossRestarts()
         {

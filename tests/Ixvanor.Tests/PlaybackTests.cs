@@ -45,7 +45,7 @@ namespace Ixvanor.Tests
             // accepting it while it does so never returns.
             var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "playback-test-" + Guid.NewGuid())).FullName;
             var file = Path.Combine(folder, "movie.mkv");
-            File.Copy(Path.Combine(Path.GetDirectoryName(typeof (PlaybackTests).Assembly.Location), "Media", "two-tracks.mkv"), file);
+            File.Copy(PlayingTests.Movie, file);
             var loading = new List<string>();
             var loaded = 0;
             EventHandler<MediaLoadingEventArgs> onLoading = (sender, e) => loading.Add(e.Filename);

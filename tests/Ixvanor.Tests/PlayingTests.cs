@@ -19,24 +19,10 @@ namespace Ixvanor.Tests
     /// menu item, key or control, down to the DirectShow stand-ins. Each test keeps its settings
     /// file (volume, window size, recent files) in a folder of its own.
     /// </summary>
-    public class PlayingTests : IDisposable
+    public class PlayingTests : OwnSettingsFolder
     {
         private const long Second = 1000000;
-        private static readonly string Movie = Path.Combine(Path.GetDirectoryName(typeof (PlayingTests).Assembly.Location), "Media", "two-tracks.mkv");
-        private readonly string m_OldRootPath = AppPath.RootPath;
-        private readonly string m_RootPath = Path.Combine(Path.GetTempPath(), "IxvanorPlayingTests." + Guid.NewGuid().ToString("N"));
-
-        public PlayingTests()
-        {
-            AppPath.RootPath = m_RootPath;
-        }
-
-        public void Dispose()
-        {
-            AppPath.RootPath = m_OldRootPath;
-            if (Directory.Exists(m_RootPath))
-                Directory.Delete(m_RootPath, true);
-        }
+        internal static readonly string Movie = Path.Combine(Path.GetDirectoryName(typeof (PlayingTests).Assembly.Location), "Media", "two-tracks.mkv");
 
         [Fact]
         public void OpenedFilePlaysAndTheSeekBarAndStatusBarFollow()

@@ -34,25 +34,32 @@ namespace Ixvanor.Tests
     }
 
     /// <summary>
-    /// Each test keeps its settings file in a folder of its own (AppPath.RootPath).
+    /// For test classes whose tests each keep their settings file in a folder of their own
+    /// (AppPath.RootPath), removed after the test.
     /// </summary>
-    public class SettingsTests : IDisposable
+    public abstract class OwnSettingsFolder : IDisposable
     {
         private readonly string m_OldRootPath = AppPath.RootPath;
-        private readonly string m_RootPath = Path.Combine(Path.GetTempPath(), "IxvanorSettingsTests." + Guid.NewGuid().ToString("N"));
+        protected readonly string RootPath = Path.Combine(Path.GetTempPath(), "IxvanorTests." + Guid.NewGuid().ToString("N"));
 
-        public SettingsTests()
+        protected OwnSettingsFolder()
         {
-            AppPath.RootPath = m_RootPath;
+            AppPath.RootPath = RootPath;
         }
 
         public void Dispose()
         {
             AppPath.RootPath = m_OldRootPath;
-            if (Directory.Exists(m_RootPath))
-                Directory.Delete(m_RootPath, true);
+            if (Directory.Exists(RootPath))
+                Directory.Delete(RootPath, true);
         }
+    }
 
+    /// <summary>
+    /// Each test keeps its settings file in a folder of its own (AppPath.RootPath).
+    /// </summary>
+    public class SettingsTests : OwnSettingsFolder
+    {
         private static string ConfigFile
         {
             get { return AppPath.GetUserAppConfigFilePath(); }
@@ -189,7 +196,7 @@ namespace Ixvanor.Tests
         {
             if (content != null)
             {
-                Directory.CreateDirectory(m_RootPath);
+                Directory.CreateDirectory(RootPath);
                 File.WriteAllText(ConfigFile, content);
             }
 
@@ -203,7 +210,7 @@ namespace Ixvanor.Tests
         [Fact]
         public void ValuesOfUnknownNamesOrMissingClassesAreSkipped()
         {
-            Directory.CreateDirectory(m_RootPath);
+            Directory.CreateDirectory(RootPath);
             File.WriteAllText(ConfigFile,
                 "<Configuration><GeneralSettings><Volume>35</Volume><Gone>1</Gone><LumaUpscalerUiSettings>" +
                 "<Lanczos Type=\"Gone.ScalerSettings, Gone\" /></LumaUpscalerUiSettings></GeneralSettings></Configuration>");
