@@ -23,7 +23,7 @@ namespace Ixvanor.VideoPlayer
         public ICallbackFilter CreateInstance()
         {
             // Off Windows the native module cannot be loaded: the same filter, written in C#.
-            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            if (!WinApi.IsWindows)
                 return new ManagedCallbackFilter();
             return (ICallbackFilter) CreateCallbackFilter();
         }

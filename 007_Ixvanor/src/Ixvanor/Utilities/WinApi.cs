@@ -13,7 +13,7 @@ namespace Ixvanor.Utilities
     /// </summary>
     public static class WinApi
     {
-        private static readonly bool IsWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+        public static readonly bool IsWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
 
         public const int UISF_HIDEFOCUS = 1;
 
