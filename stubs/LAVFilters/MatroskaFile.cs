@@ -25,7 +25,6 @@ namespace Stubs.LAVFilters
         public long DefaultDuration;
         public double SamplingFrequency;
         public int Channels;
-        public byte[] CodecPrivate;
     }
 
     public class MatroskaChapter
@@ -42,7 +41,6 @@ namespace Stubs.LAVFilters
         /// <summary>100 ns units.</summary>
         public long Time;
         public int Size;
-        public bool Key;
     }
 
     public class MatroskaFile
@@ -50,14 +48,14 @@ namespace Stubs.LAVFilters
         private const uint EbmlHeader = 0x1A45DFA3, DocType = 0x4282, Segment = 0x18538067;
         private const uint Info = 0x1549A966, TimecodeScale = 0x2AD7B1, DurationId = 0x4489;
         private const uint TracksId = 0x1654AE6B, TrackEntry = 0xAE, TrackNumber = 0xD7, TrackType = 0x83;
-        private const uint CodecID = 0x86, CodecPrivate = 0x63A2, Language = 0x22B59C, Name = 0x536E;
+        private const uint CodecID = 0x86, Language = 0x22B59C, Name = 0x536E;
         private const uint FlagDefault = 0x88, DefaultDuration = 0x23E383, Video = 0xE0, PixelWidth = 0xB0;
         private const uint PixelHeight = 0xBA, DisplayWidth = 0x54B0, DisplayHeight = 0x54BA, Audio = 0xE1;
         private const uint SamplingFrequency = 0xB5, Channels = 0x9F, ChaptersId = 0x1043A770;
         private const uint EditionEntry = 0x45B9, ChapterAtom = 0xB6, ChapterTimeStart = 0x91;
         private const uint ChapterFlagHidden = 0x98, ChapterDisplay = 0x80, ChapString = 0x85;
         private const uint Cluster = 0x1F43B675, Timecode = 0xE7, SimpleBlock = 0xA3, BlockGroup = 0xA0;
-        private const uint Block = 0xA1, ReferenceBlock = 0xFB;
+        private const uint Block = 0xA1;
 
         /// <summary>100 ns units.</summary>
         public long Duration;
@@ -145,20 +143,9 @@ namespace Stubs.LAVFilters
                     ForEachChild(child =>
                     {
                         if (child == Timecode) clusterTime = (long) m_Reader.ReadUInt();
-                        else if (child == SimpleBlock) Blocks.Add(ReadBlock(clusterTime, true));
+                        else if (child == SimpleBlock) Blocks.Add(ReadBlock(clusterTime));
                         else if (child == BlockGroup)
-                        {
-                            MatroskaBlock block = null;
-                            bool referenced = false;
-                            ForEachChild(part =>
-                            {
-                                if (part == Block) block = ReadBlock(clusterTime, false);
-                                else if (part == ReferenceBlock) referenced = true;
-                            });
-                            if (block == null) return;
-                            block.Key = !referenced;
-                            Blocks.Add(block);
-                        }
+                            ForEachChild(part => { if (part == Block) Blocks.Add(ReadBlock(clusterTime)); });
                     });
                     break;
             }
@@ -178,10 +165,6 @@ namespace Stubs.LAVFilters
                     case Name: track.Name = m_Reader.ReadUtf(); break;
                     case FlagDefault: track.IsDefault = m_Reader.ReadUInt() != 0; break;
                     case DefaultDuration: track.DefaultDuration = (long) m_Reader.ReadUInt() / 100; break;
-                    case CodecPrivate:
-                        track.CodecPrivate = new byte[m_Reader.ElementSize];
-                        m_Reader.ReadBinary(track.CodecPrivate, 0, track.CodecPrivate.Length);
-                        break;
                     case Video:
                         ForEachChild(video =>
                         {
@@ -226,7 +209,7 @@ namespace Stubs.LAVFilters
         /// <summary>
         /// Reads a block header: track number (EBML varint), int16 relative timecode, flags.
         /// </summary>
-        private MatroskaBlock ReadBlock(long clusterTime, bool simple)
+        private MatroskaBlock ReadBlock(long clusterTime)
         {
             var head = new byte[(int) System.Math.Min(m_Reader.ElementSize, 11)];
             m_Reader.ReadBinary(head, 0, head.Length);
@@ -238,7 +221,6 @@ namespace Stubs.LAVFilters
                 Track = (int) track.Value,
                 Time = (clusterTime + relative) * m_TimecodeScale / 100,
                 Size = (int) (m_Reader.ElementSize - at - 3),
-                Key = simple && (head[at + 2] & 0x80) != 0,
             };
         }
     }
