@@ -3,6 +3,8 @@
 // and no native library can be loaded.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using Microsoft.Win32.SafeHandles;
 
@@ -46,16 +48,44 @@ namespace Stubs.Windows
             }
         }
 
+        /// <summary>
+        /// The caller owns the new handle and closes it when done (its SafeWaitHandle, at the latest
+        /// when the thread that slept on it has ended), which on Windows cancels the timer: the
+        /// event here only borrows the handle. A handle value given out again was closed by its
+        /// owner, so the timer that had it goes.
+        /// </summary>
         public static IntPtr CreateWaitableTimer(bool manualReset)
         {
             var timer = new WaitableTimer
             {
                 Event = new EventWaitHandle(false, manualReset ? EventResetMode.ManualReset : EventResetMode.AutoReset)
             };
-            timer.Timer = new Timer(state => ((WaitableTimer) state).Event.Set(), timer, Timeout.Infinite, Timeout.Infinite);
             var handle = timer.Event.SafeWaitHandle.DangerousGetHandle();
+            timer.Event.SafeWaitHandle.SetHandleAsInvalid();
+            timer.Event.SafeWaitHandle = new SafeWaitHandle(handle, false);
+            timer.Timer = new Timer(state => Fire(handle, (WaitableTimer) state), timer, Timeout.Infinite, Timeout.Infinite);
+            WaitableTimer old;
+            if (s_Timers.TryGetValue(handle, out old))
+                old.Timer.Dispose();
             s_Timers[handle] = timer;
             return handle;
+        }
+
+        /// <summary>
+        /// A handle its owner has closed cannot be signalled: its timer goes.
+        /// </summary>
+        private static void Fire(IntPtr handle, WaitableTimer timer)
+        {
+            try
+            {
+                timer.Event.Set();
+            }
+            catch (IOException)
+            {
+                timer.Timer.Dispose();
+                ((ICollection<KeyValuePair<IntPtr, WaitableTimer>>) s_Timers).Remove(
+                    new KeyValuePair<IntPtr, WaitableTimer>(handle, timer));
+            }
         }
 
         /// <summary>
