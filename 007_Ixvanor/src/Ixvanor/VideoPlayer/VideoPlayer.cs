@@ -799,11 +799,11 @@ namespace Ixvanor.VideoPlayer
             var presenterWasActive = false;
             mPlayEventSet          = false;
             mRenderEvent.Set();
-            try
+            lock (mAudioLock)
+            lock (mLock)
+            lock (mRenderLock)
             {
-                lock (mAudioLock)
-                lock (mLock)
-                lock (mRenderLock)
+                try
                 {
                     // The event is reset inside the locks, so the presenter resumes waiting
                     // normally once playback state is restored.
@@ -821,19 +821,21 @@ namespace Ixvanor.VideoPlayer
                     StartFromFreshClock(wasPlaying);
                     action(wasPlaying);
                 }
-            }
-            finally
-            {
-                // Playing state is always restored, even if the action throws. The presenter
-                // resumes only if it was running before, and mSampleReadyEvent restarts the
-                // post-processing thread.
-                mResetRendering   = true;
-                mPlayEventSet     = wasPlaying;
-                // mResumePresenter makes EnhanceAudio set mPresentEvent after its next prepared
-                // sample, which restarts the presenter loop.
-                mResumePresenter  = wasPlaying && presenterWasActive;
-                mPresenterActive  = presenterWasActive;
-                mSampleReadyEvent.Set();
+                finally
+                {
+                    // Playing state is always restored, even if the action throws, and before the
+                    // locks are left: a presenter or post-processing thread waiting for them must
+                    // see it, or a presenter started meanwhile finds playback stopped and waits
+                    // for good. The presenter resumes only if it was running before, and
+                    // mSampleReadyEvent restarts the post-processing thread.
+                    mResetRendering   = true;
+                    mPlayEventSet     = wasPlaying;
+                    // mResumePresenter makes EnhanceAudio set mPresentEvent after its next
+                    // prepared sample, which restarts the presenter loop.
+                    mResumePresenter  = wasPlaying && presenterWasActive;
+                    mPresenterActive  = presenterWasActive;
+                    mSampleReadyEvent.Set();
+                }
             }
         }
 
