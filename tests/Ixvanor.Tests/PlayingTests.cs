@@ -186,6 +186,35 @@ namespace Ixvanor.Tests
         }
 
         /// <summary>
+        /// While a file plays, Open Location's box scrolls as a path longer than the box is typed,
+        /// and that file opens. (Under Mono a message loop on the STA thread took the X events the
+        /// scrolling box waits for, and the window froze.)
+        /// </summary>
+        [Fact]
+        public void WhilePlayingOpenLocationTakesAPathLongerThanItsBox()
+        {
+            var media = Path.GetDirectoryName(Movie);
+            var longPath = Path.Combine(media, "..", "Media", "..", "Media", "..", "Media", "..", "Media", "two-tracks.mkv");
+            var run = System.Threading.Tasks.Task.Run(() => Play((form, player) =>
+            {
+                OpenLocation(form, location =>
+                {
+                    var box = Ui.Field<TextBox>(location, "m_Location");
+                    // The box scrolls only once the dialog is on the screen.
+                    Pump(500);
+                    foreach (var c in longPath)
+                    {
+                        box.AppendText(c.ToString());
+                        Application.DoEvents();
+                    }
+                });
+                Assert.Equal(longPath, player.MediaFilePath);
+                Assert.Equal(PlayerState.Playing, player.PlayerState);
+            }));
+            Assert.True(run.Wait(60000), "The window stopped answering");
+        }
+
+        /// <summary>
         /// A file that is not Matroska and a missing file each end in the error box; the window
         /// goes on and plays the next file.
         /// </summary>
@@ -221,17 +250,22 @@ namespace Ixvanor.Tests
         {
             Ui.Run(form =>
             {
-                form.BeginInvoke((MethodInvoker) delegate
-                {
-                    var location = Application.OpenForms.OfType<OpenLocationForm>().Single();
-                    location.MediaLocation = Movie;
-                    location.AcceptButton.PerformClick();
-                });
-                Assert.Empty(PlaybackTests.AnswerDialogs(() => Ui.Click(form, "menuFileOpenLocation")));
+                OpenLocation(form, location => location.MediaLocation = Movie);
                 var player = (IPlayerControl) form;
                 Assert.Equal(PlayerState.Playing, player.PlayerState);
                 body(form, player);
             });
+        }
+
+        private static void OpenLocation(MainForm form, Action<OpenLocationForm> enter)
+        {
+            form.BeginInvoke((MethodInvoker) delegate
+            {
+                var location = Application.OpenForms.OfType<OpenLocationForm>().Single();
+                enter(location);
+                location.AcceptButton.PerformClick();
+            });
+            Assert.Empty(PlaybackTests.AnswerDialogs(() => Ui.Click(form, "menuFileOpenLocation")));
         }
 
         private static void WaitFor(Func<bool> condition, int timeoutMs = 3000)
