@@ -30,8 +30,8 @@ namespace Ixvanor.Threading
                     if (!WinApi.IsWindows)
                     {
                         var calls = new CallQueue();
-                        SynchronizationContext.SetSynchronizationContext(calls);
-                        Initialize(this, EventArgs.Empty);
+                        m_Context = calls;
+                        m_Event.Set();
                         calls.Run();
                         return;
                     }
