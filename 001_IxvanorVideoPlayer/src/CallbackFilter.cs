@@ -80,7 +80,9 @@ namespace Ixvanor.VideoPlayer
 
                 success = true;
 
-                return Marshal.GetObjectForIUnknown(pFilter);
+                var filter = Marshal.GetObjectForIUnknown(pFilter);
+                Marshal.Release(pFilter);
+                return filter;
             }
             finally
             {
