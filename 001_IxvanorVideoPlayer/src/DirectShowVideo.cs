@@ -913,6 +913,7 @@ namespace Ixvanor.VideoPlayer
 
             m_BufferGraphCompleted = false;
 
+            m_IsRunning = wasRunning;
             FillBufferAndPlay(wasRunning);
         }
 
@@ -1140,7 +1141,8 @@ namespace Ixvanor.VideoPlayer
 
             lock (m_CsLock)
             {
-                StopBufferGraph();
+                if (FrameQueuingEnabled)
+                    StopBufferGraph();
 
                 m_StaThread.Invoke(new MethodInvoker(() =>
                 {
@@ -1151,9 +1153,10 @@ namespace Ixvanor.VideoPlayer
                 long lastSampleTime = Atomic.Read64(ref m_LastDecodedSampleTime);
                 long seekTime =
                     isPlaying ? lastSampleTime + (long) (VideoInfo.AvgTimePerFrame) : lastSampleTime;
-                Seek(mediaSeeking, seekTime, SeekFlag.Absolute);
+                if (FrameQueuingEnabled)
+                    Seek(mediaSeeking, seekTime, SeekFlag.Absolute);
 
-                if (isPlaying)
+                if (isPlaying && FrameQueuingEnabled)
                 {
                     StartBufferGraph();
                 }
@@ -1263,7 +1266,8 @@ namespace Ixvanor.VideoPlayer
 
             lock (m_CsLock)
             {
-                StopBufferGraph();
+                if (FrameQueuingEnabled)
+                    StopBufferGraph();
 
                 m_StaThread.Invoke(new MethodInvoker(() =>
                 {
@@ -1283,9 +1287,10 @@ namespace Ixvanor.VideoPlayer
                 long lastSampleTime = Atomic.Read64(ref m_LastDecodedSampleTime);
                 long seekTime =
                     isPlaying ? lastSampleTime + (long) (VideoInfo.AvgTimePerFrame) : lastSampleTime;
-                Seek(mediaSeeking, seekTime, SeekFlag.Absolute);
+                if (FrameQueuingEnabled)
+                    Seek(mediaSeeking, seekTime, SeekFlag.Absolute);
 
-                if (isPlaying)
+                if (isPlaying && FrameQueuingEnabled)
                 {
                     StartBufferGraph();
                 }
