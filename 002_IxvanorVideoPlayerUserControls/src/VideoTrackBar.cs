@@ -510,10 +510,10 @@ namespace Ixvanor.VideoPlayer.UserControls
             int markerWidth = Math.Max(MIN_MARKER_WIDTH, height/10);
             foreach (var marker in Markers)
             {
-                // Scales the marker's milliseconds by pixels per millisecond of the range and
+                // Scales the marker's offset from StartTime by pixels per millisecond of the range and
                 // centres it there: range 600000 ms, Maximum 300, marker 120000 ms, width 3 gives
                 // 58, drawn at 71.
-                int relativeMarkerX = (int) ((marker.TotalMilliseconds*Maximum)/
+                int relativeMarkerX = (int) (((marker.TotalMilliseconds - m_StartTime.TotalMilliseconds)*Maximum)/
                                              (m_EndTime.TotalMilliseconds - m_StartTime.TotalMilliseconds)) -
                                       (markerWidth/2);
                 int markerX = relativeMarkerX + SIDE_PADDING;
