@@ -73,19 +73,19 @@ namespace Ixvanor.D3D9VideoRenderer
                 case YuvColorimetric.Bt601ToRgb:
                     coefRange = toRgbLimited ? coefRangeToRgbLimited : coefRangeIdentity;
                     rgb2YuvMatrixRow0 = GetRgb2YuvMatrixRow0(BT601_KB, BT601_KR);
-                    coefRgb = toRgbLimited ? coefRgbBt601ToRgbLimited : coefRgbBt601ToRgbFull;
+                    coefRgb = toRgbLimited ? GetCoefRgbVector(BT601_KR, BT601_KB, uvScaler*limitScaler) : coefRgbBt601ToRgbFull;
                     break;
 
                 case YuvColorimetric.Bt709ToRgb:
                     coefRange = toRgbLimited ? coefRangeToRgbLimited : coefRangeIdentity;
                     rgb2YuvMatrixRow0 = GetRgb2YuvMatrixRow0(BT709_KB, BT709_KR);
-                    coefRgb = toRgbLimited ? coefRgbBt709ToRgbLimited : coefRgbBt709ToRgbFull;
+                    coefRgb = toRgbLimited ? GetCoefRgbVector(BT709_KR, BT709_KB, uvScaler*limitScaler) : coefRgbBt709ToRgbFull;
                     break;
 
                 case YuvColorimetric.Bt2020ToRgb:
                     coefRange = toRgbLimited ? coefRangeToRgbLimited : coefRangeIdentity;
                     rgb2YuvMatrixRow0 = GetRgb2YuvMatrixRow0(BT2020_KB, BT2020_KR);
-                    coefRgb = toRgbLimited ? coefRgbBt2020ToRgbLimited : coefRgbBt2020ToRgbFull;
+                    coefRgb = toRgbLimited ? GetCoefRgbVector(BT2020_KR, BT2020_KB, uvScaler*limitScaler) : coefRgbBt2020ToRgbFull;
                     break;
 
                 case YuvColorimetric.RgbToBt601:

@@ -82,6 +82,8 @@ namespace Ixvanor.Tests
             var shader = new RecordingShader();
             Colorimetric.SetYuvToRgb(shader, YuvColorimetric.FullRangePc709, FrameBufferInputFormat.P010, true, false);
             AssertVector(new Vector2(879f/1023, 64f/1023), (Vector2) shader.Values["yuv_to_rgb_limit"]);
+            // Chroma is narrowed like luma: 879/1023 of the PC range's 1023/512.
+            AssertVector(new Vector4(1.351806f, -0.401837f, -0.160799f, 1.592844f), (Vector4) shader.Values["yuv_to_rgb_limit_luma"]);
             Assert.Equal(512f/1023, (float) shader.Values["yuv_to_rgb_offset"], 5);
             Assert.False(shader.Values.ContainsKey("rgb_luma_weights"));
             Assert.Throws<ArgumentOutOfRangeException>(() =>

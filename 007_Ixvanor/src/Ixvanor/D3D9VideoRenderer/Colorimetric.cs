@@ -59,7 +59,7 @@ namespace Ixvanor.D3D9VideoRenderer
                     limits = toRgbLimited ? limitChromaScaleOffset : limits;
 
                     lumaWeights = GetLumaWeights(0.114, 0.299);
-                    yuvToRgbWeights = GetYuvToRgbWeights(0.299, 0.114, toRgbLimited ? invLumaScaleLimited : invLumaScale);
+                    yuvToRgbWeights = GetYuvToRgbWeights(0.299, 0.114, toRgbLimited ? invLumaScale*chromaScale : invLumaScale);
                     break;
 
                 case YuvColorimetric.FullRangePc709:
@@ -68,7 +68,7 @@ namespace Ixvanor.D3D9VideoRenderer
                     limits = toRgbLimited ? limitChromaScaleOffset : limits;
 
                     lumaWeights = GetLumaWeights(0.0722, 0.2126);
-                    yuvToRgbWeights = GetYuvToRgbWeights(0.2126, 0.0722, toRgbLimited ? invLumaScaleLimited : invLumaScale);
+                    yuvToRgbWeights = GetYuvToRgbWeights(0.2126, 0.0722, toRgbLimited ? invLumaScale*chromaScale : invLumaScale);
                     break;
 
                 case YuvColorimetric.FullRangePc2020:
@@ -77,7 +77,7 @@ namespace Ixvanor.D3D9VideoRenderer
                     limits = toRgbLimited ? limitChromaScaleOffset : limits;
 
                     lumaWeights = GetLumaWeights(0.0593, 0.2627);
-                    yuvToRgbWeights = GetYuvToRgbWeights(0.2627, 0.0593, toRgbLimited ? invLumaScaleLimited : invLumaScale);
+                    yuvToRgbWeights = GetYuvToRgbWeights(0.2627, 0.0593, toRgbLimited ? invLumaScale*chromaScale : invLumaScale);
                     break;
 
                 case YuvColorimetric.ItuBt601:
