@@ -377,6 +377,7 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx11
             SafeDispose.Dispose(m_NilBlendEffect);
             SafeDispose.Dispose(m_NilLinColorBlendEffect);
             SafeDispose.Dispose(m_Presenter);
+            DiscardSwapChain();
             SafeDispose.Dispose(m_BlendState);
             SafeDispose.Dispose(m_DepthStencilState);
             SafeDispose.Dispose(m_Monitor);
