@@ -171,7 +171,8 @@ namespace Ixvanor.D3D9VideoRenderer.OpenCl
         /// </summary>
         public unsafe void SetArg(int index, bool value, bool throwOnError = true)
         {
-            bool result = SetArg(m_Handle, index, Marshal.SizeOf(typeof(bool)), &value);
+            int intValue = value ? 1 : 0;
+            bool result = SetArg(m_Handle, index, Marshal.SizeOf(typeof(bool)), &intValue);
             CheckResult(result, throwOnError);
         }
 
@@ -255,7 +256,7 @@ namespace Ixvanor.D3D9VideoRenderer.OpenCl
             IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(value));
             try
             {
-                Marshal.StructureToPtr(value, ptr, true);
+                Marshal.StructureToPtr(value, ptr, false);
                 bool result = SetArg(m_Handle, index, Marshal.SizeOf(typeof(T)), ptr.ToPointer());
                 CheckResult(result, throwOnError);
             }
