@@ -1359,7 +1359,7 @@ namespace Ixvanor.D3D9VideoRenderer.Script
             ((IRenderer) this).Render(scaled, shaderX);
 
             var shaderY = m_ShaderFactory.GetScalingShaderY(scalerY, channels);
-            scalerX.ApplyFinalPassShaderSettings(shaderY, shaderSettings);
+            scalerY.ApplyFinalPassShaderSettings(shaderY, shaderSettings);
             ((IRenderer) this).Render(renderTarget, shaderY);
         }
 
