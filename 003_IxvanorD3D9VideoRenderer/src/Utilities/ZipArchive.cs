@@ -11,20 +11,24 @@ namespace Ixvanor.D3D9VideoRenderer.Utilities
         /// </summary>
         public static Stream GetStream(string zipFile, string filename, string password)
         {
-            var zip = new ZipFile(zipFile);
-            // The password is set before the entry stream is opened, so encrypted entries can be
-            // decrypted.
-            zip.Password = password;
-            var item = zip.GetEntry(filename);
-            if (item == null)
+            using (var zip = new ZipFile(zipFile))
             {
-                return null;
-            }
-            using (var instream = zip.GetInputStream(item))
-            {
-                var buffer = new byte[item.Size];
-                instream.Read(buffer, 0, buffer.Length);
-                return new MemoryStream(buffer);
+                // The password is set before the entry stream is opened, so encrypted entries can be
+                // decrypted.
+                zip.Password = password;
+                var item = zip.GetEntry(filename);
+                if (item == null)
+                {
+                    return null;
+                }
+                using (var instream = zip.GetInputStream(item))
+                {
+                    var buffer = new byte[item.Size];
+                    int offset = 0, read;
+                    while (offset < buffer.Length && (read = instream.Read(buffer, offset, buffer.Length - offset)) > 0)
+                        offset += read;
+                    return new MemoryStream(buffer);
+                }
             }
         }
     }
