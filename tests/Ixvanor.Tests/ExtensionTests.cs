@@ -151,6 +151,24 @@ public class Throwing : IPlayerExtension {
             Assert.Equal(2, errors.Count);
         }
 
+        /// <summary>
+        /// A radio verb's item: a click checks it and unchecks the checked one beside it; a click
+        /// on the checked one leaves it checked.
+        /// </summary>
+        [Fact]
+        public void ARadioItemIsCheckedByAClickAndUnchecksItsSibling()
+        {
+            var menu = new ToolStripMenuItem("Radio");
+            var first = new Controls.ToolStripRadioButtonMenuItem("first") {Checked = true};
+            var second = new Controls.ToolStripRadioButtonMenuItem("second");
+            menu.DropDownItems.AddRange(new ToolStripItem[] {first, second});
+            second.PerformClick();
+            Assert.True(second.Checked);
+            Assert.False(first.Checked);
+            second.PerformClick();
+            Assert.True(second.Checked);
+        }
+
         private static ToolStripMenuItem Verb(MainForm form, string menu)
         {
             return Ui.Field<ToolStripMenuItem>(form, menu).DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text == "Say Hello");

@@ -54,12 +54,12 @@ namespace Ixvanor.Controls
         }
 
         /// <summary>
-        /// Turns off CheckOnClick while the base click runs, so clicking a checked item does not
+        /// Turns off CheckOnClick for a checked item while the base click runs, so clicking it does not
         /// uncheck it. The finally block restores the setting even if a handler throws.
         /// </summary>
         protected override void OnClick(EventArgs e)
         {
-            CheckOnClick = false;
+            CheckOnClick = !Checked;
             try
             {
                 base.OnClick(e);
