@@ -343,7 +343,7 @@ namespace Ixvanor.OpenCl
             fixed (bool* p = data)
             {
                 var result = clCreateBuffer(context, flags,
-                    new IntPtr(data.Length*Marshal.SizeOf(typeof (bool))),
+                    new IntPtr(data.Length*sizeof (bool)),
                     p, out errorCode);
                 return result;
             }
@@ -355,7 +355,7 @@ namespace Ixvanor.OpenCl
             fixed (char* p = data)
             {
                 var result = clCreateBuffer(context, flags,
-                    new IntPtr(data.Length*Marshal.SizeOf(typeof (char))),
+                    new IntPtr(data.Length*sizeof (char)),
                     p, out errorCode);
                 return result;
             }
