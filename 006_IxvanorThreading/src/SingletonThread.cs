@@ -12,6 +12,7 @@ namespace Ixvanor.Threading
         private Thread m_WorkerThread;
         private volatile bool m_Terminated;
         private long m_Owners;
+        private bool m_Drained;
 
         private static SingletonThread m_SingletonThread;
 
@@ -112,33 +113,58 @@ namespace Ixvanor.Threading
             m_WorkArrived.Set();
             m_ThreadWaitHandle.WaitOne();
             // Items queued after the worker left still run here on the closing thread, so callers
-            // waiting in Do are released.
-            ExecuteAllWorkItems();
+            // waiting in Do are released; later ones go to the next instance.
+            lock (m_WorkQueue)
+            {
+                ExecuteAllWorkItems();
+                m_Drained = true;
+            }
         }
 
         private void ExecuteAllWorkItems()
         {
-            lock (m_WorkerThread)
+            lock (m_WorkQueue)
             {
                 while (m_WorkQueue.Count > 0)
                 {
                     var item = m_WorkQueue.Dequeue();
-                    item.Work(item.State);
-                    if (item.WaitForCompletion)
-                        item.WaitHandle.Set();
+                    // A failing item is dropped, so later items still run and its caller is released.
+                    try
+                    {
+                        item.Work(item.State);
+                    }
+                    catch
+                    {
+                    }
+                    finally
+                    {
+                        if (item.WaitForCompletion)
+                            item.WaitHandle.Set();
+                    }
                 }
-                // Items enqueued between the empty check and this reset lose their signal and wait
-                // until the next enqueue.
+                // Enqueue takes the same lock, so no item can arrive between the empty check and
+                // this reset.
                 m_WorkArrived.Reset();
             }
         }
 
         private void InternalDo(WorkItem work)
         {
+            bool drained;
             lock (m_WorkQueue)
             {
-                m_WorkQueue.Enqueue(work);
-                m_WorkArrived.Set();
+                drained = m_Drained;
+                if (!drained)
+                {
+                    m_WorkQueue.Enqueue(work);
+                    m_WorkArrived.Set();
+                }
+            }
+
+            if (drained)
+            {
+                Instance.InternalDo(work);
+                return;
             }
 
             // Do blocks the caller until the worker has run the item; calling Do from inside a
