@@ -96,12 +96,16 @@ namespace Ixvanor.Threading
             {
                 m_WorkArrived.WaitOne();
                 // Terminate also sets m_WorkArrived, so a wake-up may mean shutdown rather than
-                // new work. Queued items are not run then.
+                // new work. Queued items are then run after the loop.
                 if (m_Terminated)
                     break;
                 ExecuteAllWorkItems();
             }
-            m_CompletedEvent.Set();
+            lock (m_WorkQueue)
+            {
+                ExecuteAllWorkItems();
+                m_CompletedEvent.Set();
+            }
         }
 
         private void ExecuteAllWorkItems()
@@ -133,8 +137,16 @@ namespace Ixvanor.Threading
         {
             lock (m_WorkQueue)
             {
-                m_WorkQueue.Enqueue(work);
-                m_WorkArrived.Set();
+                if (m_CompletedEvent.WaitOne(0))
+                {
+                    work.Exception = new InvalidOperationException("The task thread has terminated.");
+                    work.WaitHandle.Set();
+                }
+                else
+                {
+                    m_WorkQueue.Enqueue(work);
+                    m_WorkArrived.Set();
+                }
             }
             if (!wait) return;
             work.WaitHandle.WaitOne();
