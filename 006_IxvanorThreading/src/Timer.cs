@@ -69,6 +69,8 @@ namespace Ixvanor.Threading
         {
             lock (m_CsLock)
             {
+                StopTimer();
+
                 // Each start gets its own state object, so a cancel aimed at an old timer never
                 // silences the new one.
                 m_TimerState = new TimerState
@@ -77,8 +79,8 @@ namespace Ixvanor.Threading
                     Cancelled = false,
                     Timer = this
                 };
-                // Starting again without StopTimer replaces the field while the previous timer
-                // keeps firing.
+                // Starting again without StopTimer replaces the field; the previous timer is
+                // stopped first so it no longer fires.
                 m_Timer = new System.Threading.Timer(TimerTask, m_TimerState, startDelayMs, Interval);
             }
         }
