@@ -308,6 +308,8 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx11
 
             SafeDispose.Dispose(presenter);
 
+            DeinitSwapChain();
+
             SafeDispose.Dispose(blendState);
             SafeDispose.Dispose(depthStencilState);
             SafeDispose.Dispose(output);
