@@ -141,6 +141,8 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx9
 
             // Objects created from the device are released before the device, and the device
             // before Direct3D, which created it.
+            DiscardVertexBuffer();
+            OnRendererRenderTargetsDiscarded();
             SafeDispose.Dispose(m_VertexDecl);
             SafeDispose.Dispose(m_Presenter);
             SafeDispose.Dispose(m_VertexShader);
