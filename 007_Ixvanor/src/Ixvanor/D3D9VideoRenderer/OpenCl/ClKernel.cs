@@ -139,17 +139,18 @@ namespace Ixvanor.D3D9VideoRenderer.OpenCl
         }
 
         /// <summary>
-        /// Size comes from Marshal.SizeOf, which gives 4 bytes for bool, while the address passed
-        /// points at the managed bool value.
+        /// Size comes from Marshal.SizeOf, which gives 4 bytes for bool, and the address passed
+        /// points at a 4-byte int holding the value.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public unsafe void SetArg(int index, bool value, bool throwOnError = true)
         {
+            int intValue = value ? 1 : 0;
             var result = TrySetValueArg(
                 m_Handle,
                 index,
                 Marshal.SizeOf(typeof (bool)),
-                &value);
+                &intValue);
 
             CheckError(result, throwOnError);
         }
@@ -313,9 +314,9 @@ namespace Ixvanor.D3D9VideoRenderer.OpenCl
 
             try
             {
-                // Passing true for fDeleteOld runs DestroyStructure on the fresh AllocHGlobal
+                // Passing false for fDeleteOld skips DestroyStructure on the fresh AllocHGlobal
                 // block, which holds no prior structure.
-                Marshal.StructureToPtr(value, buffer, true);
+                Marshal.StructureToPtr(value, buffer, false);
 
                 var result = TrySetValueArg(
                     m_Handle,
