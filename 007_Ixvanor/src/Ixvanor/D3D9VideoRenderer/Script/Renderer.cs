@@ -1894,9 +1894,9 @@ namespace Ixvanor.D3D9VideoRenderer.Script
             }
 
             var scalingShaderY = m_ShaderFactory.GetScalingShaderY(downscaler, channels, downscaleY);
-            // The final-pass settings are applied through the horizontal scaler's object, even
-            // though the shader was built for the vertical scaler.
-            upscaler.ApplyFinalPassShaderSettings(scalingShaderY, settingsY);
+            // The final-pass settings are applied through the vertical scaler, which the shader
+            // was built for.
+            downscaler.ApplyFinalPassShaderSettings(scalingShaderY, settingsY);
             Render(renderTarget, scalingShaderY);
         }
 
@@ -1974,10 +1974,9 @@ namespace Ixvanor.D3D9VideoRenderer.Script
             if (forceNormalizeWidth)
                 taps = (int) (Math.Max(taps, taps*(halfCount + 1))+1)/2*2;
 
-            // Cached weight textures are keyed by the scaler and the final tap count. The
-            // downscale ratio is not part of the key, so two different ratios that yield the same
-            // widened tap count share one entry.
-            var mipMapKey = new MipMapKey(scaler, taps);
+            // Cached weight textures are keyed by the scaler, the final tap count and the
+            // downscale ratio, so two different ratios never share one entry.
+            var mipMapKey = new MipMapKey(scaler, taps, halfWidthThreshold);
             VideoTexture[] mipMapValues;
             // On a cache hit the caller gets the shared textures. They stay owned by m_MipMaps and
             // are released only by Reset.
@@ -2327,26 +2326,28 @@ namespace Ixvanor.D3D9VideoRenderer.Script
 
         /// <summary>
         /// Cache key for kernel-weight textures. It relies on the scaler's own equality and hash
-        /// code together with the tap count.
+        /// code together with the tap count and the downscale ratio.
         /// </summary>
         private struct MipMapKey
         {
             private readonly IScaler scaler;
             private readonly int taps;
+            private readonly double ratio;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            public MipMapKey(IScaler scaler, int taps)
+            public MipMapKey(IScaler scaler, int taps, double ratio)
             {
                 if (scaler == null)
                     throw new ArgumentNullException("scaler");
                 this.scaler = scaler;
                 this.taps = taps;
+                this.ratio = ratio;
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]
             private bool Equals(MipMapKey other)
             {
-                return Equals(scaler, other.scaler) && taps.Equals(other.taps);
+                return Equals(scaler, other.scaler) && taps.Equals(other.taps) && ratio.Equals(other.ratio);
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]
@@ -2363,7 +2364,7 @@ namespace Ixvanor.D3D9VideoRenderer.Script
                 {
                     // The scaler's hash is mixed with the tap count, so the same scaler at
                     // different tap counts maps to different cache entries.
-                    return (scaler.GetHashCode()*397) ^ taps.GetHashCode();
+                    return (((scaler.GetHashCode()*397) ^ taps.GetHashCode())*397) ^ ratio.GetHashCode();
                 }
             }
         }
