@@ -57,8 +57,8 @@ namespace Ixvanor.D3D9VideoRenderer.Shader
         }
 
         /// <summary>
-        /// Profile-only overload, used for effects; rootFolder is taken but the include handler is
-        /// null, so #include cannot resolve files here.
+        /// Profile-only overload, used for effects; relative #include paths resolve against
+        /// rootFolder through IncludeShader11.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static ShaderBytecode Compile(byte[] shaderSource, string rootFolder, string profile, params ShaderMacro[] defines)
@@ -66,7 +66,7 @@ namespace Ixvanor.D3D9VideoRenderer.Shader
             var result = ShaderBytecode.Compile(
                 shaderSource, profile,
                 ShaderFlags.OptimizationLevel3 | ShaderFlags.AvoidFlowControl, EffectFlags.None,
-                defines, null, "");
+                defines, new IncludeShader11(rootFolder), "");
 
             if (result.HasErrors)
                 throw new SharpDXException(result.Message);
@@ -80,7 +80,7 @@ namespace Ixvanor.D3D9VideoRenderer.Shader
             var shader = File.ReadAllBytes(shaderFile);
             shader = replacePairs.Aggregate(shader, (a, pair) =>
                 Bytes.Replace(a, Encoding.ASCII.GetBytes(pair.Key), Encoding.ASCII.GetBytes(pair.Value)));
-            // Includes are not resolved on this path even though the directory is passed.
+            // Includes resolve against the directory of the shader file.
             return Compile(shader, PathEx.GetDirectoryName(shaderFile), profile);
         }
 
