@@ -22,7 +22,9 @@ namespace Ixvanor.D3D9VideoRenderer.Utilities
                     // The whole entry is buffered into memory, so the returned stream stays
                     // readable after the archive is closed.
                     byte[] data = new byte[zipEntryShader.Size];
-                    inputStream.Read(data, 0, data.Length);
+                    int offset = 0, read;
+                    while (offset < data.Length && (read = inputStream.Read(data, offset, data.Length - offset)) > 0)
+                        offset += read;
                     return new MemoryStream(data);
                 }
             }
