@@ -55,7 +55,9 @@ namespace Ixvanor.Logging
                 IOutputInfo info;
                 while (m_Queue.Dequeue(out info))
                 {
-                    System.Diagnostics.Trace.Write(FormatInfo(info));
+                    // A message that fails to format is dropped so the drain keeps running.
+                    try { System.Diagnostics.Trace.Write(FormatInfo(info)); }
+                    catch (Exception) { }
                 }
 
                 HighResTimer.Sleep(1000);
