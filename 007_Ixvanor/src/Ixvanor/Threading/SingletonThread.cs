@@ -51,6 +51,7 @@ namespace Ixvanor.Threading
         private readonly EventWaitHandle myThreadStopped = new ManualResetEvent(false);
         private readonly EventWaitHandle myWorkItemEvent = new AutoResetEvent(false);
         private long myRefCount;
+        private bool myDrained;
 
         /// <summary>
         /// Each AddRef must be paired with one Release; the final Release stops the thread.
@@ -141,7 +142,11 @@ namespace Ixvanor.Threading
             myThreadStopped.WaitOne();
             // Items still queued at shutdown run on the releasing thread, so callers blocked in Do
             // are still woken.
-            HostProcessWork();
+            lock (myWorkQueue)
+            {
+                HostProcessWork();
+                myDrained = true;
+            }
         }
 
         private void HostProcessWork()
@@ -154,11 +159,20 @@ namespace Ixvanor.Threading
                 while (myWorkQueue.Count > 0)
                 {
                     var item = myWorkQueue.Dequeue();
-                    // An exception here escapes the loop, leaves later items queued, and never
-                    // signals a waiting caller.
-                    item.Work(item.WorkState);
-                    if (item.WaitUntilCompleted)
-                        item.WorkDone.Set();
+                    // An exception here is discarded so later items still run and a waiting
+                    // caller is still signalled.
+                    try
+                    {
+                        item.Work(item.WorkState);
+                    }
+                    catch
+                    {
+                    }
+                    finally
+                    {
+                        if (item.WaitUntilCompleted)
+                            item.WorkDone.Set();
+                    }
                 }
 
                 // Clears a Set from an item already drained in this pass, avoiding an empty
@@ -169,10 +183,21 @@ namespace Ixvanor.Threading
 
         private void HostWork(WorkItem item)
         {
+            bool drained;
             lock (myWorkQueue)
             {
-                myWorkQueue.Enqueue(item);
-                myWorkItemEvent.Set();
+                drained = myDrained;
+                if (!drained)
+                {
+                    myWorkQueue.Enqueue(item);
+                    myWorkItemEvent.Set();
+                }
+            }
+
+            if (drained)
+            {
+                Host.HostWork(item);
+                return;
             }
 
             if (item.WaitUntilCompleted)
