@@ -138,6 +138,8 @@ namespace Ixvanor.Threading
                 HostProcessWork();
             }
 
+            // Runs items queued before termination so their callers are released.
+            HostProcessWork();
             myThreadStopped.Set();
         }
 
@@ -177,8 +179,16 @@ namespace Ixvanor.Threading
             // missed between drain and Reset.
             lock (myWorkQueue)
             {
-                myWorkQueue.Enqueue(item);
-                myWorkItemEvent.Set();
+                if (myThreadTerminated)
+                {
+                    item.WorkException = new InvalidOperationException("The task thread has been terminated.");
+                    item.WorkDone.Set();
+                }
+                else
+                {
+                    myWorkQueue.Enqueue(item);
+                    myWorkItemEvent.Set();
+                }
             }
             if (!waitUntilCompleted)
                 return;
