@@ -118,10 +118,11 @@ namespace Ixvanor.Threading
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void StartTimer(object sender, int startDelayMs)
         {
-            // Starting again while running replaces the reference without disposing the earlier
-            // timer, which keeps firing with its own params.
+            // Starting again while running stops and disposes the earlier timer first; its queued
+            // ticks see their own params and return.
             lock (myTimerSync)
             {
+                StopTimer();
                 myTimerParams = new Params
                 {
                     Sender = sender,
