@@ -73,9 +73,10 @@ namespace Ixvanor.VideoPlayer
 
                 // An empty class id is passed, so the DLL must return its factory for that.
                 var emptyId = Guid.Empty;
-                // This is the IClassFactory interface id, reused below as the requested interface
-                // for the created object.
+                // This is the IClassFactory interface id.
                 var classFactoryId = new Guid("00000001-0000-0000-C000-000000000046");
+                // IUnknown interface id, requested for the created object.
+                var unknownId = new Guid("00000000-0000-0000-C000-000000000046");
                 object classFactoryObject;
                 Marshal.ThrowExceptionForHR(dllGetClassObject(emptyId, classFactoryId, out classFactoryObject));
 
@@ -85,12 +86,14 @@ namespace Ixvanor.VideoPlayer
 
                 IntPtr unknown;
                 // The HRESULT is ignored; failure is detected only by a null pointer.
-                classFactory.CreateInstance(IntPtr.Zero, ref classFactoryId, out unknown);
+                classFactory.CreateInstance(IntPtr.Zero, ref unknownId, out unknown);
                 if (unknown == IntPtr.Zero)
                     throw new Win32Exception();
 
                 success = true;
-                return Marshal.GetObjectForIUnknown(unknown);
+                var filter = Marshal.GetObjectForIUnknown(unknown);
+                Marshal.Release(unknown);
+                return filter;
             }
             finally
             {
