@@ -412,6 +412,15 @@ namespace Ixvanor.VideoPlayer
             if (m_VideoStreamSelect == null)
                 return;
 
+            if (!FrameQueuingEnabled) {
+                var pt = (PinfoEx) track;
+                m_ComThread.Invoke(() =>
+                {
+                    pt.Ass.Enable(pt.AssIndex, AMStreamSelectEnableFlags.Enable);
+                });
+                return;
+            }
+
             var mediaSeeking = (IMediaSeeking) m_RenderGraph;
             var wasPlaying = m_Playing;
 
@@ -519,6 +528,19 @@ namespace Ixvanor.VideoPlayer
 
             if (m_SubtitleStreamSelect == null && m_ExtSubtitleStreamSelect == null)
                 return;
+
+            if (!FrameQueuingEnabled) {
+                m_ComThread.Invoke(() =>
+                {
+                    if (m_SubtitleStreamSelect != null)
+                        m_SubtitleStreamSelect.Enable(m_InternalSubLastIndex, AMStreamSelectEnableFlags.Enable);
+                    if (m_ExtSubtitleStreamSelect != null)
+                        m_ExtSubtitleStreamSelect.Enable(m_ExtNoSubIndex, AMStreamSelectEnableFlags.Enable);
+                    var pt = (PinfoEx) track;
+                    pt.Ass.Enable(pt.AssIndex, AMStreamSelectEnableFlags.Enable);
+                });
+                return;
+            }
 
             var mediaSeeking = (IMediaSeeking) m_RenderGraph;
             var wasPlaying = m_Playing;
@@ -696,6 +718,7 @@ namespace Ixvanor.VideoPlayer
             m_RenderGraphEnded = false;
             m_GraphEnded = false;
 
+            m_Playing = wasPlaying;
             StartRendering(wasPlaying);
         }
 
