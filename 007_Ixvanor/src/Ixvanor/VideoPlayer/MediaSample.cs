@@ -24,9 +24,11 @@ namespace Ixvanor.VideoPlayer
 
         GCHandle m_FramePin;
         IntPtr m_FrameBufferPtr;
+        IntPtr m_OwnFrameBufferPtr;
 
         readonly List<GCHandle> m_SubFramePinList;
         IList<IntPtr> m_SubFrameBuffers;
+        readonly List<IntPtr> m_OwnSubFrameBuffers;
         /// <summary>
         /// Counts samples that currently share this sample's buffers through Copy; raised and
         /// lowered with Interlocked.
@@ -86,19 +88,19 @@ namespace Ixvanor.VideoPlayer
         public MediaSample()
         {
             m_SubFramePinList = new List<GCHandle>();
-            m_SubFrameBuffers = new List<IntPtr>();
+            m_SubFrameBuffers = m_OwnSubFrameBuffers = new List<IntPtr>();
         }
 
         public MediaSample(Action<MediaSample> freeMediaSampleCallback, int length)
         {
             m_SubFramePinList = new List<GCHandle>();
-            m_SubFrameBuffers = new List<IntPtr>();
+            m_SubFrameBuffers = m_OwnSubFrameBuffers = new List<IntPtr>();
 
             m_FreeMediaSampleCallback = freeMediaSampleCallback;
 
             DataLength = length;
             // The frame buffer is aligned to 16 bytes for the SSE2 copy routine.
-            m_FrameBufferPtr = AllocAlignedPinnedBuffer(length, 16, out m_FramePin);
+            m_FrameBufferPtr = m_OwnFrameBufferPtr = AllocAlignedPinnedBuffer(length, 16, out m_FramePin);
         }
 
         public void Init(IntPtr buffer, long sampleTimeuSec, IList<SubFrame> subFrame)
@@ -110,6 +112,10 @@ namespace Ixvanor.VideoPlayer
             // Copies exactly DataLength bytes, so the source buffer must hold at least the length
             // given to the constructor.
             var length = (uint)DataLength;
+
+            Copy(null);
+            m_FrameBufferPtr = m_OwnFrameBufferPtr;
+            m_SubFrameBuffers = m_OwnSubFrameBuffers;
 
             Native.CopyMemorySSE2(m_FrameBufferPtr, buffer, length);
 
@@ -228,25 +234,23 @@ namespace Ixvanor.VideoPlayer
         {
             if (m_Disposed)
                 return;
-            // Only a sample that owns its buffers frees them; a sharing sample just releases its
+            // A sample always frees the buffers it owns; a sharing sample also releases its
             // reference.
-            if (RefSample == null)
-            {
-                foreach (var handle in m_SubFramePinList)
-                {
-                    if (handle.IsAllocated)
-                        handle.Free();
-                }
-                m_SubFramePinList.Clear();
-                m_SubFrameBuffers.Clear();
-
-                if (m_FramePin.IsAllocated)
-                    m_FramePin.Free();
-            }
-            else
+            if (RefSample != null)
             {
                 Interlocked.Decrement(ref RefSample.ReferenceCount);
             }
+
+            foreach (var handle in m_SubFramePinList)
+            {
+                if (handle.IsAllocated)
+                    handle.Free();
+            }
+            m_SubFramePinList.Clear();
+            m_OwnSubFrameBuffers.Clear();
+
+            if (m_FramePin.IsAllocated)
+                m_FramePin.Free();
             
             m_Disposed = true;
             GC.SuppressFinalize(this);
