@@ -553,7 +553,7 @@ namespace Ixvanor.VideoPlayer.UserControls
             {
                 // Maps a marker time to a pixel, then centres the marker on it. Example: 30 s in
                 // 0..120 s with Maximum 400 gives 100.
-                var markerOffset = (int) (marker.TotalMilliseconds*Maximum/
+                var markerOffset = (int) ((marker.TotalMilliseconds - this.startTime.TotalMilliseconds)*Maximum/
                                           (this.endTime.TotalMilliseconds - this.startTime.TotalMilliseconds)) -
                                    markerWidth/2;
                 var markerLoc = markerOffset + 13;
