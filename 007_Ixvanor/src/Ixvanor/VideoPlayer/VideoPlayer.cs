@@ -643,7 +643,12 @@ namespace Ixvanor.VideoPlayer
         private void ReleaseAll()
         {
             Stop();
-            ReleaseAllQueues();
+            lock (mAudioLock)
+            lock (mLock)
+            lock (mRenderLock)
+            {
+                ReleaseAllQueues();
+            }
             Renderer.FlushRenderQueue();
 
             // Stats are hidden while the screen is cleared so the overlay is not painted onto a
@@ -1010,7 +1015,8 @@ namespace Ixvanor.VideoPlayer
         private void OnPlaybackNotify(EventCode e, IntPtr p1, IntPtr p2)
         {
             var eventCode = e;
-            Control.DoAsync(() =>
+            var video = Video;
+            ThreadPool.QueueUserWorkItem(state =>
             {
                 // Waiting render completed event from renderer.
                 // It is one of DirectShowLib.EventCode codes.
@@ -1020,13 +1026,27 @@ namespace Ixvanor.VideoPlayer
 
                 if (eventCode == EventCode.Complete)
                 {
-                    // Wait till frame queue is depleted
+                    // Wait till frame queue is depleted (here, not on the UI thread: while paused
+                    // it does not deplete)
                     while (mDecodedSamples.Peek() != null)
                         Thread.Sleep(100);
                     Thread.Sleep(100);
                 }
 
-                OnPlaybackCompleted(eventCode);
+                try
+                {
+                    Control.DoAsync(() =>
+                    {
+                        // Stop, Close or a new Load has ended this playback meanwhile.
+                        if (Video != video || (eventCode == EventCode.Complete && mLoadCompleted))
+                            return;
+                        OnPlaybackCompleted(eventCode);
+                    });
+                }
+                catch (InvalidOperationException)
+                {
+                    // The window has closed meanwhile.
+                }
             });
         }
 
