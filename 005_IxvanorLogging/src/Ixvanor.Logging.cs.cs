@@ -66,7 +66,9 @@ namespace Ixvanor.Logging
                 IOutputInfo outputInfo;
                 while (m_Queue.Dequeue(out outputInfo))
                 {
-                    System.Diagnostics.Trace.Write(GetDecorated(outputInfo));
+                    // A message that fails to format is dropped so the drain keeps running.
+                    try { System.Diagnostics.Trace.Write(GetDecorated(outputInfo)); }
+                    catch (Exception) { }
                 }
                 // A second pause before releasing the flag keeps the worker active for late
                 // arrivals, so a burst does not reschedule every time.

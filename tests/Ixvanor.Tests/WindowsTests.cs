@@ -93,6 +93,8 @@ namespace Ixvanor.Tests
                 Ui.Click(form, "menuViewConsole");
                 var pane = Ui.Field<ConsolePane>(form, "m_ConsolePane");
                 var output = Ui.Field<TextBox>(pane, "m_Output");
+                // A line that fails to format is dropped; the lines after it still come.
+                Logging.Trace.WriteLine("a line with more placeholders than values {0} {1}", 1);
                 Logging.Trace.WriteLine("console pane test line");
                 var until = DateTime.UtcNow.AddSeconds(15);
                 while (!output.Text.Contains("console pane test line") && DateTime.UtcNow < until)
