@@ -1150,13 +1150,16 @@ namespace Ixvanor.VideoPlayer
                     mediaTrack.Selector.Enable(mediaTrack.Index, AMStreamSelectEnableFlags.Enable);
                 }));
 
+                // Without queuing there is no buffer graph to bring back to the last frame.
+                if (!FrameQueuingEnabled)
+                    return;
+
                 long lastSampleTime = Atomic.Read64(ref m_LastDecodedSampleTime);
                 long seekTime =
                     isPlaying ? lastSampleTime + (long) (VideoInfo.AvgTimePerFrame) : lastSampleTime;
-                if (FrameQueuingEnabled)
-                    Seek(mediaSeeking, seekTime, SeekFlag.Absolute);
+                Seek(mediaSeeking, seekTime, SeekFlag.Absolute);
 
-                if (isPlaying && FrameQueuingEnabled)
+                if (isPlaying)
                 {
                     StartBufferGraph();
                 }
@@ -1284,13 +1287,16 @@ namespace Ixvanor.VideoPlayer
                     mediaTrack.Selector.Enable(mediaTrack.Index, AMStreamSelectEnableFlags.Enable);
                 }));
 
+                // Without queuing there is no buffer graph to bring back to the last frame.
+                if (!FrameQueuingEnabled)
+                    return;
+
                 long lastSampleTime = Atomic.Read64(ref m_LastDecodedSampleTime);
                 long seekTime =
                     isPlaying ? lastSampleTime + (long) (VideoInfo.AvgTimePerFrame) : lastSampleTime;
-                if (FrameQueuingEnabled)
-                    Seek(mediaSeeking, seekTime, SeekFlag.Absolute);
+                Seek(mediaSeeking, seekTime, SeekFlag.Absolute);
 
-                if (isPlaying && FrameQueuingEnabled)
+                if (isPlaying)
                 {
                     StartBufferGraph();
                 }
