@@ -236,10 +236,7 @@ namespace Ixvanor.VideoPlayer
                 return;
             // A sample always frees the buffers it owns; a sharing sample also releases its
             // reference.
-            if (RefSample != null)
-            {
-                Interlocked.Decrement(ref RefSample.ReferenceCount);
-            }
+            Copy(null);
 
             foreach (var handle in m_SubFramePinList)
             {
