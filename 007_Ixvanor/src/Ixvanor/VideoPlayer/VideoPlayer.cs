@@ -1015,15 +1015,15 @@ namespace Ixvanor.VideoPlayer
         private void OnPlaybackNotify(EventCode e, IntPtr p1, IntPtr p2)
         {
             var eventCode = e;
+            // Waiting render completed event from renderer.
+            // It is one of DirectShowLib.EventCode codes.
+            if (eventCode != EventCode.ErrorAbort &&
+                eventCode != EventCode.Complete)
+                return;
+
             var video = Video;
             ThreadPool.QueueUserWorkItem(state =>
             {
-                // Waiting render completed event from renderer.
-                // It is one of DirectShowLib.EventCode codes.
-                if (eventCode != EventCode.ErrorAbort &&
-                    eventCode != EventCode.Complete)
-                    return;
-
                 if (eventCode == EventCode.Complete)
                 {
                     // Wait till frame queue is depleted (here, not on the UI thread: while paused
