@@ -10,11 +10,11 @@ namespace Ixvanor.D3D9VideoRenderer.Shader
     /// </summary>
     public class VertexShader11 : Shader11
     {
-        private VertexShader m_Shader;
+        private SharpDX.Direct3D11.VertexShader m_Shader;
 
-        public VertexShader Shader
+        public SharpDX.Direct3D11.VertexShader Shader
         {
-            get { return m_Shader ?? (m_Shader = new VertexShader(Device, Bytecode)); }
+            get { return m_Shader ?? (m_Shader = new SharpDX.Direct3D11.VertexShader(Device, Bytecode)); }
         }
 
         public VertexShader11(Device device, SharpDX.D3DCompiler.ShaderBytecode bytecode)
@@ -31,7 +31,7 @@ namespace Ixvanor.D3D9VideoRenderer.Shader
         /// Lets the wrapper be passed where a native shader is expected. Null maps to null, and any
         /// other value creates the native shader if it does not exist yet.
         /// </summary>
-        public static implicit operator VertexShader(VertexShader11 shader)
+        public static implicit operator SharpDX.Direct3D11.VertexShader(VertexShader11 shader)
         {
             return shader != null ? shader.Shader : null;
         }
