@@ -54,8 +54,9 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx11
 
         public int DrawText(string text, Rectangle rect, FontDrawFlags drawFlags, Color4 color)
         {
-            // Only NoClip is handled. The rectangle is passed as both the layout and the clip.
-            if (drawFlags != FontDrawFlags.NoClip)
+            // Only the plain flags (Left and Top, both zero) are handled. The rectangle is passed as
+            // both the layout and the clip.
+            if (drawFlags != FontDrawFlags.Left)
                 throw new NotSupportedException();
 
             m_NativeFont.DrawText(FrameComposer.Device.ImmediateContext, text, rect, rect, CorrectGamma(color));
@@ -64,7 +65,7 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx11
 
         public Rectangle MeasureText(string text, Rectangle rect, FontDrawFlags drawFlags)
         {
-            if (drawFlags != FontDrawFlags.NoClip)
+            if (drawFlags != FontDrawFlags.Left)
                 throw new NotSupportedException();
 
             // Trailing whitespace becomes the same number of underscores so that it counts toward
@@ -109,8 +110,6 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx11
             color.Red = (float) Math.Pow(color.Red, GAMMA);
             color.Green = (float) Math.Pow(color.Green, GAMMA);
             color.Blue = (float) Math.Pow(color.Blue, GAMMA);
-            // Alpha is forced to opaque on this path only.
-            color.Alpha = 1;
 
             return color;
         }

@@ -133,9 +133,6 @@ namespace Ixvanor.D3D9VideoRenderer.FrameComposer.Dx11
             color.Red = (float)Math.Pow(color.Red, Gamma);
             color.Green = (float)Math.Pow(color.Green, Gamma);
             color.Blue = (float)Math.Pow(color.Blue, Gamma);
-            // Alpha is always forced to fully opaque on the linear path, so any translucency in
-            // the input colour is dropped there.
-            color.Alpha = 1.0f;
             return color;
         }
     }
