@@ -30,6 +30,7 @@ namespace Ixvanor.D3D9VideoRenderer
         public const string PassThroughOpaqueNormX = "Objects.pass_through_opaque_norm_x.cso";
         public const string PassThroughOpaqueNormY = "Objects.pass_through_opaque_norm_y.cso";
         public const string PassThroughPS = "Objects.pass_through_ps.cso11";
+        public const string PassThroughVS = "Objects.pass_through_vs.cso11";
     }
 
     /// <summary>

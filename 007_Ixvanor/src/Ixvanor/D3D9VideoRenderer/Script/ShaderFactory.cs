@@ -162,9 +162,8 @@ namespace Ixvanor.D3D9VideoRenderer.Script
             passThroughOpaqueShader = CreatePixelShader(a, Resources.PassThroughOpaque);
             passThroughOpaqueNormXShader = CreatePixelShader(a, Resources.PassThroughOpaqueNormX);
             passThroughOpaqueNormYShader = CreatePixelShader(a, Resources.PassThroughOpaqueNormY);
-            // The Direct3D 11 vertex shader is built from the same resource as the Direct3D 9
-            // pass-through pixel shader. The Direct3D 11 pixel shader comes from its own resource.
-            passThroughVertexShader11 = CreateVertexShader11(b, Resources.PassThrough);
+            // The Direct3D 11 vertex and pixel shaders each come from their own resource.
+            passThroughVertexShader11 = CreateVertexShader11(b, Resources.PassThroughVS);
             passThroughPixelShader11 = CreatePixelShader11(b, Resources.PassThroughPS);
 
         }
