@@ -21,7 +21,8 @@ namespace Ixvanor.Tests
         /// <summary>
         /// The renderer is created on the main window's video panel with the settings' composer, as
         /// VideoPlayer creates it, on the stand-in device and native libraries; a video frame passes
-        /// through it (Render, Present) with no render-script error, and it closes cleanly.
+        /// through it (Render, Present) with no render-script error, the final pass is looked up by
+        /// both scalers, and it closes cleanly.
         /// </summary>
         [Fact]
         public void OnTheVideoPanelAFrameIsRenderedAndPresented()
@@ -47,6 +48,15 @@ namespace Ixvanor.Tests
                         Marshal.FreeHGlobal(frame);
                     }
                     Assert.False(renderer.RenderScriptError);
+
+                    // The final pass is picked by function and by both scalers: unpacking with no
+                    // dither (1), Lanczos 4-tap luma (2) and point chroma (0) load their own shader.
+                    var finalPass = Ui.Field<ShaderFactory>(renderer, "m_ShaderFactory").GetFinalPassShader(
+                        new LanczosLuma(ScalerTaps.Four, false), false, new HwPointChroma(), false,
+                        Ui.Field<DitherNone>(renderer, "m_NoDitherer"), false, false);
+                    Assert.Equal("1.2.0.ldr.wd.hlsl", typeof(Ixvanor.D3D9VideoRenderer.Shader.Shader)
+                        .GetField("shaderFile", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(finalPass));
+                    Assert.NotNull(finalPass.Bytecode);
                 }
                 Assert.True(form.Visible);
             });

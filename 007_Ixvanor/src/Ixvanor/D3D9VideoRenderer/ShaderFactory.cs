@@ -69,7 +69,7 @@ namespace Ixvanor.D3D9VideoRenderer
                 for (var scaler = 0; scaler < 14; scaler++)
                     for (var downscaler = 0; downscaler < 14; downscaler++)
                         finalPassShaders[func, scaler, downscaler] = new PixelShader(device,
-                            string.Format(@"{0}.ldr.wd.hlsl", func, scaler, downscaler), false);
+                            string.Format(@"{0}.{1}.{2}.ldr.wd.hlsl", func, scaler, downscaler), false);
             // Builds eight upscaling and downscaling payloads, one per scalerPayloads slot, named
             // by preScalers[0..7]. These are built with true and the final-pass shaders with
             // false.
